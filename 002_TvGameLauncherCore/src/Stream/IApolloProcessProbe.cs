@@ -1,0 +1,13 @@
+namespace TvGameLauncher.Core.Stream;
+
+public interface IApolloProcessProbe
+{
+    bool IsApolloRunning();
+
+    bool TryStartApollo(string exePath, string configPath);
+
+    /// <summary>
+    /// Default returns null, so implementers without a query simply report no UUID.
+    /// </summary>
+    string? TryQueryServerInfoUuid(int port) => null;
+}
