@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TvGameLauncher.Core.Diagnostics;
 
 namespace TvGameLauncher.Core.Library;
 

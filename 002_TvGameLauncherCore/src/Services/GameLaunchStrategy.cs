@@ -8,7 +8,6 @@ using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Platforms;
 using TvGameLauncher.Core.Policies;
-using TvGameLauncher.Core.Util;
 
 namespace TvGameLauncher.Core.Services
 {

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using TvGameLauncher.Core.Constants;
-using TvGameLauncher.Core.Diagnostics;
 
 namespace TvGameLauncher.Core.Services;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using TvGameLauncher.Core.Abstractions;
-using TvGameLauncher.Core.Util;
 
 namespace TvGameLauncher.Core.Services
 {

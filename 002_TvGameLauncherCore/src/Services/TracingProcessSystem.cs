@@ -97,4 +97,6 @@ public sealed class TracingProcessSystem : IProcessSystem
 
     public Task<int> RunSyncScriptAsync(CancellationToken ct = default)
         => _inner.RunSyncScriptAsync(ct);
+
+    public bool IsXboxGameBarGuideEnabled() => _inner.IsXboxGameBarGuideEnabled();
 }

@@ -1,4 +1,4 @@
-namespace TvGameLauncher.Core.Stream;
+namespace TvGameLauncher.Core.Abstractions;
 
 public interface IApolloProcessProbe
 {

@@ -1,4 +1,4 @@
-namespace TvGameLauncher.Core.Stream;
+namespace TvGameLauncher.Core.Abstractions;
 
 /// <summary>
 /// Error defaults to empty, so an empty string means no error was reported.

@@ -55,7 +55,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
             int targetWidth,
             int targetHeight,
             bool isCoverFallback,
-            BackdropStyle style = BackdropStyle.Standard)
+            BackdropStyle style = BackdropStyle.Legacy)
         {
             // Returning null here, and on every failure or pass-through, tells the caller to use
             // the source file as it is.
@@ -72,7 +72,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                     // never loads pixels. Both pass-through and a cache hit can return without
                     // taking the lock.
                     var fastPlan = BackdropImagePolicy.Decide(srcW, srcH, targetWidth, targetHeight, isCoverFallback);
-                    if (fastPlan.Mode == BackdropRenderMode.PassThrough)
+                    if (fastPlan.Mode == BackdropRenderMode.Original)
                         return null;
 
                     // The key includes modification ticks and length, so an edited source gets a
@@ -89,7 +89,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                     // The plan is decided again from the decoded size, because the header read can
                     // fail or disagree; the decoded size governs the render.
                     var plan = BackdropImagePolicy.Decide(src.Width, src.Height, targetWidth, targetHeight, isCoverFallback);
-                    if (plan.Mode == BackdropRenderMode.PassThrough)
+                    if (plan.Mode == BackdropRenderMode.Original)
                         return null;
 
                     string key = ComputeCacheKey(sourceFilePath, info.LastWriteTimeUtc.Ticks, info.Length, plan, style);
@@ -102,7 +102,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                     // CreateDirectory does nothing if the directory already exists, so running it
                     // on every miss is harmless.
                     Directory.CreateDirectory(_cacheDir);
-                    using var output = plan.Mode == BackdropRenderMode.BlurredAmbient
+                    using var output = plan.Mode == BackdropRenderMode.BlurAmbient
                         ? RenderBlurredAmbient(src, plan.OutputWidth, plan.OutputHeight, style)
                         : RenderDownscaled(src, plan.OutputWidth, plan.OutputHeight);
                     SaveJpegAtomic(output, cachePath);
@@ -134,7 +134,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                 if (TryReadHeaderDimensions(sourceFilePath, out int srcW, out int srcH))
                 {
                     var fastPlan = CoverImagePolicy.Decide(srcW, srcH, maxWidth, maxHeight);
-                    if (fastPlan.Mode == CoverRenderMode.PassThrough)
+                    if (fastPlan.Mode == CoverRenderMode.Original)
                         return null;
 
                     string fastKey = ComputeCoverCacheKey(sourceFilePath, info.LastWriteTimeUtc.Ticks, info.Length, fastPlan);
@@ -152,7 +152,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
 
                     using var src = Image.FromFile(sourceFilePath);
                     var plan = CoverImagePolicy.Decide(src.Width, src.Height, maxWidth, maxHeight);
-                    if (plan.Mode == CoverRenderMode.PassThrough)
+                    if (plan.Mode == CoverRenderMode.Original)
                         return null;
 
                     string key = ComputeCoverCacheKey(sourceFilePath, info.LastWriteTimeUtc.Ticks, info.Length, plan);
@@ -254,15 +254,15 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
             float Brightness, float Saturation, float Contrast);
 
         /// <summary>
-        /// Any style not listed, including Standard, gets the 480x270, radius 4, two-pass preset
+        /// Any style not listed, including Legacy, gets the 480x270, radius 4, two-pass preset
         /// with neutral grade values.
         /// </summary>
         private static AmbientPreset GetAmbientPreset(BackdropStyle style) => style switch
         {
-            BackdropStyle.Soft    => new AmbientPreset(1280, 720, 2, 1, 0.85f, 1.18f, 1.06f),
-            BackdropStyle.Classic => new AmbientPreset(640, 360, 5, 2, 0.72f, 1.35f, 1.10f),
-            BackdropStyle.Heavy   => new AmbientPreset(480, 270, 11, 2, 0.46f, 1.50f, 1.18f),
-            BackdropStyle.Roasted => new AmbientPreset(480, 270, 11, 2, 0.92f, 1.48f, 1.10f),
+            BackdropStyle.CrispScrim => new AmbientPreset(1280, 720, 2, 1, 0.85f, 1.18f, 1.06f),
+            BackdropStyle.Balanced => new AmbientPreset(640, 360, 5, 2, 0.72f, 1.35f, 1.10f),
+            BackdropStyle.SoftDark => new AmbientPreset(480, 270, 11, 2, 0.46f, 1.50f, 1.18f),
+            BackdropStyle.AmbientV2 => new AmbientPreset(480, 270, 11, 2, 0.92f, 1.48f, 1.10f),
             _                     => new AmbientPreset(480, 270, 4, 2, 1.0f, 1.0f, 1.0f)
         };
 
@@ -272,11 +272,11 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
         /// </summary>
         /// <remarks>
         /// The blur settings are set by <paramref name="style"/> (see <see cref="BackdropStyle"/>).
-        /// Standard uses a 2-pass 4 px separable box blur at 480×270 without color grading.
-        /// Soft, Classic, Heavy and Roasted each use their own work size, blur radius, pass count
+        /// Legacy uses a 2-pass 4 px separable box blur at 480×270 without color grading.
+        /// CrispScrim, Balanced, SoftDark and AmbientV2 each use their own work size, blur radius, pass count
         /// and color grade.
         /// </remarks>
-        public static Bitmap RenderBlurredAmbient(Image src, int outputWidth, int outputHeight, BackdropStyle style = BackdropStyle.Standard)
+        public static Bitmap RenderBlurredAmbient(Image src, int outputWidth, int outputHeight, BackdropStyle style = BackdropStyle.Legacy)
         {
             var preset = GetAmbientPreset(style);
 
@@ -322,8 +322,8 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
 
                 using var upscaleAttrs = new ImageAttributes();
                 upscaleAttrs.SetWrapMode(WrapMode.TileFlipXY);
-                // Standard skips the matrix entirely, so its output is only blurred and scaled.
-                if (style != BackdropStyle.Standard)
+                // Legacy skips the matrix entirely, so its output is only blurred and scaled.
+                if (style != BackdropStyle.Legacy)
                     upscaleAttrs.SetColorMatrix(CreateColorGradeMatrix(preset.Brightness, preset.Saturation, preset.Contrast));
                 og.DrawImage(work,
                     new Rectangle(0, 0, outputWidth, outputHeight),
@@ -504,7 +504,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
         /// <summary>
         /// Canonical cache-key formula — same inputs + same mtime + same settings
         /// → same 16-char prefix. Includes style and version suffix (v7) so
-        /// Heavy/Roasted outputs don't shadow Standard caches.
+        /// SoftDark/AmbientV2 outputs don't shadow Legacy caches.
         /// </summary>
         private static string ComputeCacheKey(string sourcePath, long mtimeTicks, long length, BackdropRenderPlan plan, BackdropStyle style)
         {

@@ -1,0 +1,14 @@
+namespace TvGameLauncher.Core.Domain;
+
+public enum WindowDecisionKind
+{
+    None,
+    PresentFullscreenGame,
+    MoveWrongMonitorFullscreenGame,
+    PresentInteractiveDialog,
+    PromoteWindowedGame,
+    PresentLoadingSplash,
+    PresentExternalLauncher,
+    WakeMinimizedLauncher,
+    WakeTrayLauncher,
+}
