@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using TvGameLauncher.App.Services;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Services;
@@ -281,7 +280,7 @@ public sealed class FirstRunSetupModal : Form
             Size = new Size(580, 40)
         };
 
-        _pairWaitingCard = new RoundedSurfacePanel(Color.FromArgb(14, 18, 28), Color.FromArgb(26, 255, 255, 255), 16, false, accent: Ps5Theme.StatusSession)
+        _pairWaitingCard = new RoundedSurfacePanel(Color.FromArgb(14, 18, 28), Color.FromArgb(26, 255, 255, 255), 16, false, leadingDotColor: Ps5Theme.StatusSession)
         {
             Location = new Point(0, 94),
             Size = new Size(584, 62)
@@ -783,10 +782,10 @@ public sealed class FirstRunSetupModal : Form
         _step2Panel.Visible = _step == 2;
         _step3Panel.Visible = _step == 3;
 
-        _step1Pill.SetState(current: _step == 1, completed: _step > 1);
-        _step2Pill.SetState(current: _step == 2, completed: _step > 2);
+        _step1Pill.SetState(active: _step == 1, done: _step > 1);
+        _step2Pill.SetState(active: _step == 2, done: _step > 2);
         // Step 3 is both the current step and completed, because it is the last step and reaching
         // it finishes the wizard.
-        _step3Pill.SetState(current: _step == 3, completed: _step == 3);
+        _step3Pill.SetState(active: _step == 3, done: _step == 3);
     }
 }

@@ -23,7 +23,7 @@ namespace TvGameLauncher.App.UI;
 ///   </item>
 /// </list>
 /// Both surfaces are borderless, <c>ShowInTaskbar = false</c>, and the card uses
-/// <see cref="ConsoleOverlayTheme.ApplyRoundedCardChrome"/>.
+/// <see cref="Ps5Theme.ApplyRoundedCardChrome"/>.
 /// </summary>
 public sealed class OAuthPrivacyModalForm : Form
 {
@@ -78,7 +78,7 @@ public sealed class OAuthPrivacyModalForm : Form
         ShowInTaskbar = false;
         TopMost = true;
         DoubleBuffered = true;
-        BackColor = ConsoleOverlayTheme.SurfaceCard;
+        BackColor = Ps5Theme.SurfaceCard;
         Opacity = 0.98;
 
         _scrimForm = new OAuthScrimForm();
@@ -242,14 +242,14 @@ public sealed class OAuthPrivacyModalForm : Form
         // re-applied here because the size may have changed.
         if (IsHandleCreated)
         {
-            _hasDwmChrome = ConsoleOverlayTheme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
+            _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
         }
     }
 
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        _hasDwmChrome = ConsoleOverlayTheme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
+        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
     }
 
     private void OnModalPaint(object? sender, PaintEventArgs e)
@@ -259,7 +259,7 @@ public sealed class OAuthPrivacyModalForm : Form
         int cornerRadius = (int)System.Math.Round(16f * _dpiScale);
         // _hasDwmChrome tells the theme whether the window corners are already rounded, which
         // changes how the card fill is drawn.
-        ConsoleOverlayTheme.DrawCardBackground(g, ClientRectangle, _hasDwmChrome, cornerRadius);
+        Ps5Theme.DrawCardBackground(g, ClientRectangle, _hasDwmChrome, cornerRadius);
 
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
@@ -269,9 +269,9 @@ public sealed class OAuthPrivacyModalForm : Form
 
         // Kicker line with status dot at left.
         float kickerDotR = 8f * _dpiScale;
-        ConsoleOverlayTheme.DrawStatusDot(g, outerPad, kickerY + 3.5f * _dpiScale, kickerDotR, ConsoleOverlayTheme.StatusSession);
+        Ps5Theme.DrawStatusDot(g, outerPad, kickerY + 3.5f * _dpiScale, kickerDotR, Ps5Theme.StatusSession);
 
-        using var kickerBrush = new SolidBrush(ConsoleOverlayTheme.TextSecondary);
+        using var kickerBrush = new SolidBrush(Ps5Theme.TextSecondary);
         g.DrawString(
             "OCHRONA PRYWATNOŚCI",
             _kickerFont,
@@ -280,7 +280,7 @@ public sealed class OAuthPrivacyModalForm : Form
             kickerY);
 
         // Headline.
-        using var titleBrush = new SolidBrush(ConsoleOverlayTheme.TextPrimary);
+        using var titleBrush = new SolidBrush(Ps5Theme.TextPrimary);
         g.DrawString(
             "Logowanie otworzyło się na PC",
             _titleFont,
@@ -288,7 +288,7 @@ public sealed class OAuthPrivacyModalForm : Form
             new RectangleF(outerPad, kickerY + 26f * _dpiScale, innerW, 30f * _dpiScale));
 
         // Body copy.
-        using var bodyBrush = new SolidBrush(ConsoleOverlayTheme.TextSecondary);
+        using var bodyBrush = new SolidBrush(Ps5Theme.TextSecondary);
         g.DrawString(
             "Ze względów prywatności przeglądarka została na monitorze komputera. Dokończ logowanie tam lub przenieś okno na telewizor.",
             _bodyFont,

@@ -5,7 +5,7 @@ namespace TvGameLauncher.App.UI;
 
 /// <summary>
 /// TV Console desktop pairing approval popup. Borderless, non-activating,
-/// bottom-right; the visual style comes from <see cref="ConsoleOverlayTheme"/>.
+/// bottom-right; the visual style comes from <see cref="Ps5Theme"/>.
 /// </summary>
 public sealed class PairingConfirmForm : Form
 {
@@ -73,7 +73,7 @@ public sealed class PairingConfirmForm : Form
         ShowInTaskbar = false;
         TopMost = true;
         DoubleBuffered = true;
-        BackColor = ConsoleOverlayTheme.SurfaceCard;
+        BackColor = Ps5Theme.SurfaceCard;
         Opacity = 0.98;
         Width = 408;
         Height = 166;
@@ -133,20 +133,20 @@ public sealed class PairingConfirmForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        _hasDwmChrome = ConsoleOverlayTheme.ApplyRoundedCardChrome(this, 16);
+        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, 16);
     }
 
     private void OnPopupPaint(object? sender, PaintEventArgs e)
     {
         var graphics = e.Graphics;
-        ConsoleOverlayTheme.DrawCardBackground(graphics, ClientRectangle, _hasDwmChrome, 16);
+        Ps5Theme.DrawCardBackground(graphics, ClientRectangle, _hasDwmChrome, 16);
         graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-        ConsoleOverlayTheme.DrawStatusDot(graphics, 24f, 22f, 7.5f, ConsoleOverlayTheme.StatusSession);
-        using var kickerBrush = new SolidBrush(ConsoleOverlayTheme.TextSecondary);
+        Ps5Theme.DrawStatusDot(graphics, 24f, 22f, 7.5f, Ps5Theme.StatusSession);
+        using var kickerBrush = new SolidBrush(Ps5Theme.TextSecondary);
         graphics.DrawString(_kickerText, _kickerFont, kickerBrush, new RectangleF(40f, 17f, 286f, 20f));
 
-        using var timerBrush = new SolidBrush(ConsoleOverlayTheme.TextMuted);
+        using var timerBrush = new SolidBrush(Ps5Theme.TextMuted);
         using var timerFormat = new StringFormat
         {
             Alignment = StringAlignment.Far,
@@ -154,7 +154,7 @@ public sealed class PairingConfirmForm : Form
         };
         graphics.DrawString($"{_remainingSeconds} s", _timerFont, timerBrush, new RectangleF(320f, 17f, 66f, 20f), timerFormat);
 
-        using var titleBrush = new SolidBrush(ConsoleOverlayTheme.TextPrimary);
+        using var titleBrush = new SolidBrush(Ps5Theme.TextPrimary);
         using var rowFormat = new StringFormat
         {
             Alignment = StringAlignment.Near,
@@ -165,7 +165,7 @@ public sealed class PairingConfirmForm : Form
         var clientLine = string.IsNullOrEmpty(_clientIp) ? _clientTitle : $"{_clientTitle}  ·  {_clientIp}";
         graphics.DrawString(clientLine, _titleFont, titleBrush, new RectangleF(22f, 46f, 364f, 26f), rowFormat);
 
-        using var bodyBrush = new SolidBrush(ConsoleOverlayTheme.TextSecondary);
+        using var bodyBrush = new SolidBrush(Ps5Theme.TextSecondary);
         graphics.DrawString(_subtitleText, _bodyFont, bodyBrush, new RectangleF(22f, 72f, 364f, 22f), rowFormat);
     }
 

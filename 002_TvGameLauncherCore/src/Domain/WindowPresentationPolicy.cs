@@ -223,7 +223,7 @@ public static class WindowPresentationPolicy
             return new WindowDecision(
                 WindowDecisionKind.PresentFullscreenGame,
                 window,
-                WrongMonitor: !onPrimary);
+                NeedsMoveToPrimary: !onPrimary);
         }
 
         return null;
@@ -245,7 +245,7 @@ public static class WindowPresentationPolicy
             return new WindowDecision(
                 WindowDecisionKind.MoveWrongMonitorFullscreenGame,
                 window,
-                WrongMonitor: true);
+                NeedsMoveToPrimary: true);
         }
 
         return null;
@@ -401,7 +401,7 @@ public static class WindowPresentationPolicy
         {
             if (!ctx.History.LauncherModeActive)
             {
-                return new WindowDecision(WindowDecisionKind.PresentExternalLauncher, best, bestName, ExternalLauncher: true);
+                return new WindowDecision(WindowDecisionKind.PresentExternalLauncher, best, bestName);
             }
 
             // In launcher mode the launcher is presented again only when it is unknown or its size
@@ -411,7 +411,7 @@ public static class WindowPresentationPolicy
                 || Math.Abs(best.Width - centered.Width) > 20
                 || Math.Abs(best.Height - centered.Height) > 20)
             {
-                return new WindowDecision(WindowDecisionKind.PresentExternalLauncher, best, bestName, ExternalLauncher: true);
+                return new WindowDecision(WindowDecisionKind.PresentExternalLauncher, best, bestName);
             }
 
             return null;

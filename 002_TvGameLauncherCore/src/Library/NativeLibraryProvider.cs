@@ -95,7 +95,7 @@ public sealed class NativeLibraryProvider : ILibraryProvider
                     added,
                     sw.ElapsedMilliseconds,
                     message,
-                    State: scannerState,
+                    DetectionState: scannerState,
                     ClientVersion: probe.ClientVersion,
                     ManifestsSeen: probe.ManifestsSeen,
                     SampleKeys: samples,
@@ -116,7 +116,7 @@ public sealed class NativeLibraryProvider : ILibraryProvider
                     restored,
                     sw.ElapsedMilliseconds,
                     $"Scan failed ({ex.Message}){(restored > 0 ? $"; preserved {restored} cached game(s)" : "")}",
-                    State: "error"));
+                    DetectionState: "error"));
                 _log.Log("sync", $"WARN: [native:{scanner.PlatformId}] Scanner failed ({ex.Message}); preserved {restored} last-known-good game(s)");
             }
         }
@@ -126,13 +126,13 @@ public sealed class NativeLibraryProvider : ILibraryProvider
         if (reports.Count > 0 && reports.All(r => r.Status == "error"))
         {
             return new LibrarySyncResult(
-                OK: false,
-                Source: Id,
+                Success: false,
+                ProviderId: Id,
                 GameCount: merged.Count,
                 InstalledCount: merged.Count(g => g.Installed),
                 Scanners: reports,
-                Error: "all_scanners_failed",
-                Detail: "All native library scanners failed");
+                ErrorReason: "all_scanners_failed",
+                ErrorMessage: "All native library scanners failed");
         }
 
         // Must run after all scanners so that seenIds and the active drive set reflect every game
@@ -163,8 +163,8 @@ public sealed class NativeLibraryProvider : ILibraryProvider
         }
 
         return new LibrarySyncResult(
-            OK: true,
-            Source: Id,
+            Success: true,
+            ProviderId: Id,
             GameCount: catalog.Count,
             InstalledCount: catalog.InstalledCount,
             Scanners: reports,

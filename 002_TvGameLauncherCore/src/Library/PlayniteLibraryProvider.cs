@@ -32,16 +32,16 @@ public sealed class PlayniteLibraryProvider : ILibraryProvider
         if (options.DryRun)
         {
             return new LibrarySyncResult(
-                OK: false,
-                Source: Id,
+                Success: false,
+                ProviderId: Id,
                 GameCount: 0,
                 InstalledCount: 0,
                 Scanners: new[]
                 {
                     new ScannerReport("playnite", "skipped", 0, 0, "Dry-run preview is not supported for Playnite provider"),
                 },
-                Error: "dry_run_unsupported",
-                Detail: "Playnite provider does not support dry-run preview; use source=native or POST /api/sync.");
+                ErrorReason: "dry_run_unsupported",
+                ErrorMessage: "Playnite provider does not support dry-run preview; use source=native or POST /api/sync.");
         }
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -62,8 +62,8 @@ public sealed class PlayniteLibraryProvider : ILibraryProvider
                     // both values.
                     var cached = _catalog.GetCachedGameCount();
                     return new LibrarySyncResult(
-                        OK: true,
-                        Source: Id,
+                        Success: true,
+                        ProviderId: Id,
                         GameCount: cached,
                         InstalledCount: cached,
                         Scanners: new[]
@@ -73,28 +73,28 @@ public sealed class PlayniteLibraryProvider : ILibraryProvider
                 }
                 case 2:
                     return new LibrarySyncResult(
-                        OK: false,
-                        Source: Id,
+                        Success: false,
+                        ProviderId: Id,
                         GameCount: 0,
                         InstalledCount: 0,
                         Scanners: new[]
                         {
                             new ScannerReport("playnite", "error", 0, sw.ElapsedMilliseconds, "playnite_running"),
                         },
-                        Error: "playnite_running",
-                        Detail: "Sync failed (playnite_running)");
+                        ErrorReason: "playnite_running",
+                        ErrorMessage: "Sync failed (playnite_running)");
                 default:
                     return new LibrarySyncResult(
-                        OK: false,
-                        Source: Id,
+                        Success: false,
+                        ProviderId: Id,
                         GameCount: 0,
                         InstalledCount: 0,
                         Scanners: new[]
                         {
                             new ScannerReport("playnite", "error", 0, sw.ElapsedMilliseconds, "sync_failed"),
                         },
-                        Error: "sync_failed",
-                        Detail: "Sync failed (sync_failed)");
+                        ErrorReason: "sync_failed",
+                        ErrorMessage: "Sync failed (sync_failed)");
             }
         }
         catch (OperationCanceledException)
@@ -110,16 +110,16 @@ public sealed class PlayniteLibraryProvider : ILibraryProvider
                 ? "playnite_running"
                 : "sync_failed";
             return new LibrarySyncResult(
-                OK: false,
-                Source: Id,
+                Success: false,
+                ProviderId: Id,
                 GameCount: 0,
                 InstalledCount: 0,
                 Scanners: new[]
                 {
                     new ScannerReport("playnite", "error", 0, sw.ElapsedMilliseconds, ex.Message),
                 },
-                Error: err,
-                Detail: ex.Message);
+                ErrorReason: err,
+                ErrorMessage: ex.Message);
         }
     }
 

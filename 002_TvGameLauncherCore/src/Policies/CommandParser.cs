@@ -16,7 +16,7 @@ public static class CommandParser
         {
             // Every command kind other than the one it parses uses the same defaults: 30 s
             // timeout, double scale, 2560×1440, no dry run.
-            return new LauncherCommand(CommandKind.Unknown, string.Empty, false, false, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.Unknown, string.Empty, false, false, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         var skipVddSwitch = false;
@@ -73,7 +73,7 @@ public static class CommandParser
             {
                 // A status flag returns straight away, so flags or positionals after it are never
                 // read.
-                return new LauncherCommand(CommandKind.Status, string.Empty, false, false, 30, doubleScale: true, 2560, 1440, false, null);
+                return new LauncherCommand(CommandKind.Status, string.Empty, false, false, 30, DisplayToVdd: true, 2560, 1440, false, null);
             }
 
             if (arg.StartsWith("--", StringComparison.Ordinal) || arg.StartsWith("-", StringComparison.Ordinal))
@@ -88,7 +88,7 @@ public static class CommandParser
 
         if (positional.Count == 0)
         {
-            return new LauncherCommand(CommandKind.Unknown, string.Empty, false, false, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.Unknown, string.Empty, false, false, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         var first = positional[0].Trim();
@@ -115,26 +115,26 @@ public static class CommandParser
 
         if (first.Equals("__stop__", StringComparison.OrdinalIgnoreCase))
         {
-            return new LauncherCommand(CommandKind.Stop, first, false, false, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.Stop, first, false, false, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         if (first.Equals("__desktop__", StringComparison.OrdinalIgnoreCase))
         {
-            return new LauncherCommand(CommandKind.Desktop, first, skipVddSwitch, noNotify, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.Desktop, first, skipVddSwitch, noNotify, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         if (first.Equals("__sync_close_playnite__", StringComparison.OrdinalIgnoreCase))
         {
-            return new LauncherCommand(CommandKind.SyncClosePlaynite, first, false, noNotify, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.SyncClosePlaynite, first, false, noNotify, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         if (first.Equals("__sync__", StringComparison.OrdinalIgnoreCase))
         {
-            return new LauncherCommand(CommandKind.Sync, first, false, noNotify, 30, doubleScale: true, 2560, 1440, false, null);
+            return new LauncherCommand(CommandKind.Sync, first, false, noNotify, 30, DisplayToVdd: true, 2560, 1440, false, null);
         }
 
         // Any first word that is not a reserved keyword is treated as the game to launch; only
         // this kind uses the parsed timeout.
-        return new LauncherCommand(CommandKind.LaunchGame, first, skipVddSwitch, noNotify, timeoutSeconds, doubleScale: true, 2560, 1440, false, null);
+        return new LauncherCommand(CommandKind.LaunchGame, first, skipVddSwitch, noNotify, timeoutSeconds, DisplayToVdd: true, 2560, 1440, false, null);
     }
 }

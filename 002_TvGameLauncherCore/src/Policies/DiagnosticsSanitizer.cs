@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using TvGameLauncher.Core.Library.Artwork;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Platforms;
 
@@ -64,8 +65,8 @@ public static partial class DiagnosticsSanitizer
 
         if (!string.IsNullOrWhiteSpace(activeGameName))
         {
-            var expected = WindowClassifier.NormalizeTitle(activeGameName);
-            var actual = WindowClassifier.NormalizeTitle(title);
+            var expected = ArtworkTitleMatcher.NormalizeTitle(activeGameName);
+            var actual = ArtworkTitleMatcher.NormalizeTitle(title);
             // Matches on exact title, title containing the game name, or process name equal to the
             // game name; an empty normalized name matches nothing.
             if (!string.IsNullOrEmpty(expected) &&
@@ -114,11 +115,11 @@ public static partial class DiagnosticsSanitizer
         return new SanitizedConsoleConfig(
             Port: config.Port,
             DiscoveryPort: config.DiscoveryPort,
-            SunshineHostUuidSet: !string.IsNullOrWhiteSpace(config.SunshineHostUuid),
+            HasSunshineHostUuid: !string.IsNullOrWhiteSpace(config.SunshineHostUuid),
             SunshineAppId: config.SunshineAppId,
-            HomeAssistantWebhookSet: !string.IsNullOrWhiteSpace(config.ResolveHomeAssistantWebhookUrl()),
+            HaWebhookConfigured: !string.IsNullOrWhiteSpace(config.ResolveHomeAssistantWebhookUrl()),
             HaGamesDir: SanitizePath(config.HaGamesDir) ?? "",
-            PairedClientCount: config.PairedClients?.Count ?? 0);
+            PairedClientsCount: config.PairedClients?.Count ?? 0);
     }
 
     public static string? SanitizeLogLine(string? line)

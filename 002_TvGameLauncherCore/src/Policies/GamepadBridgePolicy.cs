@@ -66,7 +66,7 @@ public sealed class GamepadBridgePolicy
             _tvUi,
             nowUtc,
             pad,
-            isActive: hasTvSubscribers && pad.Connected,
+            active: hasTvSubscribers && pad.Connected,
             includeDirections: true,
             emitButtons: (rising, falling, risingLt, risingRt, newDirection, prevHeld, emit) =>
             {

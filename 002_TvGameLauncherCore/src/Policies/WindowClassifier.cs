@@ -1,4 +1,5 @@
 using TvGameLauncher.Core.Domain;
+using TvGameLauncher.Core.Library.Artwork;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Platforms;
 
@@ -25,7 +26,7 @@ public static partial class WindowClassifier
     {
         foreach (var w in largeWindows)
         {
-            if (Window.From(w).IsFullscreenGame(baselineHandles, launchedProcessName, hasCaption: hasCaption))
+            if (Window.From(w).IsFullscreenGame(baselineHandles, launchedProcessName, hasCaptionFallback: hasCaption))
             {
                 return w;
             }
@@ -80,8 +81,8 @@ public static partial class WindowClassifier
             if (Window.From(w).IsFullscreenOnOtherMonitor(
                     baselineHandles,
                     launchedProcessName,
-                    isOnPrimaryMonitor: isOnPrimaryMonitor,
-                    isFullscreenOnAnyMonitor: isFullscreenOnAnyMonitor))
+                    isOnPrimaryFallback: isOnPrimaryMonitor,
+                    isFullscreenAnyFallback: isFullscreenOnAnyMonitor))
             {
                 return w;
             }
@@ -204,7 +205,7 @@ public static partial class WindowClassifier
         if (matches.Count == 0 && !string.IsNullOrWhiteSpace(gameName) && gameName.Trim().Length >= 3)
         {
             var gameNameTrim = gameName.Trim();
-            var normalizedGameName = NormalizeTitle(gameNameTrim);
+            var normalizedGameName = ArtworkTitleMatcher.NormalizeTitle(gameNameTrim);
 
             foreach (var p in allList)
             {
@@ -220,7 +221,7 @@ public static partial class WindowClassifier
                 var normMatch = normalizedGameName.Length >= 3 &&
                                 !string.IsNullOrEmpty(p.MainWindowTitle) &&
                                 string.Equals(
-                                    NormalizeTitle(p.MainWindowTitle),
+                                    ArtworkTitleMatcher.NormalizeTitle(p.MainWindowTitle),
                                     normalizedGameName,
                                     StringComparison.OrdinalIgnoreCase);
 

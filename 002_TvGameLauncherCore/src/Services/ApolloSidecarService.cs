@@ -110,11 +110,11 @@ public sealed class ApolloSidecarService : IStreamingSidecarManager
             return new StreamingSidecarStatus(
                 Enabled: false,
                 Provider: provider,
-                State: "disabled",
+                Status: "disabled",
                 HostUuid: _configStore.Current.SunshineHostUuid ?? "",
                 InstallDir: "",
                 ConfigDir: "",
-                LastError: "");
+                Error: "");
         }
 
         var installDir = ResolveInstallDir(cfg);
@@ -138,11 +138,11 @@ public sealed class ApolloSidecarService : IStreamingSidecarManager
             return new StreamingSidecarStatus(
                 Enabled: enabled,
                 Provider: provider,
-                State: "ready",
+                Status: "ready",
                 HostUuid: hostUuid,
                 InstallDir: installDir ?? "",
                 ConfigDir: configDir,
-                LastError: "");
+                Error: "");
         }
 
         // The enabled-but-not-running branches below report Enabled: true, since the running and
@@ -153,22 +153,22 @@ public sealed class ApolloSidecarService : IStreamingSidecarManager
             return new StreamingSidecarStatus(
                 Enabled: true,
                 Provider: provider,
-                State: "unavailable",
+                Status: "unavailable",
                 HostUuid: hostUuid,
                 InstallDir: "",
                 ConfigDir: configDir,
-                LastError: string.IsNullOrWhiteSpace(_lastError) ? "Apollo installation not found" : _lastError);
+                Error: string.IsNullOrWhiteSpace(_lastError) ? "Apollo installation not found" : _lastError);
         }
 
         _liveUuidVerified = false;
         return new StreamingSidecarStatus(
             Enabled: true,
             Provider: provider,
-            State: string.IsNullOrWhiteSpace(_lastError) ? "stopped" : "error",
+            Status: string.IsNullOrWhiteSpace(_lastError) ? "stopped" : "error",
             HostUuid: hostUuid,
             InstallDir: installDir,
             ConfigDir: configDir,
-            LastError: _lastError);
+            Error: _lastError);
     }
 
     public async Task<StreamingSidecarStatus> EnsureStartedAsync(CancellationToken ct = default)

@@ -180,10 +180,10 @@ public sealed class ConsoleStateTracker
         int pid,
         string syncStatus)
     {
-        // Connected is always true for every snapshot this tracker builds; UpdatedAt uses the
+        // PcOnline is always true for every snapshot this tracker builds; UpdatedAt uses the
         // round-trip "o" format.
         return new ConsoleStatusSnapshot(
-            Connected: true,
+            PcOnline: true,
             Status: status,
             Target: target,
             GameName: gameName,

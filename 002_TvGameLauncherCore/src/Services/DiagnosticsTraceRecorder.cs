@@ -316,8 +316,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
         var highlights = BuildHighlights(latest, envWithGpu);
         var summary = new DiagnosticsSummary(
             ServerVersion: serverVersion,
-            SessionsRecorded: sessions.Count,
-            LatestGameName: latest?.GameName ?? status.GameName ?? "",
+            SessionCount: sessions.Count,
+            LatestGame: latest?.GameName ?? status.GameName ?? "",
             LatestStatus: status.Status,
             LatestOutcome: latest?.Outcome ?? (sessions.Count == 0 ? "no_sessions_recorded" : "unknown"),
             IsElevated: envWithGpu.IsElevated,
@@ -331,7 +331,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
 
         return new DiagnosticsExportDocument(
             SchemaVersion: CurrentSchemaVersion,
-            GeneratedAtUtc: _clock.UtcNow.ToString("o"),
+            ExportedAtUtc: _clock.UtcNow.ToString("o"),
             Summary: summary,
             Environment: envWithGpu,
             Config: safeConfig,
@@ -352,8 +352,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
         {
             return new GamepadDiagnostics(
                 ConnectedCount: 0,
-                SseSubscriberCount: 0,
-                LegacyStreamSubscriberCount: 0,
+                TvUiSubscribers: 0,
+                StreamSubscribers: 0,
                 IdentityEnabled: false,
                 Controllers: Array.Empty<GamepadControllerDiagnostics>(),
                 DetectedConflicts: conflicts,
@@ -373,8 +373,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
 
         return new GamepadDiagnostics(
             ConnectedCount: snapshot.ConnectedCount,
-            SseSubscriberCount: hub.SubscriberCount,
-            LegacyStreamSubscriberCount: hub.StreamSubscriberCount,
+            TvUiSubscribers: hub.SubscriberCount,
+            StreamSubscribers: hub.StreamSubscriberCount,
             IdentityEnabled: hub.IdentityEnabled,
             Controllers: controllers,
             DetectedConflicts: conflicts,

@@ -203,7 +203,7 @@ public sealed class LibrarySyncService
                 ProviderId: mode,
                 GameCount: 0,
                 InstalledCount: 0,
-                ScannerReports: Array.Empty<ScannerReport>(),
+                Scanners: Array.Empty<ScannerReport>(),
                 ErrorReason: "no_provider",
                 ErrorMessage: $"No library provider registered for '{mode}'");
         }
@@ -235,7 +235,7 @@ public sealed class LibrarySyncService
                 ProviderId: provider.Id,
                 GameCount: 0,
                 InstalledCount: 0,
-                ScannerReports: Array.Empty<ScannerReport>(),
+                Scanners: Array.Empty<ScannerReport>(),
                 ErrorReason: "sync_failed",
                 ErrorMessage: ex.Message);
         }

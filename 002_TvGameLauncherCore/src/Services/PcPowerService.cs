@@ -41,9 +41,8 @@ public sealed class PcPowerService
         {
             _log.Log("power", $"Cleaning up active session before PC {action}.");
 
-            // configureApollo:false — Apollo dies with the PC, so re-publishing the display layout and
-            // restarting it would be wasted work and a needless risk on the route to shutdown/restart.
-            await _coordinator.StopSessionAsync(restoreDisplay: true, configureApollo: false, skipKey: "pc_power_" + action.ToString().ToLowerInvariant()).ConfigureAwait(false);
+            // The game is closed and the physical display restored before the PC sleeps or restarts.
+            await _coordinator.StopSessionAsync(closeGame: true, keepDisplay: false, reason: "pc_power_" + action.ToString().ToLowerInvariant()).ConfigureAwait(false);
         }
         else
         {

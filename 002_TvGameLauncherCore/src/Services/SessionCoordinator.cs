@@ -769,7 +769,7 @@ public sealed class SessionCoordinator : IDisposable
             string.IsNullOrEmpty(session.ProcessName) ? null : session.ProcessName,
             session.Pid, cmd.WindowTimeoutSec, cmd.NoNotify,
             () => IsSessionSuperseded(session.SessionId), ct,
-            onWindowDetected: () =>
+            onOverlayReady: () =>
             {
                 // The lock keeps the game_ready transition from landing after a stop or a newer
                 // session changed the state.
@@ -779,7 +779,7 @@ public sealed class SessionCoordinator : IDisposable
                 }
                 _stateTracker.Transition("game_ready", game.Id, game.Name, launchId, session.Pid);
             },
-            shouldAbort: () => Volatile.Read(ref _launchSequence) != launchSeq || IsNewSessionStarted(session.SessionId));
+            isNewSessionStarted: () => Volatile.Read(ref _launchSequence) != launchSeq || IsNewSessionStarted(session.SessionId));
 
         if (watchResult.Cancelled || ct.IsCancellationRequested || IsSessionSuperseded(session.SessionId))
         {
@@ -1032,7 +1032,7 @@ public sealed class SessionCoordinator : IDisposable
         bool closedByPid = false;
         if (sess.Pid > 0 || !string.IsNullOrWhiteSpace(sess.ProcessName))
         {
-            closedByPid = await _processes.CloseGracefullyOrKillAsync(sess.Pid, sess.ProcessName, graceMs: 2000);
+            closedByPid = await _processes.CloseGracefullyOrKillAsync(sess.Pid, sess.ProcessName, gracefulWaitMs: 2000);
         }
 
         // Falls back to matching processes by install folder and name when the tracked PID or name
@@ -1044,7 +1044,7 @@ public sealed class SessionCoordinator : IDisposable
             foreach (var p in siblings)
             {
                 _log.Log("cleanup", $"Closing game process '{p.ProcessName}' (PID {p.Pid})");
-                await _processes.CloseGracefullyOrKillAsync(p.Pid, p.ProcessName, graceMs: 2000);
+                await _processes.CloseGracefullyOrKillAsync(p.Pid, p.ProcessName, gracefulWaitMs: 2000);
             }
         }
 
@@ -1072,7 +1072,7 @@ public sealed class SessionCoordinator : IDisposable
             if (TvGameLauncher.Core.Policies.ProcessFilterPolicy.IsAntiCheatProcess(proc.ProcessName))
             {
                 _log.Log("cleanup", $"Closing orphaned anti-cheat process '{proc.ProcessName}' (PID {proc.Pid}, context={context})");
-                await _processes.CloseGracefullyOrKillAsync(proc.Pid, proc.ProcessName, graceMs: 1200);
+                await _processes.CloseGracefullyOrKillAsync(proc.Pid, proc.ProcessName, gracefulWaitMs: 1200);
             }
         }
     }

@@ -132,16 +132,16 @@ namespace TvGameLauncher.Core.Services
                 !needsFirewall,
                 IsApolloInstalled: apolloServiceInstalled,
                 IsApolloRunning: apolloServiceRunning,
-                HasApolloSidecarMarker: apolloSidecarMarkerExists,
-                HasApolloCredentials: apolloCredsExist,
-                IsSunshineInstalled: sunshineServiceInstalled,
-                IsSunshineRunning: sunshineServiceRunning,
-                HasInstallerBundled: bundledInstallerExists,
-                RuntimeMode: runtimeMode,
-                NeedsSetup: actions.Count > 0,
-                SetupActions: actions.ToArray(),
+                IsApolloSidecarEnabled: apolloSidecarMarkerExists,
+                IsApolloCredsConfigured: apolloCredsExist,
+                IsExternalSunshineDetected: sunshineServiceInstalled,
+                IsExternalSunshineRunning: sunshineServiceRunning,
+                HasBundledApolloInstaller: bundledInstallerExists,
+                StreamingBackend: runtimeMode,
+                NeedsAdminSetup: actions.Count > 0,
+                MissingItems: actions.ToArray(),
                 IsElevated: _env.IsElevated,
-                ActiveNetworkCategory: activeNetwork,
+                NetworkProfile: activeNetwork,
                 IsPublicNetwork: isPublic
             );
         }
@@ -215,11 +215,11 @@ namespace TvGameLauncher.Core.Services
             }
 
             return new SystemSetupResult(
-                Success: true,
-                ApolloConfigured: apolloConfigured,
-                ApolloSkippedExternal: apolloSkippedExternal,
-                PcConsoleFirewallConfigured: pcFirewallConfigured,
-                StepsExecuted: stepsExecuted.ToArray(),
+                Ok: true,
+                ApolloInstalled: apolloConfigured,
+                ApolloSkippedDueToSunshine: apolloSkippedExternal,
+                FirewallConfigured: pcFirewallConfigured,
+                Steps: stepsExecuted.ToArray(),
                 Error: null,
                 NetworkSwitchedToPrivate: networkSwitched
             );
@@ -250,9 +250,9 @@ namespace TvGameLauncher.Core.Services
             bool bundledCleanup = apolloTouched && apolloInstalled;
 
             return new UninstallCleanupPlan(
-                NeedsCleanup: firewallRulesExist || bundledCleanup,
-                FirewallRulesToRemove: firewallRulesExist,
-                ApolloUninstalled: bundledCleanup);
+                NeedsElevation: firewallRulesExist || bundledCleanup,
+                HasPcConsoleFirewallRules: firewallRulesExist,
+                ShouldUninstallApollo: bundledCleanup);
         }
 
         public SystemSetupResult RunCleanup(

@@ -227,8 +227,8 @@ public sealed class TracingWindowSystem : IWindowSystem, IWindowMetadataProvider
                 IsMinimized: w.IsMinimized,
                 HasCaption: _inner.HasWindowCaption(w.Handle),
                 IsCaptureProtected: _inner.IsCaptureProtected(w.Handle),
-                OnPrimaryMonitor: _inner.IsWindowOnPrimaryMonitor(w.Handle),
-                IsFullscreenOnAnyMonitor: _inner.IsFullscreenOnAnyMonitor(w.Handle),
+                IsOnPrimary: _inner.IsWindowOnPrimaryMonitor(w.Handle),
+                IsFullscreenOnAny: _inner.IsFullscreenOnAnyMonitor(w.Handle),
                 IsFixedSizeDialog: _inner.IsFixedSizeDialog(w.Handle),
                 Win32: _metaProvider?.TryGetWindowMetadata(w.Handle));
         }

@@ -13,7 +13,7 @@ namespace TvGameLauncher.Core.Services;
 public static class WebOsSsapProtocol
 {
     /// <summary>App id the PC Games companion app registers under on the TV.</summary>
-    public const string PcGamesWebOsAppId = "com.sampledev.pcgames";
+    public const string PcGamesAppId = "com.sampledev.pcgames";
 
     /// <summary>
     /// Parses a MAC address. Accepts colon/dash/dot separators and any case. Returns
@@ -124,7 +124,7 @@ public static class WebOsSsapProtocol
     /// <summary>
     /// JSON text frame that asks webOS to launch the given app id (defaults to PC Games).
     /// </summary>
-    public static string BuildLaunchAppMessage(string id, string appId = PcGamesWebOsAppId)
+    public static string BuildLaunchAppMessage(string id, string appId = PcGamesAppId)
     {
         var msg = new Dictionary<string, object?>
         {

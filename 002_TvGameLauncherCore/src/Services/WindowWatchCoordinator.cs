@@ -114,7 +114,7 @@ public sealed class WindowWatchCoordinator
                     windowHandle = byPid.Handle;
             }
 
-            var minimized = _windows.MinimizeOtherWindowsOnPrimaryMonitor(windowHandle, targetPid, additionalExtraSkip: null, bringBehind: true);
+            var minimized = _windows.MinimizeOtherWindowsOnPrimaryMonitor(windowHandle, targetPid, onlyHandles: null, demoteToolWindows: true);
             if (minimized.Count > 0)
                 _log.Log("window", "Minimized windows on primary (VDD) monitor: " + string.Join(", ", minimized));
 
@@ -419,9 +419,9 @@ public sealed class WindowWatchCoordinator
         session.Phase = SessionPhase.UacPrompt;
         ctx.BackdropHandle = _overlays.ShowLauncherBackdrop(game.Id, game.Name, game.ResolveBackdropUrl(), game.Name, BackdropMode.Loading);
 
-        // The consent prompt and its PID are excluded, and bringBehind is false, so the UAC window
+        // The consent prompt and its PID are excluded, and demoteToolWindows is false, so the UAC window
         // stays on top of the backdrop.
-        _windows.MinimizeOtherWindowsOnPrimaryMonitor(consent.MainWindowHandle, consent.Pid, additionalExtraSkip: null, bringBehind: false);
+        _windows.MinimizeOtherWindowsOnPrimaryMonitor(consent.MainWindowHandle, consent.Pid, onlyHandles: null, demoteToolWindows: false);
         _log.Log("window", $"UAC prompt detected (consent.exe PID {consent.Pid}) for '{game.Name}' — keeping backdrop behind UAC and releasing loader early");
 
         onOverlayReady?.Invoke();
@@ -542,25 +542,25 @@ public sealed class WindowWatchCoordinator
 
         return new WindowEvaluationContext(
             NowUtc: now,
-            AllWindows: allWindows,
+            LargeWindows: allWindows,
             LauncherWindows: launcherWindows,
             BrowserWindows: browserWindows,
-            GameProcessWindows: gameProcessWindows,
+            MinimizedGameWindows: gameProcessWindows,
             BaselineHandles: baselineHandles,
-            OAuthBaselineTitles: ctx.OAuth.BaselineTitles,
+            BaselineOAuthTitles: ctx.OAuth.BaselineTitles,
             History: ctx.History,
-            EffectiveProcessName: effectiveProcessName,
-            GamePlatform: gamePlatform,
+            LaunchedProcessName: effectiveProcessName,
+            ActivePlatform: gamePlatform,
             Platforms: _platforms,
             IsDirectExecutableLaunch: isDirectExecutableLaunch,
-            MinWinWidth: ctx.MinWinW,
-            MinWinHeight: ctx.MinWinH,
+            MinFullscreenWidth: ctx.MinWinW,
+            MinFullscreenHeight: ctx.MinWinH,
             Timings: Timings,
             HasSpawningProcess: hasSpawningProcess,
-            HasCaption: _windows.HasWindowCaption,
-            IsOnPrimaryMonitor: _windows.IsWindowOnPrimaryMonitor,
-            IsFullscreenOnAnyMonitor: _windows.IsFullscreenOnAnyMonitor,
-            IsFixedSizeDialog: _windows.IsFixedSizeDialog);
+            HasCaptionFallback: _windows.HasWindowCaption,
+            IsOnPrimaryFallback: _windows.IsWindowOnPrimaryMonitor,
+            IsFullscreenAnyFallback: _windows.IsFullscreenOnAnyMonitor,
+            IsFixedSizeDialogFallback: _windows.IsFixedSizeDialog);
     }
 
     /// <summary>Applies one <see cref="WindowEvaluationResult"/> through the real presentation
@@ -767,8 +767,8 @@ public sealed class WindowWatchCoordinator
         ctx.BackdropHandle = _overlays.ShowLauncherBackdrop(
             game.Id, game.Name, game.ResolveBackdropUrl(), backdropLabel, backdropMode);
 
-        // bringBehind is false here; the backdrop is stacked explicitly below.
-        _windows.MinimizeOtherWindowsOnPrimaryMonitor(target.Handle, excludePid, additionalExtraSkip: null, bringBehind: false);
+        // demoteToolWindows is false here; the backdrop is stacked explicitly below.
+        _windows.MinimizeOtherWindowsOnPrimaryMonitor(target.Handle, excludePid, onlyHandles: null, demoteToolWindows: false);
 
         if (captureProtected)
         {
@@ -1008,7 +1008,7 @@ public sealed class WindowWatchCoordinator
 
         // Minimize the other windows on the primary monitor (e.g. launcher windows) so
         // they cannot stack above the game.
-        var minimizeResult = _windows.MinimizeOtherWindowsOnPrimaryMonitor(detected.Handle, detected.Pid, additionalExtraSkip: null, bringBehind: true);
+        var minimizeResult = _windows.MinimizeOtherWindowsOnPrimaryMonitor(detected.Handle, detected.Pid, onlyHandles: null, demoteToolWindows: true);
         if (minimizeResult.Count > 0)
         {
             _log.Log("window", "Minimized windows on primary (VDD) monitor: " + string.Join(", ", minimizeResult));

@@ -159,10 +159,10 @@ public sealed partial class EaLibraryScanner : ILibraryScanner
             Games: games,
             ClientInstalled: hasOtherArtifacts,
             ClientVersion: clientVersion,
-            FilesScanned: parseAttempted,
-            SampleParsedKeys: games.Count == 0 ? sampleParsedKeys : null,
-            ProtocolRegisteredUri: "origin2",
-            ProtocolRegistered: protocolRegistered);
+            ManifestsSeen: parseAttempted,
+            SampleKeys: games.Count == 0 ? sampleParsedKeys : null,
+            UriScheme: "origin2",
+            UriRegistered: protocolRegistered);
     }
 
     private static string? ResolveClientExe(ILibraryEnvironment env)

@@ -40,10 +40,10 @@ public sealed partial class EpicLibraryScanner : ILibraryScanner
                 Array.Empty<GameEntry>(),
                 clientInstalled,
                 clientVersion,
-                FilesScanned: 0,
-                SampleParsedKeys: null,
-                ProtocolRegisteredUri: "com.epicgames.launcher",
-                ProtocolRegistered: protocolRegistered);
+                ManifestsSeen: 0,
+                SampleKeys: null,
+                UriScheme: "com.epicgames.launcher",
+                UriRegistered: protocolRegistered);
         }
 
         var games = new List<GameEntry>();
@@ -151,9 +151,9 @@ public sealed partial class EpicLibraryScanner : ILibraryScanner
             clientInstalled,
             clientVersion,
             filesScanned,
-            SampleParsedKeys: games.Count == 0 ? sampleParsedKeys : null,
-            ProtocolRegisteredUri: "com.epicgames.launcher",
-            ProtocolRegistered: protocolRegistered);
+            SampleKeys: games.Count == 0 ? sampleParsedKeys : null,
+            UriScheme: "com.epicgames.launcher",
+            UriRegistered: protocolRegistered);
     }
 
     private static string? ResolveClientExe(ILibraryEnvironment env)
