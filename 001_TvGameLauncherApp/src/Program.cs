@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using Velopack;
 using TvGameLauncher.App.Infrastructure;
 using TvGameLauncher.App.Infrastructure.Artwork;
 using TvGameLauncher.App.Ipc;
@@ -130,7 +131,7 @@ internal static class Program
         // A second daemon start finds the named mutex already owned and exits with 0, optionally
         // opening the web UI of the running instance; the mutex is held until RunDaemon returns,
         // so only one daemon per session runs at a time.
-        using var mutex = new Mutex(true, "Local\\TvGameLauncherDaemonMutex_v1", out bool createdNew);
+        using var mutex = new Mutex(true, PipeIpcConstants.DaemonMutexName, out bool createdNew);
         if (!createdNew)
         {
             if (openUiIfAlreadyRunning)
@@ -261,15 +262,15 @@ internal static class Program
 
         var syncService = new LibrarySyncService(
             [nativeProvider, playniteProvider],
-            getLibrarySource: () => configStore.Current.LibrarySource,
-            isPlayniteInstalled: () => libraryEnv.IsPlayniteInstalled(),
+            getConfiguredSource: () => configStore.Current.LibrarySource,
+            isPlayniteDetected: () => libraryEnv.IsPlayniteInstalled(),
             notifier,
             logger,
             tracker);
 
         var apolloProcessProbe = new WindowsApolloProcessProbe(logger);
         var sidecarManager = new ApolloSidecarService(configStore, apolloProcessProbe, logger,
-            appDir: appDir, dataDir: dataDir, exePathResolver: null, availableTiles: null);
+            appDir: appDir, dataDir: dataDir);
         var systemSetupEnv = new WindowsSystemSetupEnvironment();
         var systemSetupService = new SystemSetupService(systemSetupEnv, logger);
 
@@ -297,11 +298,11 @@ internal static class Program
 
         using var coordinator = new SessionCoordinator(
             windowSystemTraced, processSystemTraced, displaySystemTraced, overlay, notifier,
-            catalogRepository, clock, logger, syncService: syncService, tracker: tracker,
+            catalogRepository, clock, logger, syncService: syncService, stateTracker: tracker,
             sidecarManager: sidecarManager,
-            staleSessionCloser: new ResilientStreamingSessionCloser(staleCloser, resilience),
-            readControllerSnapshot: gamepadBridge.ReadMergedSnapshot,
-            onConfigAutoHealed: () => configStore.MarkBigPictureDetected(),
+            streamingSessionCloser: new ResilientStreamingSessionCloser(staleCloser, resilience),
+            readGamepad: () => gamepadBridge.ReadMergedSnapshot(),
+            onBigPictureDetected: () => configStore.MarkBigPictureDetected(),
             audioMute: audioMute);
 
         using var ipcServer = new PipeIpcServer(async rawArgs =>
@@ -348,10 +349,10 @@ internal static class Program
         }
 
         httpServer = new ConsoleHttpServer(coordinator, tracker, settingsStore, catalogRepository, logger, dataDir, haGamesDir, httpPort,
-            skipLanAccess: !firewallConfigured, configStore, pairingManager, trace, appDir: appDir,
+            loopbackOnly: !firewallConfigured, configStore, pairingManager, trace, appDir: appDir,
             sidecarManager: sidecarManager,
             pinApprover: staleCloser,
-            systemSetupProbe: () =>
+            probeSystemSetup: () =>
             {
                 SystemSetupStatus status = systemSetupService.ProbeStatus(appDir, dataDir, httpPort, cfg.DiscoveryPort);
                 if (status.IsFirewallConfigured && Volatile.Read(ref lanActivated) == 0)
@@ -367,14 +368,14 @@ internal static class Program
                 }
                 return status;
             },
-            onFirewallCompleted: ActivateLanServicesIfPossible,
-            onFirewallElevationRequested: (skipApollo, forceApollo, switchNetPrivate) =>
+            onFirewallConfigured: ActivateLanServicesIfPossible,
+            runElevatedSystemSetup: (skipApollo, forceApollo, switchNetPrivate) =>
                 RunElevatedSystemSetupAsync(dataDir, skipApollo, forceApollo, switchNetPrivate, logger),
             backdropProcessor: backdropProcessor,
             gamepadHub: gamepadHub,
-            webOsPower: webOsPower,
-            processSystem: processSystemTraced,
-            powerActionService: new WindowsPcPowerActionService());
+            tvPower: webOsPower,
+            processes: processSystemTraced,
+            pcPowerActions: new WindowsPcPowerActionService());
         using ConsoleHttpServer ownedHttpServer = httpServer;
 
         using var trayLauncher = new ConsoleTrayIcon(host, coordinator, tracker, pairingManager, settingsStore, httpPort, logger, httpServer.BuildDiagnosticsExportJson);
@@ -436,7 +437,7 @@ internal static class Program
                 {
                     await syncService.SyncAsync(
                             new LibrarySyncOptions(),
-                            isStartup: true,
+                            noNotify: true,
                             CancellationToken.None);
                 }
                 catch (Exception ex)
@@ -495,7 +496,7 @@ internal static class Program
                     using var gracefulExitCts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
                     // Wait is bounded to 6 seconds; a timeout throws OperationCanceledException,
                     // which routes to the emergency rescue just like a failed stop.
-                    Task.Run(() => coordinator.StopSessionAsync(userInitiated: true, gracefulTraps: false, trapsReason: "daemon_exit")).Wait(gracefulExitCts.Token);
+                    Task.Run(() => coordinator.StopSessionAsync(closeGame: true, keepDisplay: false, reason: "daemon_exit")).Wait(gracefulExitCts.Token);
                 }
                 catch (Exception ex)
                 {
@@ -665,10 +666,10 @@ internal static class Program
 
         var options = new SystemSetupOptions(
             SkipApollo: args.Any(a => a.Equals("--skip-apollo", StringComparison.OrdinalIgnoreCase)),
-            ForceApollo: args.Any(a => a.Equals("--force-apollo", StringComparison.OrdinalIgnoreCase)),
+            ForceInstallApollo: args.Any(a => a.Equals("--force-apollo", StringComparison.OrdinalIgnoreCase)),
             SkipFirewall: args.Any(a => a.Equals("--skip-firewall", StringComparison.OrdinalIgnoreCase)),
             SwitchNetworkToPrivate: args.Any(a => a.Equals("--switch-network-private", StringComparison.OrdinalIgnoreCase)),
-            ListenPort: httpPort,
+            HttpPort: httpPort,
             DiscoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : 48098,
             NetworkProbePort: cfg.NetworkProbePort > 0 ? cfg.NetworkProbePort : 48097);
 
@@ -678,7 +679,7 @@ internal static class Program
         SystemSetupResult result = setupService.RunSetup(
             appDir: paths.AppDir,
             dataDir: dataDir,
-            processPath: exePath,
+            exePath: exePath,
             options: options);
 
         string json = System.Text.Json.JsonSerializer.Serialize(result);
@@ -707,7 +708,7 @@ internal static class Program
         SystemSetupResult result = setupService.RunCleanup(
             dataDir: dataDir,
             uninstallApollo: uninstallApollo,
-            port: httpPort,
+            httpPort: httpPort,
             discoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : 48098);
 
         string json = System.Text.Json.JsonSerializer.Serialize(result);

@@ -14,10 +14,8 @@ using Microsoft.Extensions.Primitives;
 using Microsoft.Win32;
 using TvGameLauncher.Core;
 using TvGameLauncher.Core.Abstractions;
-using TvGameLauncher.Core.Input;
 using TvGameLauncher.Core.Library;
 using TvGameLauncher.Core.Library.Artwork;
-using TvGameLauncher.Core.Library.Providers;
 using TvGameLauncher.Core.Library.Scanners;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Policies;
@@ -577,7 +575,8 @@ public sealed partial class ConsoleHttpServer : IDisposable
         return path.Equals("/api/pair/start", StringComparison.OrdinalIgnoreCase)
                || path.Equals("/api/pair/requests", StringComparison.OrdinalIgnoreCase)
                || path.StartsWithSegments("/api/pair/requests", StringComparison.OrdinalIgnoreCase)
-               || path.StartsWithSegments("/api/system-setup", StringComparison.OrdinalIgnoreCase);
+               || path.StartsWithSegments("/api/system-setup", StringComparison.OrdinalIgnoreCase)
+               || path.Equals("/api/diagnostics/tv-perf/settings", StringComparison.OrdinalIgnoreCase);
     }
 
     private static object SerializeSystemSetupStatus(SystemSetupStatus s) => new
@@ -739,7 +738,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         }
     }
 
-    private sealed partial record LaunchRequest(
+    private sealed record LaunchRequest(
         [property: JsonPropertyName("game")] string Game,
         [property: JsonPropertyName("game_name")] string GameName,
         [property: JsonPropertyName("launch_id")] string LaunchId,

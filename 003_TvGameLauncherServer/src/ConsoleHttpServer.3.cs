@@ -5,8 +5,6 @@ namespace TvGameLauncher.Server;
 
 public sealed partial class ConsoleHttpServer : IDisposable
 {
-    private sealed partial record LaunchRequest;
-
     /// <summary>
     /// A missing "open" field binds as false.
     /// </summary>
@@ -54,8 +52,8 @@ public sealed partial class ConsoleHttpServer : IDisposable
     private sealed record StreamingPairTokenRequest(
         [property: JsonPropertyName("client_id")] string ClientId);
 
-    private sealed partial record MoonlightAutoPairRequest(
-        [property: JsonPropertyName("pair_token")] string PairToken,
-        [property: JsonPropertyName("pin")] string Pin,
-        [property: JsonPropertyName("client_name")] string ClientName);
+    private sealed record MoonlightAutoPairRequest(
+        [property: JsonPropertyName("pair_token")] string? PairToken,
+        [property: JsonPropertyName("pin")] string? Pin,
+        [property: JsonPropertyName("client_name")] string? ClientName);
 }

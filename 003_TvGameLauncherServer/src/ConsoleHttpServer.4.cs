@@ -21,14 +21,6 @@ namespace TvGameLauncher.Server;
 
 public sealed partial class ConsoleHttpServer : IDisposable
 {
-    /// <param name="PairToken">Токен сопряжения.</param>
-    /// <param name="Pin">PIN для сопряжения.</param>
-    /// <param name="ClientName">Имя Moonlight-клиента (опционально).</param>
-    private sealed record MoonlightAutoPairRequest(
-        string? PairToken,
-        string? Pin,
-        string? ClientName);
-
     /// <param name="BandwidthMbps">Оценка полосы.</param>
     /// <param name="RttMs">RTT до ТВ (мс).</param>
     /// <param name="JitterMs">Jitter (мс).</param>

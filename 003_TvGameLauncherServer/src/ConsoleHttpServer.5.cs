@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using TvGameLauncher.Core.Extensions;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Policies;
@@ -27,53 +26,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
     private void MapEndpoints(WebApplication app)
     {
         // Endpoints
-        app.MapGet("/api/pair/status", async ctx =>
-        {
-            if (_pairing == null)
-            {
-                await Results.Json(new
-                {
-                    status = "not_configured"
-                }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
-                return;
-            }
-            var id = ctx.Request.Query["id"].ToString();
-            var poll = _pairing.PollPairingRequest(id);
-            switch (poll.Status)
-            {
-                case PairingRequestStatus.Pending:
-                    await Results.Ok(new
-                    {
-                        status = "pending",
-                        expires_at = poll.ExpiresAtUtc?.ToString("o") ?? ""
-                    }).ExecuteAsync(ctx);
-                    break;
-                case PairingRequestStatus.Approved:
-                {
-                    var cfg = _configStore?.Current;
-                    await Results.Ok(new
-                    {
-                        status = "approved",
-                        client_id = poll.Client?.ClientId ?? "",
-                        client_name = poll.Client?.Name ?? "",
-                        host_name = cfg?.ServerName ?? Environment.MachineName,
-                        host_uuid = ResolveStreamingHostUuid(),
-                        app_id = cfg?.SunshineAppId ?? 881448767,
-                        pair_token = poll.StreamingPairToken ?? ""
-                    }).ExecuteAsync(ctx);
-                    break;
-                }
-                case PairingRequestStatus.Rejected:
-                    await Results.Ok(new { status = "rejected" }).ExecuteAsync(ctx);
-                    break;
-                case PairingRequestStatus.Expired:
-                    await Results.Ok(new { status = "expired" }).ExecuteAsync(ctx);
-                    break;
-                default:
-                    await Results.Json(new { status = "not_found" }, statusCode: StatusCodes.Status404NotFound).ExecuteAsync(ctx);
-                    break;
-            }
-        });
+        app.MapGet("/api/pair/status", ctx => HandlePairStatusAsync(ctx, ctx.Request.Query["id"].ToString()));
 
         app.MapGet("/api/pair/requests", async ctx =>
         {
@@ -247,27 +200,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
             }
         });
 
-        app.MapPost("/api/pair/unpair", async ctx =>
-        {
-            if (_configStore == null)
-            {
-                await Results.Json(new { ok = false, error = "Pairing not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
-                return;
-            }
-            var clientId = ctx.Request.Query["client_id"].ToString();
-            if (!_configStore.RemovePairedClient(clientId))
-            {
-                await Results.Json(new { ok = false, error = "client_not_found" }, statusCode: StatusCodes.Status404NotFound).ExecuteAsync(ctx);
-                return;
-            }
-
-            _log.Log("pair", $"Unpaired TV client '{clientId}'");
-            await Results.Ok(new
-            {
-                ok = true,
-                remaining = _configStore.Current.PairedClients.Count
-            }).ExecuteAsync(ctx);
-        });
+        app.MapPost("/api/pair/unpair", ctx => HandleUnpairAsync(ctx, ctx.Request.Query["client_id"].ToString()));
 
         app.MapGet("/api/status", async ctx =>
         {
@@ -322,40 +255,9 @@ public sealed partial class ConsoleHttpServer : IDisposable
             await Results.Ok(BuildOverlayConflictsSnapshot()).ExecuteAsync(ctx);
         });
 
-        app.MapPost("/api/overlay-conflicts/big-picture-hint/dismiss", async ctx =>
-        {
-            if (_configStore == null)
-            {
-                await Results.Json(new { ok = false, error = "ConfigStore not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
-                return;
-            }
-            _configStore.UpdateOverlayCoexistence(c =>
-            {
-                c.BigPictureHintPending = false;
-                c.BigPictureHintDismissed = true;
-            });
-            await Results.Ok(new { ok = true, snapshot = BuildOverlayConflictsSnapshot() }).ExecuteAsync(ctx);
-        });
+        app.MapPost("/api/overlay-conflicts/big-picture-hint/dismiss", HandleBigPictureHintDismissAsync);
 
-        app.MapPost("/api/overlay-conflicts/open-steam-controller-settings", async ctx =>
-        {
-            if (_processes == null)
-            {
-                await Results.Json(new { ok = false, error = "ProcessSystem not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
-                return;
-            }
-
-            try
-            {
-                _processes.StartUri("steam://settings/controller");
-                await Results.Ok(new { ok = true }).ExecuteAsync(ctx);
-            }
-            catch (Exception ex)
-            {
-                _log.Log("server", "WARN: Failed to open steam://settings/controller: " + ex.Message);
-                await Results.Json(new { ok = false, error = ex.Message }, statusCode: StatusCodes.Status500InternalServerError).ExecuteAsync(ctx);
-            }
-        });
+        app.MapPost("/api/overlay-conflicts/open-steam-controller-settings", HandleOpenSteamControllerSettingsAsync);
 
         app.MapGet("/api/games", async ctx =>
         {
@@ -375,27 +277,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
             await Results.Content(raw, "application/json; charset=utf-8").ExecuteAsync(ctx);
         });
 
-        app.MapGet("/api/gamepad/controllers", async ctx =>
-        {
-            var summary = _gamepadHub?.CurrentSummary ?? GamepadSummarySnapshot.Empty;
-            await Results.Ok(new
-            {
-                connected_count = summary.ConnectedCount,
-                subscribers = _gamepadHub?.SubscriberCount ?? 0,
-                identity_enabled = _gamepadHub?.IdentityEnabled ?? false,
-                controllers = summary.Controllers.Select(c => new
-                {
-                    id = c.Id,
-                    name = c.Name,
-                    kind = c.Kind,
-                    battery = c.BatteryPercent,
-                    isCharging = c.IsCharging,
-                    player = c.PlayerIndex,
-                    color = c.ColorHex,
-                    connection = c.ConnectionType
-                })
-            }).ExecuteAsync(ctx);
-        });
+        app.MapGet("/api/gamepad/controllers", HandleGamepadControllersAsync);
 
         app.MapPost("/api/gamepad/identity", async ctx =>
         {
@@ -449,28 +331,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
             await Results.Ok(new { ok = true, id = req.Id }).ExecuteAsync(ctx);
         });
 
-        app.MapGet("/api/tv-power", async ctx =>
-        {
-            var shortcut = _configStore?.Current.TvPowerShortcut ?? new TvPowerShortcutConfig();
-            var paired = !string.IsNullOrWhiteSpace(shortcut.WebOsClientKey);
-            await Results.Ok(new
-            {
-                enabled = shortcut.Enabled,
-                trigger_on_connect = shortcut.TriggerOnConnect,
-                trigger_on_guide_hold = shortcut.TriggerOnGuideHold,
-                shortcut_mode = NormalizeShortcutMode(shortcut.ShortcutMode),
-                guide_hold_ms = shortcut.GuideHoldMs,
-                cooldown_seconds = shortcut.CooldownSeconds,
-                tv_ip = shortcut.TvIp,
-                tv_mac = shortcut.TvMac,
-                tv_name = shortcut.TvName,
-                ssap_port = shortcut.SsapPort,
-                wol_port = shortcut.WolPort,
-                paired,
-                last_triggered_at = _tvPower?.LastTriggeredAtUtc?.ToString("o"),
-                last_result = _tvPower?.LastResult
-            }).ExecuteAsync(ctx);
-        });
+        app.MapGet("/api/tv-power", HandleTvPowerStatusAsync);
 
         app.MapPost("/api/tv-power/settings", async ctx =>
         {
@@ -584,5 +445,153 @@ public sealed partial class ConsoleHttpServer : IDisposable
                 paired = result.Paired
             }).ExecuteAsync(ctx);
         });
+    }
+
+    private async Task HandlePairStatusAsync(HttpContext ctx, string? id)
+    {
+        if (_pairing == null)
+        {
+            await Results.Json(new
+            {
+                status = "not_configured"
+            }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
+            return;
+        }
+        var poll = _pairing.PollPairingRequest(id);
+        switch (poll.Status)
+        {
+            case PairingRequestStatus.Pending:
+                await Results.Ok(new
+                {
+                    status = "pending",
+                    expires_at = poll.ExpiresAtUtc?.ToString("o") ?? ""
+                }).ExecuteAsync(ctx);
+                break;
+            case PairingRequestStatus.Approved:
+            {
+                var cfg = _configStore?.Current;
+                await Results.Ok(new
+                {
+                    status = "approved",
+                    client_id = poll.Client?.ClientId ?? "",
+                    client_name = poll.Client?.Name ?? "",
+                    host_name = cfg?.ServerName ?? Environment.MachineName,
+                    host_uuid = ResolveStreamingHostUuid(),
+                    app_id = cfg?.SunshineAppId ?? 881448767,
+                    pair_token = poll.StreamingPairToken ?? ""
+                }).ExecuteAsync(ctx);
+                break;
+            }
+            case PairingRequestStatus.Rejected:
+                await Results.Ok(new { status = "rejected" }).ExecuteAsync(ctx);
+                break;
+            case PairingRequestStatus.Expired:
+                await Results.Ok(new { status = "expired" }).ExecuteAsync(ctx);
+                break;
+            default:
+                await Results.Json(new { status = "not_found" }, statusCode: StatusCodes.Status404NotFound).ExecuteAsync(ctx);
+                break;
+        }
+    }
+
+    private async Task HandleUnpairAsync(HttpContext ctx, string clientId)
+    {
+        if (_configStore == null)
+        {
+            await Results.Json(new { ok = false, error = "Pairing not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
+            return;
+        }
+        if (!_configStore.RemovePairedClient(clientId))
+        {
+            await Results.Json(new { ok = false, error = "client_not_found" }, statusCode: StatusCodes.Status404NotFound).ExecuteAsync(ctx);
+            return;
+        }
+
+        _log.Log("pair", $"Unpaired TV client '{clientId}'");
+        await Results.Ok(new
+        {
+            ok = true,
+            remaining = _configStore.Current.PairedClients.Count
+        }).ExecuteAsync(ctx);
+    }
+
+    private async Task HandleBigPictureHintDismissAsync(HttpContext ctx)
+    {
+        if (_configStore == null)
+        {
+            await Results.Json(new { ok = false, error = "ConfigStore not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
+            return;
+        }
+        _configStore.UpdateOverlayCoexistence(c =>
+        {
+            c.BigPictureHintPending = false;
+            c.BigPictureHintDismissed = true;
+        });
+        await Results.Ok(new { ok = true, snapshot = BuildOverlayConflictsSnapshot() }).ExecuteAsync(ctx);
+    }
+
+    private async Task HandleOpenSteamControllerSettingsAsync(HttpContext ctx)
+    {
+        if (_processes == null)
+        {
+            await Results.Json(new { ok = false, error = "ProcessSystem not configured" }, statusCode: StatusCodes.Status501NotImplemented).ExecuteAsync(ctx);
+            return;
+        }
+
+        try
+        {
+            _processes.StartUri("steam://settings/controller");
+            await Results.Ok(new { ok = true }).ExecuteAsync(ctx);
+        }
+        catch (Exception ex)
+        {
+            _log.Log("server", "WARN: Failed to open steam://settings/controller: " + ex.Message);
+            await Results.Json(new { ok = false, error = ex.Message }, statusCode: StatusCodes.Status500InternalServerError).ExecuteAsync(ctx);
+        }
+    }
+
+    private async Task HandleGamepadControllersAsync(HttpContext ctx)
+    {
+        var summary = _gamepadHub?.CurrentSummary ?? GamepadSummarySnapshot.Empty;
+        await Results.Ok(new
+        {
+            connected_count = summary.ConnectedCount,
+            subscribers = _gamepadHub?.SubscriberCount ?? 0,
+            identity_enabled = _gamepadHub?.IdentityEnabled ?? false,
+            controllers = summary.Controllers.Select(c => new
+            {
+                id = c.Id,
+                name = c.Name,
+                kind = c.Kind,
+                battery = c.BatteryPercent,
+                isCharging = c.IsCharging,
+                player = c.PlayerIndex,
+                color = c.ColorHex,
+                connection = c.ConnectionType
+            })
+        }).ExecuteAsync(ctx);
+    }
+
+    private async Task HandleTvPowerStatusAsync(HttpContext ctx)
+    {
+        var shortcut = _configStore?.Current.TvPowerShortcut ?? new TvPowerShortcutConfig();
+        var paired = !string.IsNullOrWhiteSpace(shortcut.WebOsClientKey);
+        await Results.Ok(new
+        {
+            enabled = shortcut.Enabled,
+            trigger_on_connect = shortcut.TriggerOnConnect,
+            trigger_on_guide_hold = shortcut.TriggerOnGuideHold,
+            shortcut_mode = NormalizeShortcutMode(shortcut.ShortcutMode),
+            guide_hold_ms = shortcut.GuideHoldMs,
+            cooldown_seconds = shortcut.CooldownSeconds,
+            tv_ip = shortcut.TvIp,
+            tv_mac = shortcut.TvMac,
+            tv_name = shortcut.TvName,
+            ssap_port = shortcut.SsapPort,
+            wol_port = shortcut.WolPort,
+            paired,
+            last_triggered_at = _tvPower?.LastTriggeredAtUtc?.ToString("o"),
+            last_result = _tvPower?.LastResult
+        }).ExecuteAsync(ctx);
     }
 }

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.FileProviders;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Logging;
@@ -157,10 +156,10 @@ public sealed partial class ConsoleHttpServer : IDisposable
 
     public IResult HandleAltTab()
     {
-        var (ok, focused, title) = _coordinator.SwitchToNextVisibleWindow();
+        var (ok, title, process) = _coordinator.SwitchToNextVisibleWindow();
         // ok is always true here; whether a window was actually switched is reported in
         // "switched".
-        return Results.Ok(new { ok = true, switched = ok, focused, windowTitle = title });
+        return Results.Ok(new { ok = true, switched = ok, windowTitle = title, process });
     }
 
     public IResult HandleMoonlightSettingsGet()

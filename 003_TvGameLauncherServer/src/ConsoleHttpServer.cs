@@ -15,7 +15,6 @@ using Microsoft.Extensions.DependencyInjection;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Policies;
-using TvGameLauncher.Core.Protocol;
 using TvGameLauncher.Core.Services;
 
 namespace TvGameLauncher.Server;
@@ -51,7 +50,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
     private readonly ConsoleAssetResolver _assets;
     private readonly string _baseDir;
     private readonly DateTime _startedAtUtc = DateTime.UtcNow;
-    private readonly SemaphoreSlim _probePayloadSemaphore = new(3, 3);
+    private readonly SemaphoreSlim _probePayloadSemaphore = new(1, 1);
     private readonly Lazy<PcGpuCapabilities> _pcGpu = new(DetectPcGpuCapabilities);
     private readonly object _networkCheckLock = new();
     private readonly object _switchLock = new();
@@ -204,6 +203,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         });
 
         MapRoutes(app);
+        MapEndpoints(app);
 
         _app = app;
         try
@@ -233,52 +233,16 @@ public sealed partial class ConsoleHttpServer : IDisposable
         app.MapGet("/api/info", () => Results.Ok(new { ok = true, serverName = Environment.MachineName, version = ServerVersion, port = _port, baseUrl = $"http://<THIS_PC_IP>:{_port}" }));
 
         // ---------------------------------------------------------------
-        // Moonlight client pairing.
+        // Moonlight client pairing. The admin list/approve/reject/start routes and
+        // /api/pair/status, /api/pair/streaming, /api/pair/unpair are in MapEndpoints.
         // ---------------------------------------------------------------
-        app.MapPost("/api/pair/request", (Func<HttpContext, Task<IResult>>)(async ctx =>
-        {
-            string clientName = string.Empty;
-            string mac = string.Empty;
-            string ip = string.Empty;
-            try
-            {
-                using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-                var root = doc.RootElement;
-                clientName = root.TryGetProperty("clientName", out var cn) ? (cn.GetString() ?? string.Empty) : string.Empty;
-                mac = root.TryGetProperty("mac", out var m) ? (m.GetString() ?? string.Empty) : string.Empty;
-                ip = root.TryGetProperty("ip", out var i) ? (i.GetString() ?? string.Empty) : string.Empty;
-            }
-            catch { }
-            if (string.IsNullOrWhiteSpace(ip)) ip = ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
-            if (string.IsNullOrWhiteSpace(clientName)) clientName = "Moonlight Client";
-
-            return Results.Ok(new { ok = true, message = "Request received", status = "pending", id = Guid.NewGuid().ToString("N") });
-        }));
-        app.MapGet("/api/pair/request/{id}", (string id) => Results.Ok(new { ok = true, id, status = "pending", message = "Waiting for host approval" }));
-        app.MapGet("/api/pair/requests", (HttpContext ctx) => Results.Ok(new { ok = true, requests = Array.Empty<object>() }));
-        app.MapPost("/api/pair/requests/{id}/approve", (HttpContext ctx, string id) => Results.Ok(new { ok = true, id, status = "approved" }));
-        app.MapPost("/api/pair/requests/{id}/reject", (HttpContext ctx, string id) => Results.Ok(new { ok = true, id, status = "rejected" }));
-        app.MapPost("/api/pair/start", (HttpContext ctx) => Results.Ok(new { ok = true, message = "Pairing start acknowledged" }));
-        app.MapPost("/api/pair/complete", async (HttpContext ctx) => Results.Ok(new { ok = true, message = "Pairing complete acknowledged" }));
-        app.MapDelete("/api/clients/{clientId}", (string clientId) => Results.Ok(new { ok = true, clientId }));
-
-        app.MapPost("/api/streaming/pair-token", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var pin = doc.RootElement.TryGetProperty("pin", out var p) ? (p.GetString() ?? "") : "";
-            var salt = doc.RootElement.TryGetProperty("salt", out var s) ? (s.GetString() ?? "") : "";
-            var requestId = doc.RootElement.TryGetProperty("requestId", out var r) ? (r.GetString() ?? "") : "";
-            var result = await _pinApprover.HandlePinExchangeAsync(requestId, pin, salt);
-            return Results.Ok(new
-            {
-                ok = result.Ok,
-                status = result.Status,
-                message = result.Message,
-                source = result.Source,
-                targetUrl = result.TargetUrl,
-                readiness = result.Readiness
-            });
-        });
+        // Handlers taking HttpContext and returning Task<IResult> are passed as Delegate: as a
+        // RequestDelegate their result would be dropped and every answer an empty 200.
+        app.MapPost("/api/pair/request", (Delegate)HandlePairCreateRequestAsync);
+        app.MapGet("/api/pair/request/{id}", ctx => HandlePairStatusAsync(ctx, ctx.Request.RouteValues["id"]?.ToString()));
+        app.MapPost("/api/pair/complete", (Delegate)HandlePairCompleteAsync);
+        app.MapDelete("/api/clients/{clientId}", ctx => HandleUnpairAsync(ctx, ctx.Request.RouteValues["clientId"]?.ToString() ?? ""));
+        app.MapPost("/api/streaming/pair-token", (Delegate)HandleStreamingPairTokenAsync);
 
         app.MapPost("/api/streaming/pair-moonlight", async (HttpContext ctx, CancellationToken ct) =>
         {
@@ -287,14 +251,16 @@ public sealed partial class ConsoleHttpServer : IDisposable
             catch { /* empty body — use autonomous defaults */ }
 
             var hostAddress = string.IsNullOrWhiteSpace(dto?.HostAddress) ? "127.0.0.1" : dto.HostAddress.Trim();
-            var hostPort = dto?.HostPort is > 0 ? (int)dto.HostPort.Value : _coordinator.Config.MoonlightHostPort;
+            var hostPort = dto?.HostPort is > 0 ? (int)dto.HostPort.Value : _configStore?.Current.StreamingSidecar.Port ?? 47989;
             var pin = string.IsNullOrWhiteSpace(dto?.Pin)
                 ? PairingPinGenerator.Generate()
                 : PairingPinGenerator.Normalize(dto!.Pin);
             var friendlyName = string.IsNullOrWhiteSpace(dto?.FriendlyName) ? Environment.MachineName : dto!.FriendlyName!.Trim();
             var ttl = dto?.TimeoutSeconds is > 0 ? (int)dto.TimeoutSeconds.Value : 120;
 
-            var result = await new MoonlightNonInteractivePairer(_log).PairAsync(
+            // The local Apollo takes the PIN through its API; a remote host needs it typed in.
+            var isLocalHost = hostAddress == "localhost" || (IPAddress.TryParse(hostAddress, out var hostIp) && IPAddress.IsLoopback(hostIp));
+            var result = await new MoonlightNonInteractivePairer(_log, _baseDir, isLocalHost ? _pinApprover : null).PairAsync(
                 hostAddress, hostPort, pin, friendlyName, ttl, ct);
 
             var responseBody = new
@@ -315,7 +281,6 @@ public sealed partial class ConsoleHttpServer : IDisposable
 
             try
             {
-                await ctx.Response.StartAsync(ct);
                 var headers = new List<string>();
                 foreach (var (key, values) in ctx.Response.Headers)
                 {
@@ -353,143 +318,34 @@ public sealed partial class ConsoleHttpServer : IDisposable
             return Results.Empty;
         });
 
-        app.MapGet("/api/status", (HttpContext ctx) => Results.Ok(ctx.Request.Query.ContainsKey("probe") ? BuildLightStatusPayload() : BuildStatusPayload()));
+        app.MapGet("/api/overlays/conflicts", () => Results.Ok(BuildOverlayConflictsSnapshot()));
+        app.MapPost("/api/overlays/conflicts/dismiss", HandleBigPictureHintDismissAsync);
+        app.MapPost("/api/overlays/steam-controller-settings", HandleOpenSteamControllerSettingsAsync);
 
-        app.MapGet("/api/overlays/conflicts", () => Results.Ok(
-            _gamepadHub is { } hub ? hub.OverlayConflicts : OverlayConflictSnapshot.Empty));
+        app.MapGet("/api/gamepad/status", HandleGamepadControllersAsync);
+        app.MapGet("/api/tv-power/status", HandleTvPowerStatusAsync);
 
-        app.MapPost("/api/overlays/conflicts/dismiss", () =>
-        {
-            _gamepadHub?.DismissOverlayConflictBanner();
-            return Results.NoContent();
-        });
+        app.MapPost("/api/streaming/overlay-state", (Delegate)HandleStreamOverlayState);
 
-        app.MapPost("/api/overlays/steam-controller-settings", () =>
+        app.MapGet("/api/gamepad/stream", async (HttpContext ctx) =>
         {
             if (_gamepadHub is not { } hub)
-                return Results.Json(
-                    new { ok = false, error = "Gamepad hub is not initialized." },
-                    statusCode: StatusCodes.Status503ServiceUnavailable);
-            return Results.Ok(hub.OpenSteamControllerSettingsMoonlightSurface());
-        });
-
-        app.MapGet("/api/games", () => Results.Ok(BuildLibraryPayload()));
-
-        app.MapGet("/api/gamepad/status", () => Results.Ok(BuildGamepadIdentityPayload()));
-        app.MapPost("/api/gamepad/identity", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            var mode = root.TryGetProperty("mode", out var modeProp) && modeProp.ValueKind == JsonValueKind.String
-                ? modeProp.GetString() : null;
-            string? controllerType = null;
-            if (root.TryGetProperty("controllerType", out var typeProp) && typeProp.ValueKind == JsonValueKind.String)
             {
-                controllerType = typeProp.GetString();
-            }
-            else if (string.Equals(mode, "ps5", StringComparison.OrdinalIgnoreCase) ||
-                     string.Equals(mode, "ds5", StringComparison.OrdinalIgnoreCase))
-            {
-                controllerType = "auto";
-            }
-            else if (string.Equals(mode, "switch-pro", StringComparison.OrdinalIgnoreCase))
-            {
-                controllerType = "switch";
-            }
-            var enabled = root.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True;
-            var updated = _coordinator.UpdateGamepadIdentitySettings(controllerType, enabled);
-            return Results.Ok(new
-            {
-                ok = true,
-                mode = updated.ControllerType,
-                controllerType = updated.ControllerType,
-                enabled = updated.Enabled,
-                persisted = updated.Persisted,
-                identity = BuildGamepadIdentityPayload()
-            });
-        });
-        app.MapPost("/api/gamepad/ping", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            var page = root.TryGetProperty("page", out var pageProp) ? pageProp.GetString() : "unknown";
-            var activeRow = root.TryGetProperty("activeRow", out var rowProp) && rowProp.TryGetInt32(out var r) ? r : (int?)null;
-            var activeCol = root.TryGetProperty("activeCol", out var colProp) && colProp.TryGetInt32(out var c) ? c : (int?)null;
-            var zone = root.TryGetProperty("zone", out var zoneProp) ? zoneProp.GetString() : null;
-            var seq = root.TryGetProperty("seq", out var seqProp) && seqProp.TryGetInt64(out var s) ? s : 0;
-            _gamepadHub?.UpdateNavState(page, activeRow, activeCol, zone, seq);
-            return Results.NoContent();
-        });
-
-        app.MapGet("/api/tv-power/status", () => Results.Ok(BuildTvPowerStatusPayload()));
-        app.MapPost("/api/tv-power/settings", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            _coordinator.UpdateTvPowerSettings(
-                realOffEnabled: TryGetBool(doc.RootElement, "realOffEnabled"),
-                uiEnhancementsEnabled: TryGetBool(doc.RootElement, "uiEnhancementsEnabled"));
-            return Results.Ok(BuildTvPowerStatusPayload());
-        });
-        app.MapPost("/api/tv-power/pair", async (HttpContext ctx, CancellationToken ct) =>
-        {
-            var result = await _tvPower.PairAsync(ct);
-            return Results.Ok(new
-            {
-                ok = result.Ok,
-                statusCode = result.StatusCode,
-                message = result.Message,
-                status = BuildTvPowerStatusPayload(),
-                readiness = _pairing?.BuildReadinessSnapshot(IsLoopbackOnly, false)
-            });
-        });
-        app.MapPost("/api/tv-power/test", async (CancellationToken ct) =>
-        {
-            var result = await _tvPower.TestOffAsync(ct);
-            return Results.Ok(new
-            {
-                ok = result.Ok,
-                statusCode = result.StatusCode,
-                message = result.Message,
-                status = BuildTvPowerStatusPayload(),
-                readiness = _pairing?.BuildReadinessSnapshot(IsLoopbackOnly, false)
-            });
-        });
-
-        app.MapPost("/api/streaming/overlay-state", async (HttpContext ctx) =>
-        {
-            MoonlightOverlayStateRequestDto? dto = null;
-            try { dto = await ctx.Request.ReadFromJsonAsync<MoonlightOverlayStateRequestDto>(ctx.RequestAborted); }
-            catch { /* empty body — reset to dashboard */ }
-            if (_gamepadHub is not { } hub)
-            {
-                return Results.Ok(MoonlightOverlayStateResult.Applied(
-                    "helper",
-                    dto?.RequestedState ?? "dashboard",
-                    dto?.Reason ?? "moonlight_startup",
-                    dto?.AttemptId,
-                    "Gamepad hub is not initialized."));
-            }
-
-            var result = hub.ApplyMoonlightOverlayState(dto);
-            return Results.Ok(result);
-        });
-
-        app.MapGet("/api/gamepad/stream", static async (HttpContext ctx) =>
-        {
-            ctx.Response.ContentType = "text/event-stream";
-            ctx.Response.Headers["Cache-Control"] = "no-cache";
-            ctx.Response.Headers["Connection"] = "keep-alive";
-            await ctx.Response.WriteAsync("retry: 2000\n\n", ctx.RequestAborted);
-            await ctx.Response.Body.FlushAsync(ctx.RequestAborted);
-            if (ctx.RequestServices.GetService(typeof(IGamepadEventSource)) is not IGamepadEventSource source)
-            {
-                await Task.Delay(Timeout.Infinite, ctx.RequestAborted);
+                ctx.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
                 return;
             }
-
-            var reader = source.Subscribe(ctx.RequestAborted);
+            // ?role=stream|overlay subscribes to the in-stream channels; anything else is the TV UI.
+            var role = Enum.TryParse<GamepadStreamRole>(ctx.Request.Query["role"], ignoreCase: true, out var parsed)
+                ? parsed
+                : GamepadStreamRole.TvUi;
+            var reader = hub.Subscribe(out var subscriptionId, role);
             try
             {
+                ctx.Response.ContentType = "text/event-stream";
+                ctx.Response.Headers["Cache-Control"] = "no-cache";
+                ctx.Response.Headers["Connection"] = "keep-alive";
+                await ctx.Response.WriteAsync("retry: 2000\n\n", ctx.RequestAborted);
+                await ctx.Response.Body.FlushAsync(ctx.RequestAborted);
                 while (await reader.WaitToReadAsync(ctx.RequestAborted))
                 {
                     while (reader.TryRead(out var evt))
@@ -504,192 +360,52 @@ public sealed partial class ConsoleHttpServer : IDisposable
             catch (OperationCanceledException)
             {
             }
+            finally
+            {
+                hub.Unsubscribe(subscriptionId);
+            }
         });
 
-        app.MapGet("/api/covers/{file}", (string file, HttpContext ctx) => _assets.ServeResult(file.Replace("..", ""), ctx));
-        app.MapGet("/api/backgrounds/{file}", (string file, HttpContext ctx) => _assets.ServeBackgroundResult(file.Replace("..", ""), ctx));
+        app.MapGet("/api/covers/{file}", (string file, HttpContext ctx) => HandleCoverAsset(file, ctx));
+        app.MapGet("/api/backgrounds/{file}", (string file, HttpContext ctx) => HandleBackgroundAsset(file, ctx));
 
+        // Fast resume when the game is already running for this target; otherwise the launch runs
+        // detached and the TV polls /api/status for its launch_id.
         app.MapPost("/api/launch", async (HttpContext ctx) =>
         {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            string? sgdbId = null;
-            if (root.TryGetProperty("sgdbId", out var s))
-                sgdbId = s.ValueKind == JsonValueKind.Number ? s.ToString() : s.GetString();
+            LaunchRequest? req;
+            try { req = await ctx.Request.ReadFromJsonAsync<LaunchRequest>(ctx.RequestAborted); }
+            catch { return Results.BadRequest(new { ok = false, error = "Invalid JSON payload" }); }
+            if (string.IsNullOrWhiteSpace(req?.Game))
+                return Results.BadRequest(new { ok = false, error = "missing_game" });
 
-            string? gameId = null;
-            if (root.TryGetProperty("id", out var i))
-                gameId = i.ValueKind == JsonValueKind.Number ? i.ToString() : i.GetString();
-            if (string.IsNullOrEmpty(gameId))
-                gameId = sgdbId;
-            if (string.IsNullOrEmpty(gameId))
-                return Results.BadRequest(new { error = "Missing game id or sgdbId" });
-
-            // Launch mode override (legacy field name kept for compatibility).
-            string? mode = null;
-            if (root.TryGetProperty("streaming", out var str))
-                mode = str.GetString();
-            else if (root.TryGetProperty("playStation", out var ps))
-                mode = ps.GetString(); // old clients
-
-            // Full per-launch Moonlight overrides. When `overrides` is present
-            // the launch goes through LaunchWithOverrides directly (without
-            // mutating global settings); it takes precedence over the
-            // legacy `mode` mapping when both are supplied.
-            MoonlightLaunchOverrides? overrides = null;
-            if (root.TryGetProperty("overrides", out var ovr) && ovr.ValueKind == JsonValueKind.Object)
-                overrides = ParseLaunchOverrides(ovr);
-
-            var launchResult = overrides is not null
-                ? _coordinator.LaunchWithOverrides(gameId, overrides)
-                : _coordinator.Launch(gameId, mode);
-
-            return Results.Ok(new
+            var gameId = req.Game.Trim();
+            var pairToken = _pairing?.IssueStreamingPairTokenForLaunch(req.ClientId);
+            if (_coordinator.TryFastResume(gameId))
             {
-                ok = true,
-                message = launchResult.Message,
-                failureReport = launchResult.FailureReport,
-                moonlightArgumentLines = launchResult.MoonlightArgumentLines
-            });
+                _log.Log("http", $"POST /api/launch -> fast resume of '{gameId}'");
+                return Results.Ok(new { ok = true, resumed = true, launch_id = _stateTracker.Snapshot.LaunchId, pair_token = pairToken });
+            }
+
+            var launchId = string.IsNullOrWhiteSpace(req.LaunchId) ? _stateTracker.GenerateLaunchId() : req.LaunchId.Trim();
+            var cmd = new LauncherCommand(CommandKind.LaunchGame, gameId, LaunchId: launchId);
+            _log.Log("http", $"POST /api/launch -> '{req.GameName ?? gameId}' ({gameId}, launch_id={launchId})");
+            _ = Task.Run(() => RunBackgroundLaunchAsync(cmd, launchId, gameId));
+            return Results.Ok(new { ok = true, resumed = false, launch_id = launchId, pair_token = pairToken });
         });
 
-        app.MapPost("/api/stop", async () =>
-        {
-            await _coordinator.StopSessionAndWaitForCleanupAsync().ConfigureAwait(false);
-            return Results.Ok(new { ok = true, message = Strings.StopRequested });
-        });
-
-        app.MapPost("/api/pc/power", async (HttpContext ctx) =>
-        {
-            if (_pcPower == null)
-                return Results.Problem(
-                    statusCode: StatusCodes.Status503ServiceUnavailable,
-                    detail: Strings.PowerActionUnavailable);
-
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            var actionRaw = root.TryGetProperty("action", out var actionProp)
-                ? actionProp.GetString()
-                : null;
-            var action = PcPowerService.ParseAction(actionRaw);
-            if (action == null)
-                return Results.BadRequest(new { ok = false, message = Strings.PowerActionUnknown, action = actionRaw });
-
-            var result = await _pcPower.RequestAsync(action.Value).ConfigureAwait(false);
-            if (!result.Ok)
-                return Results.Json(
-                    new
-                    {
-                        ok = false,
-                        action = result.Action.ApiValue,
-                        message = result.Message
-                    },
-                    statusCode: StatusCodes.Status500InternalServerError);
-
-            return Results.Ok(new
-            {
-                ok = true,
-                action = result.Action.ApiValue,
-                message = result.Message
-            });
-        });
-
-        app.MapPost("/api/pc/switch-window", () =>
-        {
-            var ok = _processes?.SwitchWindow() ?? false;
-            return Results.Ok(new { ok });
-        });
-
-        // Latest client-side (WebOS launcher JS) fatal error, persisted so the server
-        // UI can surface it even though devtools aren't reachable on the WebOS browser.
-        app.MapPost("/api/client-error", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            string? message = null, stack = null, source = null;
-            if (root.TryGetProperty("message", out var m)) message = m.GetString();
-            if (root.TryGetProperty("stack", out var st)) stack = st.GetString();
-            if (root.TryGetProperty("source", out var so)) source = so.GetString();
-
-            var entry = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [client] {source ?? "?"}: {message ?? "?"}\n{stack ?? ""}";
-            _coordinator.SetLastClientError(entry);
-            return Results.Ok(new { ok = true });
-        });
+        app.MapPost("/api/stop", HandleStop);
+        app.MapPost("/api/pc/power", (Delegate)HandlePcPower);
+        app.MapPost("/api/pc/switch-window", HandleAltTab);
+        app.MapPost("/api/client-error", (Delegate)HandleClientErrorAsync);
 
         LibraryEndpoints.Map(app, _coordinator.SyncService, _configStore, _log);
 
-        // ---------------------------------------------------------------
-        // Moonlight defaults (manual config.json equivalent in UI).
-        // ---------------------------------------------------------------
-        app.MapGet("/api/moonlight-settings", () => Results.Ok(BuildMoonlightSettingsPayload()));
+        app.MapGet("/api/moonlight-settings", HandleMoonlightSettingsGet);
+        app.MapPut("/api/moonlight-settings", (Delegate)HandleMoonlightSettingsUpdate);
 
-        app.MapPut("/api/moonlight-settings", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-
-            static bool? TryBool(JsonElement el, string name) =>
-                el.TryGetProperty(name, out var p)
-                && (p.ValueKind == JsonValueKind.True || p.ValueKind == JsonValueKind.False)
-                    ? p.GetBoolean()
-                    : null;
-
-            static string? TryString(JsonElement el, string name) =>
-                el.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String
-                    ? p.GetString()
-                    : null;
-
-            var updated = _settingsStore.Update(s =>
-            {
-                if (TryString(root, MoonlightSettingsStore.KeyStreamResolution) is { } res) s.StreamResolution = res;
-                if (TryString(root, MoonlightSettingsStore.KeyStreamFrameRate) is { } fps) s.StreamFrameRate = fps;
-                if (TryString(root, MoonlightSettingsStore.KeyStreamBitrateKbps) is { } br) s.StreamBitrateKbps = br;
-                if (TryString(root, MoonlightSettingsStore.KeyStreamingRemotely) is { } rm) s.StreamingRemotely = rm;
-                if (TryString(root, MoonlightSettingsStore.KeyFramePacing) is { } fp) s.FramePacing = fp;
-                if (TryString(root, MoonlightSettingsStore.KeyVideoCodec) is { } vc) s.VideoCodec = vc;
-                if (TryBool(root, MoonlightSettingsStore.KeyEnableHdr) is { } hdr) s.EnableHdr = hdr;
-                if (TryBool(root, MoonlightSettingsStore.KeyPlayAudioOnPc) is { } pa) s.PlayAudioOnPc = pa;
-                if (TryString(root, MoonlightSettingsStore.KeyInputMode) is { } im) s.InputMode = im;
-                if (TryBool(root, MoonlightSettingsStore.KeyShowSessionOverlay) is { } ov) s.ShowSessionOverlay = ov;
-                if (TryBool(root, MoonlightSettingsStore.KeyQuitWhenStreamStops) is { } qs) s.QuitWhenStreamStops = qs;
-                if (TryBool(root, MoonlightSettingsStore.KeyManageProcessLifetime) is { } mp) s.ManageProcessLifetime = mp;
-            });
-
-            _coordinator.InvalidateMoonlightSettingsPreview();
-            return Results.Ok(new { ok = true, settings = BuildMoonlightSettingsPayload(updated) });
-        });
-
-        app.MapGet("/api/ui/version", () => Results.Ok(new UiVersionResponse(_assets.GetUiBundleVersion())));
-
-        app.MapGet("/api/ui/bundle", () =>
-        {
-            var currentVer = _assets.GetUiBundleVersion();
-            try
-            {
-                var zipBytes = _assets.BuildUiBundleZip();
-                return Results.Ok(new
-                {
-                    ok = true,
-                    version = currentVer,
-                    bundleBase64 = Convert.ToBase64String(zipBytes),
-                    manifest = new[]
-                    {
-                        "index.html",
-                        _assets.GetWebOsBundleFileName(),
-                        "launcher-store.js",
-                        "launcher-api.js",
-                        "launcher-main.js",
-                        "launcher-webos-init.js",
-                        "launcher-ps-overlay.js"
-                    }
-                });
-            }
-            catch (Exception ex)
-            {
-                _log.Log("http", $"ERROR: Failed to build UI bundle zip: {ex.Message}");
-                return Results.Ok(new { ok = false, error = "Failed to build UI bundle zip", message = ex.Message });
-            }
-        });
+        app.MapGet("/api/ui/version", HandleUiBundleVersion);
+        app.MapGet("/api/ui/bundle", HandleUiBundleManifest);
 
         app.MapGet("/api/network/ping", (HttpContext ctx) =>
         {
@@ -697,113 +413,21 @@ public sealed partial class ConsoleHttpServer : IDisposable
             return Results.NoContent();
         });
 
-        app.MapGet("/api/network/probe-payload", async (HttpContext ctx) =>
-        {
-            var q = ctx.Request.Query["seconds"];
-            var seconds = 3;
-            if (!string.IsNullOrEmpty(q) && int.TryParse(q, out var s))
-                seconds = Math.Clamp(s, 1, 15);
-            var deadline = Environment.TickCount64 + seconds * 1000L +
-                           System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 200);
+        app.MapGet("/api/network/probe-payload", HandleProbePayload);
+        app.MapGet("/api/network/status", HandleNetworkInfo);
+        app.MapPost("/api/network/request-check", HandleNetworkCheckRequest);
+        app.MapDelete("/api/network/status", HandleNetworkCheckClear);
+        app.MapPost("/api/network/evaluate", (Delegate)HandleNetworkEvaluate);
 
-            ctx.Response.StatusCode = StatusCodes.Status200OK;
-            ctx.Response.ContentType = "application/octet-stream";
-            ctx.Response.Headers["Cache-Control"] = "no-store";
-
-            int written;
-            do
-            {
-                await ctx.Response.Body.WriteAsync(_probePayloadChunk.AsMemory(), ctx.RequestAborted);
-                written = Environment.TickCount64 >= deadline ? 0 : 1;
-            } while (written > 0);
-        });
-
-        app.MapGet("/api/network/status", () => Results.Ok(SnapshotLastNetworkCheck()));
-        app.MapPost("/api/network/request-check", () => Results.Ok(RequestNetworkCheck()));
-        app.MapDelete("/api/network/status", () => { _lastNetworkCheck = null; return Results.Ok(new { ok = true }); });
-
-        app.MapPost("/api/network/evaluate", async (HttpContext ctx) =>
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            var root = doc.RootElement;
-            bool bigOk = root.TryGetProperty("bigOk", out var bigOkProp) && bigOkProp.GetBoolean();
-            bool smallOk = root.TryGetProperty("smallOk", out var smallOkProp) && smallOkProp.GetBoolean();
-            double measuredMbps = root.TryGetProperty("measuredMbps", out var mbpsProp) ? mbpsProp.GetDouble() : 0.0;
-            double jitterMs = root.TryGetProperty("jitterMs", out var jitProp) ? jitProp.GetDouble() : 0.0;
-            double bigMbps = root.TryGetProperty("bigMbps", out var bigMbpsProp) ? bigMbpsProp.GetDouble() : 0.0;
-            string phase = root.TryGetProperty("phase", out var phaseProp) ? (phaseProp.GetString() ?? "quick") : "quick";
-            string wifiQuality = root.TryGetProperty("wifiQuality", out var wifiProp) ? (wifiProp.GetString() ?? "unknown") : "unknown";
-            bool preferWired = phase == "deep" && (wifiQuality == "bad" || !smallOk);
-
-            var rec = new NetworkCheckRecord(Known: true)
-            {
-                BigOk = bigOk,
-                SmallOk = smallOk,
-                MeasuredMbps = measuredMbps,
-                JitterMs = jitterMs,
-                BigMbps = bigMbps,
-                Phase = phase,
-                WifiQuality = wifiQuality,
-                PreferWired = preferWired,
-                MeasuredAtUtc = DateTime.UtcNow
-            };
-            _lastNetworkCheck = rec;
-            return Results.Ok(new { ok = true, recommendedImpliesWired = preferWired || measuredMbps < 500 });
-        });
+        app.MapGet("/api/logs", HandleLogs);
+        app.MapGet("/api/system-setup/status", HandleSystemSetupStatus);
+        app.MapPost("/api/system-setup/run", (Delegate)HandleSystemSetupRun);
 
         // ---- App-side UI diagnostics ----
-        app.MapPost("/api/diagnostics/tv-events", async (HttpContext ctx) =>
-        {
-            try
-            {
-                using var doc = await JsonDocument.ParseAsync(ctx.Request.Body, cancellationToken: ctx.RequestAborted);
-                var culture = CultureInfo.InvariantCulture;
-                var src = doc.RootElement;
-                var traceId = src.TryGetProperty("traceId", out var traceProp) ? traceProp.GetString() : null;
-                var deviceTimestamp = src.TryGetProperty("timestamp", out var tsProp) ? tsProp.GetDouble() : (double?)null;
-                var evtSeq = src.TryGetProperty("seq", out var seqProp) ? seqProp.GetInt32() : 0;
-                var evtPageId = src.TryGetProperty("pageId", out var pgProp) ? pgProp.GetString() : null;
-                var classified = new List<ClassifiedTvEvent>();
-                foreach (var ev in FlattenTvEvents(doc.RootElement))
-                {
-                    classified.Add(new ClassifiedTvEvent
-                    {
-                        TraceId = traceId,
-                        Seq = evtSeq,
-                        DeviceTimestampMs = deviceTimestamp,
-                        ReceivedMonotonicMs = Environment.TickCount64,
-                        PageId = evtPageId,
-                        EntityType = classifyEntityType(ev.c),
-                        ActivationSource = determineActivationSource(ev.c),
-                        Payload = ev.c
-                    });
-                }
-                foreach (var ce in classified)
-                {
-                    Console.WriteLine($"[tv-event] {ce.EntityType}/{ce.ActivationSource} {JsonSerializer.Serialize(ce.Payload, new JsonSerializerOptions { WriteIndented = false })}");
-                }
-                foreach (var ce in classified)
-                {
-                    var type = Clip(ce.Payload.TryGetProperty("type", out var tProp) && tProp.ValueKind == JsonValueKind.String
-                        ? tProp.GetString() ?? "unknown" : "unknown", 64);
-                    var page = Clip(ce.Payload.TryGetProperty("pageId", out var pProp) && pProp.ValueKind == JsonValueKind.String
-                        ? pProp.GetString() ?? "" : "", 40);
-                    var message = $"tv:{type}:{ce.EntityType}:{ce.ActivationSource}" +
-                        (page.Length > 0 ? $" page={page}" : "") +
-                        (ce.Payload.TryGetProperty("rowIndex", out var rowProp) && rowProp.ValueKind == JsonValueKind.Number
-                            ? $" row={rowProp.GetInt32().ToString(culture)}" : "") +
-                        (ce.Payload.TryGetProperty("colIndex", out var colProp) && colProp.ValueKind == JsonValueKind.Number
-                            ? $" col={colProp.GetInt32().ToString(culture)}" : "");
-                    _coordinator.Log("ui-diagnostics", message);
-                }
-                return Results.NoContent();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"[tv-event] ERROR: {ex.Message}");
-                return Results.BadRequest(new { ok = false, message = ex.Message });
-            }
-        });
+        app.MapPost("/api/diagnostics/tv-events", (Delegate)HandleTvEventsAsync);
+        app.MapPost("/api/diagnostics/tv-perf/settings", (Delegate)HandleTvPerfDiagnostics);
+        app.MapGet("/api/diagnostics/export", HandleDiagnosticsExport);
+        app.MapPost("/api/diagnostics/upload", (Delegate)HandleDiagnosticsUploadAsync);
 
         app.MapPost("/api/diagnostics/tv-perf", async (HttpContext ctx) =>
         {
@@ -830,7 +454,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
                     (batchSizes != null ? $" batchSizes=\"{Clip(batchSizes, 96)}\"" : "") +
                     $" backlog={backlogSnapshots}" +
                     (evCount is not null ? $" events={evCount.Value.ToString(culture)}" : "");
-                _coordinator.Log("ui-diagnostics", message);
+                _log.Log("ui-diagnostics", message);
                 return Results.NoContent();
             }
             catch (Exception ex)
@@ -842,24 +466,43 @@ public sealed partial class ConsoleHttpServer : IDisposable
 
         // --- Primary UI: returns the server UI HTML ---
         app.MapGet("/", () => Results.Redirect("/ui", permanent: false));
-        app.MapGet("/ui", (HttpContext ctx) =>
-        {
-            ctx.Response.Headers["Cache-Control"] = "no-store, no-cache, must-revalidate, max-age=0";
-            ctx.Response.Headers["Pragma"] = "no-cache";
-            ctx.Response.Headers["Expires"] = "0";
-            var html = _assets.GetUiContent("index.html");
-            if (html is null || html.Length == 0)
-            {
-                return Results.Content(ServerUiFallbackHtml, "text/html; charset=utf-8");
-            }
-            var body = System.Text.Encoding.UTF8.GetString(html);
-            return Results.Content(body, "text/html; charset=utf-8");
-        });
+        app.MapGet("/ui", HandleServerUi);
 
         // Redirect /app requests to /app/index.html
         app.MapGet("/app", () => Results.Redirect("/app/index.html", permanent: false));
 
         // --- Individual asset serving for the unified launcher bundle (WebOS) ---
-        app.MapGet("/app/{file}", (string file, HttpContext ctx) => _assets.ServeResult(file.Replace("..", ""), ctx));
+        app.MapGet("/app/{file}", (string file, HttpContext ctx) => HandleUiFile(file, ctx));
     }
+
+    /// <summary>Each object in the ingest's "events" array, with its "type" (or "unknown").</summary>
+    private static IEnumerable<(string t, JsonElement payload)> FlattenPerfEvents(JsonElement root)
+    {
+        if (!root.TryGetProperty("events", out var events) || events.ValueKind != JsonValueKind.Array)
+            yield break;
+        foreach (var ev in events.EnumerateArray())
+        {
+            if (ev.ValueKind != JsonValueKind.Object)
+                continue;
+            var t = ev.TryGetProperty("type", out var tp) && tp.ValueKind == JsonValueKind.String ? tp.GetString() ?? "" : "";
+            yield return (string.IsNullOrWhiteSpace(t) ? "unknown" : t, ev);
+        }
+    }
+
+    /// <summary>Groups a TV perf event type by its leading word, e.g. "nav_focus" → "input".</summary>
+    private static string classifyPerfType(string t)
+    {
+        var head = t.ToLowerInvariant().Split('_', '-', '.', ':')[0];
+        return head switch
+        {
+            "nav" or "focus" or "key" or "input" => "input",
+            "frame" or "render" or "paint" or "longtask" => "render",
+            "fetch" or "xhr" or "net" or "api" => "network",
+            "launch" or "stream" or "session" => "session",
+            "mem" or "heap" => "memory",
+            _ => "other",
+        };
+    }
+
+    private static string Clip(string s, int max) => s.Length <= max ? s : s[..max];
 }

@@ -54,9 +54,8 @@ public sealed class LanDiscoveryResponder : IDisposable
                 _discoveryPort);
 
             _udp = new UdpClient();
-            // This sets IP TTL with a boolean; it does not enable SO_BROADCAST or address reuse,
-            // so binding fails if another process already holds the port.
-            _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+            // Address reuse lets the responder rebind the discovery port right after a restart.
+            _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _udp.Client.Bind(endPoint);
 
             // Read back from the socket so a requested port of 0 reports the OS-assigned port.

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using TvGameLauncher.Core.Library;
 using TvGameLauncher.Core.Services;
@@ -77,9 +78,9 @@ internal static class LibraryEndpoints
                 try
                 {
                     await syncService.SyncAsync(new LibrarySyncOptions(
-                        ClosePlaynite: closePlaynite,
-                        Source: explicitSource,
-                        DryRun: false));
+                        ClosePlayniteFirst: closePlaynite,
+                        ExplicitSource: explicitSource,
+                        DryRun: false), noNotify: false, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
@@ -166,9 +167,9 @@ internal static class LibraryEndpoints
                     try
                     {
                         await syncService.SyncAsync(new LibrarySyncOptions(
-                            ClosePlaynite: false,
-                            Source: normalized,
-                            DryRun: false));
+                            ClosePlayniteFirst: false,
+                            ExplicitSource: normalized,
+                            DryRun: false), noNotify: false, CancellationToken.None);
                     }
                     catch (Exception ex)
                     {

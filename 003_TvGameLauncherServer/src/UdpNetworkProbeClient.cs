@@ -49,14 +49,11 @@ public static class UdpNetworkProbeClient
             var mbps = await MeasureBurstBandwidthAsync(udp, target, probeId, burstDurationMs, burstPacketBytes, maxSendRateMbps, ct);
 
             return new NetworkProbeMetrics(
-                DownloadMbps: Math.Round(mbps, 2),
+                BandwidthMbps: Math.Round(mbps, 2),
                 RttMs: Math.Round(rttMs, 2),
                 JitterMs: Math.Round(jitterMs, 2),
-                PacketLossPercent: Math.Round(pingLossPct, 2),
-                PublicIpAddress: "unknown",
-                Method: "udp",
-                LocalMtu: null,
-                PathMtuDiscovery: "unknown");
+                PacketLossPct: Math.Round(pingLossPct, 2),
+                ProbeTransport: "udp");
         }
         finally
         {

@@ -181,7 +181,7 @@ public sealed class PcGamepadBridgeService : IDisposable
     {
         if (hasSubscribers)
         {
-            IReadOnlyList<string> actions = _policy.Update(now, pad, captureEnabled: true);
+            IReadOnlyList<string> actions = _policy.Update(now, pad, hasTvSubscribers: true);
             for (int i = 0; i < actions.Count; i++)
             {
                 _hub.Publish(actions[i], source: "pc");
@@ -191,7 +191,7 @@ public sealed class PcGamepadBridgeService : IDisposable
         {
             // The policy is still updated with capture off, presumably so its state tracks the
             // pad.
-            _policy.Update(now, pad, captureEnabled: false);
+            _policy.Update(now, pad, hasTvSubscribers: false);
         }
 
         if (!isIdle && hasStreamSubscribers)
@@ -213,17 +213,17 @@ public sealed class PcGamepadBridgeService : IDisposable
             IReadOnlyList<string> overlayActions = _policy.UpdateStreamOverlay(
                 now,
                 pad,
-                captureEnabled: true,
-                activeGamingSession: true,
-                overlayOpen: _stateTracker.IsStreamOverlayOpen,
-                cursorMotion: cursorMoved);
+                hasStreamSubscribers: true,
+                isSessionActive: true,
+                isOverlayOpen: _stateTracker.IsStreamOverlayOpen,
+                pointerMoved: cursorMoved);
             for (int i = 0; i < overlayActions.Count; i++)
-                _hub.Publish(overlayActions[i], source: "pc", role: GamepadStreamRole.Overlay);
+                _hub.Publish(overlayActions[i], source: "pc", targetRole: GamepadStreamRole.Stream);
         }
         else
         {
             _hasLastCursorPos = false;
-            _policy.UpdateStreamOverlay(now, pad, hasStreamSubscribers, !isIdle, overlayOpen: false, cursorMotion: false);
+            _policy.UpdateStreamOverlay(now, pad, hasStreamSubscribers, !isIdle, isOverlayOpen: false, pointerMoved: false);
         }
 
         if (_tvPower is not null && tvCfg is not null)
@@ -263,7 +263,7 @@ public sealed class PcGamepadBridgeService : IDisposable
                     // assigned. A missing battery level is reported as 0.
                     int playerIndex = alert.PlayerIndex > 0 ? alert.PlayerIndex : i + 1;
                     int percent = alert.BatteryPercent ?? 0;
-                    _hub.Publish($"low_battery:{playerIndex}:{percent}", source: "pc-battery", role: GamepadStreamRole.Overlay);
+                    _hub.Publish($"low_battery:{playerIndex}:{percent}", source: "pc-battery", targetRole: GamepadStreamRole.Stream);
                 }
             }
             else

@@ -1074,9 +1074,9 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
             width,
             height,
             IsIconic(fg),
-            cloaked: false,
-            layeredAlpha: null,
-            exStyle: 0);
+            IsCloaked: false,
+            LayeredAlpha: null,
+            ExStyle: 0);
     }
 
     public bool PlaceBackdropBehind(long backdropHandle, long targetHandle)

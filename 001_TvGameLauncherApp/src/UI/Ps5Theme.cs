@@ -1,5 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
+using System.Runtime.InteropServices;
 
 namespace TvGameLauncher.App.UI;
 
@@ -19,6 +20,8 @@ internal static class Ps5Theme
     public static readonly Color StatusSession = Color.FromArgb(56, 189, 248);
     public static readonly Color StatusWarning = Color.FromArgb(251, 191, 36);
     public static readonly Color StatusDanger = Color.FromArgb(248, 113, 113);
+    /// <summary>Fill of the floating cards (pairing popup, privacy card, overlay cards).</summary>
+    public static readonly Color SurfaceCard = Color.FromArgb(18, 23, 34);
 
     // ---- Typography ----------------------------------------------------------
 
@@ -41,6 +44,12 @@ internal static class Ps5Theme
 
     public const int RadiusCard = 16;
     public const int RadiusStrip = 12;
+
+    private const int DwmwaWindowCornerPreference = 33;
+    private const int DwmwcpRound = 2;
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
 
     // ---- Shared drawing helpers ----------------------------------------------
 
@@ -112,5 +121,62 @@ internal static class Ps5Theme
             // add 15px.
             cursor += g.MeasureString(s, font, PointF.Empty, sf).Width + trackingPx;
         }
+    }
+
+    /// <summary>
+    /// Rounds the corners of a borderless card window. Returns true when DWM rounds them (Windows 11);
+    /// otherwise the window gets a rounded region of <paramref name="radius"/> and false is returned.
+    /// Call it again after a resize, because the region follows the current size.
+    /// </summary>
+    public static bool ApplyRoundedCardChrome(Form form, int radius)
+    {
+        try
+        {
+            int pref = DwmwcpRound;
+            if (DwmSetWindowAttribute(form.Handle, DwmwaWindowCornerPreference, ref pref, sizeof(int)) == 0)
+            {
+                form.Region = null;
+                return true;
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No DWM: fall through to the region.
+        }
+
+        using GraphicsPath path = CreateRoundedRectPath(new RectangleF(0, 0, form.Width, form.Height), radius);
+        Region? old = form.Region;
+        form.Region = new Region(path);
+        old?.Dispose();
+        return false;
+    }
+
+    /// <summary>
+    /// Paints a card surface into <paramref name="bounds"/>. With DWM chrome the window corners and
+    /// border come from DWM, so the whole rectangle is filled; otherwise a rounded fill with a
+    /// single-pixel border is drawn.
+    /// </summary>
+    public static void DrawCardBackground(Graphics g, Rectangle bounds, bool hasDwmChrome, int radius)
+    {
+        using var fill = new SolidBrush(SurfaceCard);
+        if (hasDwmChrome)
+        {
+            g.FillRectangle(fill, bounds);
+            return;
+        }
+
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        using GraphicsPath path = CreateRoundedRectPath(
+            new RectangleF(bounds.X + 0.5f, bounds.Y + 0.5f, bounds.Width - 1.5f, bounds.Height - 1.5f), radius);
+        using var border = new Pen(Color.FromArgb(34, 255, 255, 255), 1);
+        g.FillPath(fill, path);
+        g.DrawPath(border, path);
+    }
+
+    /// <summary>Draws a glowing status dot whose bounding square starts at (<paramref name="x"/>, <paramref name="y"/>).</summary>
+    public static void DrawStatusDot(Graphics g, float x, float y, float diameter, Color color)
+    {
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        DrawGlowingDot(g, x + diameter / 2, y + diameter / 2, diameter, color);
     }
 }

@@ -1,11 +1,10 @@
 namespace TvGameLauncher.Core.Services;
 
-/// <summary>Who a gamepad event is for: the TV UI, the stream, or the in-stream overlay.</summary>
+/// <summary>Who a gamepad event is for: the TV UI, or the in-stream overlay.</summary>
 public enum GamepadStreamRole
 {
     TvUi,
     Stream,
-    Overlay,
 }
 
 public enum CircuitState

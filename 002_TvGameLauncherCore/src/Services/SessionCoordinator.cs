@@ -823,7 +823,7 @@ public sealed class SessionCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Event-driven streaming overlay handler, called from <see cref="GameFocusMonitor"/> when
+    /// Event-driven streaming overlay handler, called from the stream overlay-state route when
     /// Moonlight's in-stream sidebar opens or closes.
     ///
     /// Open: shows the solid guard window. When <paramref name="bigPicturePending"/> is true the

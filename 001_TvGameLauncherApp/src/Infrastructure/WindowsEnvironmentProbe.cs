@@ -1,0 +1,189 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using Microsoft.Win32;
+using TvGameLauncher.Core.Abstractions;
+using TvGameLauncher.Core.Models;
+using TvGameLauncher.Core.Policies;
+
+namespace TvGameLauncher.App.Infrastructure;
+
+/// <summary>
+/// Describes this PC for the diagnostics export: OS and runtime, elevation, every monitor with its
+/// DPI scale, network adapters (name, type, state, gateway, IPv4 subnet), known overlay processes
+/// and the display adapter picked by <see cref="GpuCapabilitiesPolicy"/>. Each part that cannot be
+/// read is left empty rather than failing the export.
+/// </summary>
+public sealed class WindowsEnvironmentProbe : IEnvironmentProbe
+{
+    private const string DisplayAdapterClassKey =
+        @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+
+    public DiagnosticsEnvironment Capture(ScreenBounds primaryScreen, IReadOnlyList<ProcessSummary>? processes = null)
+    {
+        return new DiagnosticsEnvironment(
+            RuntimeInformation.OSDescription,
+            RuntimeInformation.FrameworkDescription,
+            IsElevated: IsElevated(),
+            PrimaryScreen: primaryScreen,
+            Monitors: CaptureMonitors(),
+            NetworkInterfaces: CaptureNetworkInterfaces(),
+            DetectedOverlays: DiagnosticsSanitizer.DetectKnownOverlays(processes),
+            Gpu: DetectGpu());
+    }
+
+    private static bool IsElevated()
+    {
+        try
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static IReadOnlyList<MonitorDescriptor> CaptureMonitors()
+    {
+        try
+        {
+            return Screen.AllScreens
+                .Select(s => new MonitorDescriptor(
+                    s.DeviceName,
+                    s.Primary,
+                    s.Bounds.Left,
+                    s.Bounds.Top,
+                    s.Bounds.Width,
+                    s.Bounds.Height,
+                    GetDpiScale(s.Bounds)))
+                .ToArray();
+        }
+        catch
+        {
+            return Array.Empty<MonitorDescriptor>();
+        }
+    }
+
+    /// <summary>
+    /// Effective DPI of the monitor under the screen's centre as a multiple of 96. A DPI-unaware
+    /// process is told 96, so this is the scale the daemon itself sees; 1.0 when shcore is missing.
+    /// </summary>
+    private static double GetDpiScale(System.Drawing.Rectangle bounds)
+    {
+        try
+        {
+            var centre = new POINT { X = bounds.Left + bounds.Width / 2, Y = bounds.Top + bounds.Height / 2 };
+            IntPtr monitor = MonitorFromPoint(centre, MONITOR_DEFAULTTONEAREST);
+            if (monitor != IntPtr.Zero && GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0 && dpiX > 0)
+            {
+                return dpiX / 96.0;
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // shcore.dll (Windows 8.1+) is missing: the unscaled value below applies.
+        }
+        return 1.0;
+    }
+
+    private static IReadOnlyList<NetworkInterfaceDescriptor> CaptureNetworkInterfaces()
+    {
+        NetworkInterface[] all;
+        try
+        {
+            all = NetworkInterface.GetAllNetworkInterfaces();
+        }
+        catch
+        {
+            return Array.Empty<NetworkInterfaceDescriptor>();
+        }
+
+        var result = new List<NetworkInterfaceDescriptor>(all.Length);
+        foreach (var ni in all)
+        {
+            if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+
+            bool hasGateway = false;
+            string subnet = "";
+            try
+            {
+                IPInterfaceProperties props = ni.GetIPProperties();
+                hasGateway = props.GatewayAddresses.Any(g =>
+                    !g.Address.Equals(IPAddress.Any) && !g.Address.Equals(IPAddress.IPv6Any));
+                UnicastIPAddressInformation? v4 = props.UnicastAddresses
+                    .FirstOrDefault(u => u.Address.AddressFamily == AddressFamily.InterNetwork);
+                if (v4 is not null) subnet = FormatSubnet(v4.Address, v4.PrefixLength);
+            }
+            catch (NetworkInformationException)
+            {
+                // Adapter vanished or has no IP stack; it is still listed by name and state.
+            }
+
+            result.Add(new NetworkInterfaceDescriptor(
+                ni.Name,
+                ni.NetworkInterfaceType.ToString(),
+                ni.OperationalStatus.ToString(),
+                hasGateway,
+                subnet));
+        }
+        return result;
+    }
+
+    /// <summary>Network address and prefix, e.g. "192.168.1.0/24"; the host part is not exported.</summary>
+    private static string FormatSubnet(IPAddress address, int prefixLength)
+    {
+        byte[] bytes = address.GetAddressBytes();
+        prefixLength = Math.Clamp(prefixLength, 0, 32);
+        for (int i = 0; i < bytes.Length; i++)
+        {
+            int bitsInByte = Math.Clamp(prefixLength - i * 8, 0, 8);
+            bytes[i] &= (byte)(0xFF << (8 - bitsInByte));
+        }
+        return $"{new IPAddress(bytes)}/{prefixLength}";
+    }
+
+    /// <summary>
+    /// Display adapter names from the registry device class (the same source as the server's GPU
+    /// detection; no WMI). Null when no real adapter is listed, so the server's value is kept.
+    /// </summary>
+    private static PcGpuCapabilities? DetectGpu()
+    {
+        try
+        {
+            using RegistryKey? classKey = Registry.LocalMachine.OpenSubKey(DisplayAdapterClassKey);
+            if (classKey is null) return null;
+
+            var names = new List<string>();
+            foreach (string sub in classKey.GetSubKeyNames())
+            {
+                // Adapter instances are the four-digit subkeys ("0000"); "Properties" is skipped.
+                if (sub.Length != 4 || !int.TryParse(sub, out _)) continue;
+                using RegistryKey? adapter = classKey.OpenSubKey(sub);
+                if (adapter?.GetValue("DriverDesc") is string desc) names.Add(desc);
+            }
+
+            PcGpuCapabilities gpu = GpuCapabilitiesPolicy.Evaluate(names);
+            return string.IsNullOrEmpty(gpu.Name) ? null : gpu;
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            return null;
+        }
+    }
+
+    private const uint MONITOR_DEFAULTTONEAREST = 2;
+    private const int MDT_EFFECTIVE_DPI = 0;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct POINT { public int X; public int Y; }
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr MonitorFromPoint(POINT pt, uint dwFlags);
+
+    [DllImport("shcore.dll")]
+    private static extern int GetDpiForMonitor(IntPtr hmonitor, int dpiType, out uint dpiX, out uint dpiY);
+}
