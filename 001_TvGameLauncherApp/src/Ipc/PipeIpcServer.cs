@@ -14,6 +14,11 @@ namespace TvGameLauncher.App.Ipc;
 public sealed class PipeIpcServer : IDisposable
 {
     private static readonly UTF8Encoding Utf8NoBom = new(false);
+    /// <summary>
+    /// Pipe instances kept listening at once, so a client arriving while another has just been
+    /// accepted finds a free instance instead of waiting for the next one to be created.
+    /// </summary>
+    private const int ListeningInstances = 4;
     /// <summary>Time a connected client has to send its request line.</summary>
     private static readonly TimeSpan RequestReadTimeout = TimeSpan.FromSeconds(5);
     /// <summary>Time the server waits for the client to read the reply and hang up.</summary>
@@ -22,7 +27,7 @@ public sealed class PipeIpcServer : IDisposable
     private readonly Func<string[], Task<CommandResult>> _handler;
     private readonly ILauncherLogger _log;
     private readonly CancellationTokenSource _cts = new();
-    private Task? _acceptLoop;
+    private Task[]? _acceptLoops;
     private int _disposed;
 
     public PipeIpcServer(Func<string[], Task<CommandResult>> handler, ILauncherLogger log)
@@ -35,9 +40,11 @@ public sealed class PipeIpcServer : IDisposable
     public void Start()
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
-        if (_acceptLoop is not null) throw new InvalidOperationException("The IPC server is already started.");
+        if (_acceptLoops is not null) throw new InvalidOperationException("The IPC server is already started.");
 
-        _acceptLoop = Task.Run(() => AcceptLoopAsync(_cts.Token));
+        _acceptLoops = Enumerable.Range(0, ListeningInstances)
+            .Select(_ => Task.Run(() => AcceptLoopAsync(_cts.Token)))
+            .ToArray();
         _log.Log("ipc", $"Listening on named pipe '{PipeIpcConstants.PipeName}'");
     }
 
@@ -169,9 +176,10 @@ public sealed class PipeIpcServer : IDisposable
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
 
         _cts.Cancel();
-        // Cancelling WaitForConnectionAsync ends the loop promptly; the bounded wait keeps a stuck
-        // pipe call from holding up daemon shutdown.
-        try { _acceptLoop?.Wait(TimeSpan.FromSeconds(2)); }
+        // Cancelling WaitForConnectionAsync ends the loops promptly; the bounded wait keeps a
+        // stuck pipe call from holding up daemon shutdown.
+        if (_acceptLoops is null) return;
+        try { Task.WaitAll(_acceptLoops, TimeSpan.FromSeconds(2)); }
         catch (AggregateException ex)
         {
             _log.Log("ipc", "WARN: IPC accept loop ended with an error: " + ex.InnerException?.Message);

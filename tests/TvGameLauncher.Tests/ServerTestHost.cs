@@ -1,0 +1,135 @@
+using System.Collections.Concurrent;
+using TvGameLauncher.Core.Abstractions;
+using TvGameLauncher.Core.Library;
+using TvGameLauncher.Core.Models;
+using TvGameLauncher.Core.Services;
+using TvGameLauncher.Server;
+
+namespace TvGameLauncher.Tests;
+
+/// <summary>
+/// A real ConsoleHttpServer on 127.0.0.1 with a free port, built from the real Core classes over a
+/// temporary data folder. Only the Windows-facing ports are stand-ins: a PC with no windows, no
+/// running processes, no virtual display, no overlay and an empty catalog.
+/// </summary>
+public sealed class ServerTestHost : IDisposable
+{
+    public string DataDir { get; } = Directory.CreateTempSubdirectory("tvgl-srv-").FullName;
+    public ConsoleConfigStore ConfigStore { get; }
+    public PairingManager Pairing { get; }
+    public GamepadNavigationHub GamepadHub { get; } = new();
+    public ConsoleHttpServer Server { get; }
+    public HttpClient Http { get; }
+
+    public ServerTestHost(bool loopbackOnly = true)
+    {
+        var clock = new UtcTestClock();
+        var log = new ListLog();
+        var tracker = new ConsoleStateTracker(clock);
+        ConfigStore = new ConsoleConfigStore(Path.Combine(DataDir, "config.json"), Array.Empty<string>());
+        Pairing = new PairingManager(ConfigStore, clock);
+        var catalog = new EmptyCatalog();
+        var coordinator = new SessionCoordinator(new NoWindows(), new NoProcesses(), new NoDisplay(), new NoOverlay(),
+            new NoHa(), catalog, clock, log, stateTracker: tracker);
+        Server = new ConsoleHttpServer(coordinator, tracker, new MoonlightSettingsStore(Path.Combine(DataDir, "moonlight_settings.json"), clock),
+            catalog, log, DataDir, haGamesDir: DataDir, port: 0, loopbackOnly: loopbackOnly, configStore: ConfigStore,
+            pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses());
+        Server.Start();
+        Http = new HttpClient { BaseAddress = Server.BaseAddress ?? throw new InvalidOperationException("server did not start") };
+    }
+
+    public void Dispose()
+    {
+        Http.Dispose();
+        Server.Dispose();
+        Directory.Delete(DataDir, recursive: true);
+    }
+
+    sealed class UtcTestClock : IClock
+    {
+        public DateTime UtcNow => DateTime.UtcNow;
+        public Task DelayAsync(TimeSpan delay, CancellationToken ct = default) => Task.Delay(delay, ct);
+    }
+
+    sealed class ListLog : ILauncherLogger
+    {
+        public ConcurrentQueue<string> Lines { get; } = new();
+        public void Log(string component, string message) => Lines.Enqueue($"[{component}] {message}");
+    }
+
+    sealed class NoHa : IHaNotifier
+    {
+        public Task SendEventAsync(IDictionary<string, object?> payload, string? launchId = null, CancellationToken ct = default) => Task.CompletedTask;
+    }
+
+    sealed class NoDisplay : IDisplaySystem
+    {
+        public string SwitchPrimary(bool toVdd, uint targetWidth = 2560, uint targetHeight = 1440, bool dryRun = false) => "NOT_FOUND";
+    }
+
+    sealed class EmptyCatalog : ICatalogRepository
+    {
+        public GameEntry? ResolveGame(string query) => null;
+        public int GetCachedGameCount() => 0;
+        public Resolution GetTargetVddResolution() => Resolution.Default;
+        public string ReadCurrentLaunchId() => "";
+        public void SaveActiveSessionSnapshot(ActiveSession? session) { }
+        public bool TryLoadStaleSessionSnapshot(out StaleSessionSnapshot? snapshot) { snapshot = null; return false; }
+        public void RecordGameLaunched(string gameId, DateTime playedAtUtc) { }
+    }
+
+    sealed class NoProcesses : IProcessSystem
+    {
+        public ProcessSummary? GetProcessById(int pid) => null;
+        public IReadOnlyList<ProcessSummary> GetProcessesByName(string processName) => [];
+        public IReadOnlyList<ProcessSummary> GetAllProcesses() => [];
+        public bool IsProcessAlive(int pid) => false;
+        public ProcessSummary? StartExecutable(string filePath, string? arguments = null, string? workingDirectory = null) => null;
+        public void StartUri(string uri) { }
+        public string? FindSteamExecutable() => null;
+        public Task<bool> CloseGracefullyOrKillAsync(int pid, string processName, int gracefulWaitMs = 1500, CancellationToken ct = default) => Task.FromResult(false);
+        public Task<int> RunSyncScriptAsync(CancellationToken ct = default) => Task.FromResult(1);
+        public bool IsXboxGameBarGuideEnabled() => false;
+    }
+
+    sealed class NoOverlay : IOverlaySystem
+    {
+        public event EventHandler? StopHotkeyPressed { add { } remove { } }
+        public event EventHandler? BackdropCancelRequested { add { } remove { } }
+        public event EventHandler? RevealOAuthBrowserRequested { add { } remove { } }
+        public long ShowLauncherBackdrop(string gameId, string gameName, string? backdropUrl, string label, BackdropMode mode) => 0;
+        public void HideLauncherBackdrop() { }
+        public void TransitionBackdropToPassive() { }
+        public void ShowTvBanner(string text) { }
+        public void HideTvBanner() { }
+        public void ShowStreamOverlayGuard(bool bigPicturePending, Action? onOpenSteamSettings, Action? onSwitchShortcut, Action? onDismissHint) { }
+        public void HideStreamOverlayGuard() { }
+        public void SetOAuthBrowserPrompt(string? browserName) { }
+    }
+
+    sealed class NoWindows : IWindowSystem
+    {
+        public void EnableDpiAwareness() { }
+        public ScreenBounds GetPrimaryScreenBounds() => new(0, 0, 1920, 1080);
+        public IReadOnlyList<VisibleWindowInfo> GetLargeVisibleWindows(int minWidth, int minHeight) => [];
+        public IReadOnlyList<VisibleWindowInfo> GetLauncherWindows(IReadOnlyCollection<string> targetProcessNames) => [];
+        public VisibleWindowInfo? GetForegroundWindowInfo() => null;
+        public bool IsWindowAtLeast(long handle, int minWidth, int minHeight) => false;
+        public bool HasWindowCaption(long handle) => false;
+        public bool IsCaptureProtected(long handle) => false;
+        public bool IsWindowOnPrimaryMonitor(long handle) => false;
+        public bool IsFullscreenOnAnyMonitor(long handle) => false;
+        public bool IsFixedSizeDialog(long handle) => false;
+        public void SendAltEnter(long handle) { }
+        public bool MakeBorderlessFullscreen(long handle) => false;
+        public bool CenterWindowOnPrimaryMonitor(long handle) => false;
+        public bool CenterWindowOnPrimaryMonitor(long handle, double widthFraction, double heightFraction) => false;
+        public bool CenterWindowOnPhysicalMonitor(long handle) => false;
+        public bool MoveWindowOffPrimaryMonitor(long handle) => false;
+        public bool BringToForeground(long handle) => false;
+        public IReadOnlyList<string> MinimizeOtherWindowsOnPrimaryMonitor(long excludeHandle, int excludePid, IReadOnlySet<long>? onlyHandles = null, bool demoteToolWindows = false) => [];
+        public bool PlaceBackdropBehind(long backdropHandle, long targetHandle) => false;
+        public void HidePrimaryTaskbar() { }
+        public void ShowPrimaryTaskbar() { }
+    }
+}
