@@ -36,7 +36,7 @@ public sealed class PipeIpcServer : IDisposable
         _log = log;
     }
 
-    /// <summary>Starts accepting connections on a background task until the server is disposed.</summary>
+    /// <summary>Starts accepting connections on background tasks until the server is disposed.</summary>
     public void Start()
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
