@@ -230,7 +230,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
     private void MapRoutes(WebApplication app)
     {
         app.MapGet("/api/health", () => Results.Ok(new { ok = true, server = "pc-console-launcher", version = ServerVersion, port = _port }));
-        app.MapGet("/api/info", () => Results.Ok(new { ok = true, serverName = Environment.MachineName, version = ServerVersion, port = _port, baseUrl = $"http://<THIS_PC_IP>:{_port}" }));
+        app.MapGet("/api/info", () => Results.Ok(new { ok = true, serverName = Environment.MachineName, version = ServerVersion, port = _port, baseUrl = BoundUrls.FirstOrDefault(u => !u.Contains("127.0.0.1")) ?? $"http://127.0.0.1:{_port}" }));
 
         // ---------------------------------------------------------------
         // Moonlight client pairing. The admin list/approve/reject/start routes and
