@@ -334,7 +334,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
                 ctx.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
                 return;
             }
-            // ?role=stream|overlay subscribes to the in-stream channels; anything else is the TV UI.
+            // ?role=stream subscribes to the in-stream channel; anything else is the TV UI.
             var role = Enum.TryParse<GamepadStreamRole>(ctx.Request.Query["role"], ignoreCase: true, out var parsed)
                 ? parsed
                 : GamepadStreamRole.TvUi;
