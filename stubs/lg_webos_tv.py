@@ -137,7 +137,7 @@ def handshake(conn):
     data = b""
     while b"\r\n\r\n" not in data:
         chunk = conn.recv(4096)
-        if not chunk:
+        if not chunk or not data and not chunk[:1].isalpha():  # e.g. a TLS hello on this plain port
             return False
         data += chunk
     headers = {}
