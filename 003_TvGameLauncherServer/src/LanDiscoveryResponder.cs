@@ -95,14 +95,14 @@ public sealed class LanDiscoveryResponder : IDisposable
                 }
 
                 // Read per request so a renamed server or changed port is announced without
-                // restarting the responder.
+                // restarting the responder. TV_LAUNCHER_PORT overrides the HTTP port as in Program.
                 var cfg = _configStore.Current;
 
                 var announcement = new
                 {
                     type = AnnounceType,
                     server_name = cfg.ServerName,
-                    port = cfg.Port,
+                    port = int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out var envPort) && envPort > 0 ? envPort : cfg.Port,
                     sunshine_host_uuid = cfg.SunshineHostUuid,
                     sunshine_app_id = cfg.SunshineAppId,
                     server_version = _serverVersion
