@@ -29,7 +29,6 @@ public enum PairingRequestStatus
 {
     Pending,
     Approved,
-    Completed,
     Rejected,
     Expired,
     NotFound,

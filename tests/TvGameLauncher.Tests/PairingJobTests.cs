@@ -1,0 +1,180 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using TvGameLauncher.Core.Abstractions;
+using TvGameLauncher.Core.Services;
+using TvGameLauncher.Server;
+using Xunit;
+
+namespace TvGameLauncher.Tests;
+
+/// <summary>Issue 7: pairing a TV by PIN and Moonlight with the streaming host (request → approve → poll is in ServerJobTests).</summary>
+public sealed class PairingJobTests : IDisposable
+{
+    private readonly ServerTestHost _host = new();
+    private HttpClient Http => _host.Http;
+
+    public void Dispose() => _host.Dispose();
+
+    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");
+        return JsonDocument.Parse(body).RootElement;
+    }
+
+    private Task<HttpResponseMessage> Complete(string pin) =>
+        Http.PostAsJsonAsync("/api/pair/complete", new { pin, client_name = "Bedroom TV" });
+
+    private static string Error(JsonElement e) => e.GetProperty("error").GetString()!;
+
+    [Fact]
+    public async Task Pairing_by_pin_gives_the_tv_its_client_id_host_and_token()
+    {
+        var started = await Json(await Http.PostAsync("/api/pair/start", null));
+        var pin = started.GetProperty("pin").GetString()!;
+        Assert.Matches("^[0-9]{6}$", pin);
+
+        var paired = await Json(await Complete(pin));
+        var clientId = paired.GetProperty("clientId").GetString();
+        Assert.Equal("Bedroom TV", paired.GetProperty("clientName").GetString());
+        Assert.Equal(881448767, paired.GetProperty("appId").GetInt32());
+        Assert.False(string.IsNullOrEmpty(paired.GetProperty("streamingPairToken").GetString()));
+        Assert.Contains(_host.ConfigStore.Current.PairedClients, c => c.ClientId == clientId);
+
+        Assert.Equal(0, (await Json(await Http.DeleteAsync($"/api/clients/{clientId}"))).GetProperty("remaining").GetInt32());
+        await Json(await Http.PostAsync($"/api/pair/unpair?client_id={clientId}", null), HttpStatusCode.NotFound);
+    }
+
+    [Fact]
+    public async Task Pin_is_refused_when_wrong_expired_or_guessed_too_often()
+    {
+        Assert.Equal("no_active_pairing", Error(await Json(await Complete("123456"), HttpStatusCode.Unauthorized)));
+
+        var pin = _host.Pairing.StartPairing().Pin;
+        var wrong = pin == "000000" ? "000001" : "000000";
+        for (var i = 1; i < PairingManager.MaxFailedAttempts; i++)
+            Assert.Equal("invalid_pin", Error(await Json(await Complete(wrong), HttpStatusCode.Unauthorized)));
+        Assert.Equal("too_many_attempts", Error(await Json(await Complete(wrong), HttpStatusCode.Unauthorized)));
+        Assert.Equal("no_active_pairing", Error(await Json(await Complete(pin), HttpStatusCode.Unauthorized)));
+
+        pin = _host.Pairing.StartPairing(TimeSpan.FromMilliseconds(1)).Pin;
+        await Task.Delay(20);
+        Assert.Equal("pin_expired", Error(await Json(await Complete(pin), HttpStatusCode.Unauthorized)));
+        Assert.Empty(_host.ConfigStore.Current.PairedClients);
+    }
+
+    [Fact]
+    public async Task Pending_requests_are_capped_and_the_polled_token_is_given_once()
+    {
+        var ids = new List<string>();
+        for (var i = 0; i < PairingManager.MaxPendingRequests; i++)
+            ids.Add((await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = $"TV {i}" }))).GetProperty("requestId").GetString()!);
+        var refused = await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV 5" }), (HttpStatusCode)429);
+        Assert.Equal("too_many_pending_requests", Error(refused));
+
+        await Json(await Http.PostAsync($"/api/pair/requests/{ids[0]}/approve", null));
+        Assert.NotEqual("", (await Json(await Http.GetAsync($"/api/pair/status?id={ids[0]}"))).GetProperty("pair_token").GetString());
+        Assert.Equal("", (await Json(await Http.GetAsync($"/api/pair/request/{ids[0]}"))).GetProperty("pair_token").GetString());
+        await Json(await Http.PostAsync($"/api/pair/requests/{ids[0]}/approve", null), HttpStatusCode.Conflict);
+        await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV 5" }));
+    }
+
+    [Fact]
+    public async Task Streaming_pair_token_approves_the_moonlight_pin_on_apollo_once()
+    {
+        await using var apollo = await ApolloDouble.StartAsync();
+        Directory.CreateDirectory(Path.Combine(_host.DataDir, "apollo"));
+        File.WriteAllText(Path.Combine(_host.DataDir, "apollo", ApolloLocalPinApprover.CredsFileName), """{"username":"pcconsole","password":"s3cret"}""");
+        typeof(ConsoleHttpServer).GetField("_pinApprover", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(_host.Server, new ApolloLocalPinApprover(_host.DataDir, _host.DataDir, new NoLog(), apollo.Url));
+        var clientId = _host.Pairing.CompletePairing(_host.Pairing.StartPairing().Pin, "Bedroom TV").Client!.ClientId;
+
+        var issued = await Json(await Http.PostAsJsonAsync("/api/streaming/pair-token", new { client_id = clientId }));
+        var token = issued.GetProperty("token").GetString();
+        await Json(await Http.PostAsJsonAsync("/api/pair/streaming", new { pair_token = token, pin = "12", client_name = "Bedroom TV" }), HttpStatusCode.BadRequest);
+        await Json(await Http.PostAsJsonAsync("/api/pair/streaming", new { pair_token = token, pin = "4321", client_name = "Bedroom TV" }));
+
+        var client = Assert.Single(apollo.Clients);
+        Assert.Equal(("Bedroom TV", "4321"), (client.Name, client.Pin));
+        Assert.Equal(ApolloLocalPinApprover.ApolloAllClientPermissions, client.Perm & ApolloLocalPinApprover.ApolloAllClientPermissions);
+
+        var reused = await Json(await Http.PostAsJsonAsync("/api/pair/streaming", new { pair_token = token, pin = "4321" }), HttpStatusCode.Unauthorized);
+        Assert.Equal("invalid_pair_token", Error(reused));
+        Assert.Equal("client_not_paired", Error(await Json(await Http.PostAsJsonAsync("/api/streaming/pair-token", new { client_id = "nobody" }), HttpStatusCode.Unauthorized)));
+        Assert.Single(apollo.Clients);
+    }
+
+    private sealed class NoLog : ILauncherLogger
+    {
+        public void Log(string component, string message) { }
+    }
+
+    /// <summary>Apollo's web API as the approver uses it: cookie login, clients list, pin, clients/update.</summary>
+    private sealed class ApolloDouble : IAsyncDisposable
+    {
+        public sealed record Client(string Uuid, string Name, string Pin, int Perm);
+        private readonly WebApplication _app;
+        private readonly string _session = Guid.NewGuid().ToString("N");
+        public List<Client> Clients { get; } = new();
+        public string Url => _app.Urls.First();
+
+        private ApolloDouble(WebApplication app) => _app = app;
+
+        public static async Task<ApolloDouble> StartAsync()
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            var double_ = new ApolloDouble(builder.Build());
+            double_.Map();
+            await double_._app.StartAsync();
+            return double_;
+        }
+
+        private void Map()
+        {
+            _app.MapPost("/api/login", async (HttpContext ctx) =>
+            {
+                var creds = await ctx.Request.ReadFromJsonAsync<JsonElement>();
+                if (creds.GetProperty("username").GetString() != "pcconsole" || creds.GetProperty("password").GetString() != "s3cret")
+                    return Results.Unauthorized();
+                ctx.Response.Cookies.Append("auth", _session);
+                return Results.Ok(new { status = true });
+            });
+            _app.Use(async (ctx, next) =>
+            {
+                if (ctx.Request.Path != "/api/login" && ctx.Request.Cookies["auth"] != _session) ctx.Response.StatusCode = 401;
+                else await next();
+            });
+            _app.MapGet("/api/clients/list", () =>
+            {
+                lock (Clients) return Results.Ok(new { status = true, named_certs = Clients.Select(c => new { uuid = c.Uuid, name = c.Name, perm = c.Perm }).ToArray() });
+            });
+            _app.MapPost("/api/pin", async (HttpContext ctx) =>
+            {
+                var body = await ctx.Request.ReadFromJsonAsync<JsonElement>();
+                lock (Clients) Clients.Add(new Client(Guid.NewGuid().ToString(), body.GetProperty("name").GetString()!, body.GetProperty("pin").GetString()!, 0));
+                return Results.Ok(new { status = true });
+            });
+            _app.MapPost("/api/clients/update", async (HttpContext ctx) =>
+            {
+                var body = await ctx.Request.ReadFromJsonAsync<JsonElement>();
+                lock (Clients)
+                {
+                    var i = Clients.FindIndex(c => c.Uuid == body.GetProperty("uuid").GetString());
+                    if (i < 0) return Results.Ok(new { status = false });
+                    Clients[i] = Clients[i] with { Perm = body.GetProperty("perm").GetInt32() };
+                }
+                return Results.Ok(new { status = true });
+            });
+        }
+
+        public ValueTask DisposeAsync() => _app.DisposeAsync();
+    }
+}
