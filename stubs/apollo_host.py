@@ -89,6 +89,17 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def read_body(self):
+        # .NET's PostAsJsonAsync sends the body chunked, without a Content-Length.
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        raw = b""
+        while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+            raw += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return raw
+
     def do_GET(self):
         self.route("GET")
 
@@ -100,8 +111,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
         q = {k: v[0] for k, v in urllib.parse.parse_qs(url.query).items()}
         face = self.server.face
         if face == "web":
-            length = int(self.headers.get("Content-Length") or 0)
-            body = json.loads(self.rfile.read(length) or b"{}") if length else {}
+            raw = self.read_body()
+            body = json.loads(raw) if raw.strip() else {}
             status, out, headers = web_api(method, url.path, body, self.headers.get("Cookie", ""))
             self.reply(status, json.dumps(out), "application/json", headers)
         else:
