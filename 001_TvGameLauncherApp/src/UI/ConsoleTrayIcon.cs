@@ -111,7 +111,7 @@ public sealed class ConsoleTrayIcon : IDisposable
 
     private string BuildStatusLine(ConsoleStatusSnapshot snapshot, string language)
     {
-        // Idle and sync keys have no localized text, so the raw key is shown for them.
+        // Keys with no localized text (idle) show the raw key.
         string text = ConsoleLocalization.GetStatusText(snapshot.Status, language);
         if (string.IsNullOrEmpty(text)) text = snapshot.Status;
         if (!string.IsNullOrWhiteSpace(snapshot.GameName)) text += " (" + snapshot.GameName + ")";

@@ -60,6 +60,9 @@ public static class ConsoleLocalization
             "game_ready" or "ready" => pl ? "Gra gotowa — otwieranie obrazu..." : "Game ready — opening stream...",
             "stopping" => pl ? "Zamykanie sesji..." : "Closing session...",
             "syncing_library" => pl ? "Synchronizacja biblioteki..." : "Syncing library...",
+            "sync_done" => pl ? "Biblioteka zsynchronizowana." : "Library synced.",
+            "sync_error" => pl ? "Synchronizacja biblioteki nie powiodla sie." : "Library sync failed.",
+            "sync_error_playnite_running" => pl ? "Zamknij Playnite i sprobuj ponownie." : "Close Playnite and try again.",
             "error_pc_offline" => pl ? "Komputer nie odpowiada (sprawdz zasilanie)." : "PC is not responding (check power).",
             _ => string.Empty,
         };

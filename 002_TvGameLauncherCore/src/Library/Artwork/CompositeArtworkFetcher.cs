@@ -49,7 +49,7 @@ public sealed class CompositeArtworkFetcher : IArtworkFetcher
                 if (stillNeedBg && !string.IsNullOrWhiteSpace(result.BgUrl))
                     resolvedBg = result.BgUrl;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }

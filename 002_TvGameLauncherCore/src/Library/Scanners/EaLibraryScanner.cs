@@ -130,7 +130,7 @@ public sealed partial class EaLibraryScanner : ILibraryScanner
             // becomes "ea-mass-effect-le", and the game gets no launch URI.
             var id = !string.IsNullOrWhiteSpace(parsed.contentId)
                 ? "ea-" + parsed.contentId
-                : "ea-" + Slugify(name);
+                : "ea-" + LibraryScannerHelpers.SlugifyOrHash(name);
             if (!seenIds.Add(id)) continue;
 
             var launchUri = !string.IsNullOrWhiteSpace(parsed.contentId)
@@ -247,10 +247,4 @@ public sealed partial class EaLibraryScanner : ILibraryScanner
         if (string.IsNullOrWhiteSpace(raw)) return "";
         return raw.Replace("\r", " ").Replace("\n", " ").Trim();
     }
-
-    private static string Slugify(string name) =>
-        NonAlnumRegex().Replace(name.ToLowerInvariant(), "-").Trim('-');
-
-    [GeneratedRegex(@"[^a-z0-9]+", RegexOptions.Compiled)]
-    private static partial Regex NonAlnumRegex();
 }
