@@ -139,7 +139,8 @@ public sealed partial class ConsoleHttpServer : IDisposable
             await Task.Delay(250);
             try
             {
-                await _pcPower.ExecuteAsync(action);
+                if (!await _pcPower.ExecuteAsync(action))
+                    _log.Log("power", $"PC {action} was not carried out (refused by the OS or already in flight).");
             }
             catch (Exception ex)
             {

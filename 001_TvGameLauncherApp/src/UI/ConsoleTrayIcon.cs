@@ -97,12 +97,13 @@ public sealed class ConsoleTrayIcon : IDisposable
         string language = ResolveLanguage();
         _strings = ConsoleLocalization.GetTrayStrings(language);
         string status = BuildStatusLine(_tracker.Snapshot, language);
-        _statusItem.Text = status;
+        _statusItem.Text = status.Replace("&", "&&");
         _openItem.Text = _strings.OpenDashboard;
         _pairItem.Text = _strings.PairTv;
         _syncItem.Text = _strings.SyncLibrary;
         _exportItem.Text = _strings.ExportDiagnostics;
-        _resetItem.Text = _strings.ForceReset;
+        // A single '&' in a menu text marks a mnemonic; "&&" shows the character.
+        _resetItem.Text = _strings.ForceReset.Replace("&", "&&");
         _exitItem.Text = _strings.Exit;
         // NotifyIcon.Text is limited to 127 characters.
         string tip = "PC Console · " + status;
