@@ -9,7 +9,7 @@ using TvGameLauncher.Core.Services;
 using TvGameLauncher.Server;
 using Xunit;
 
-namespace TvGameLauncher.Tests;
+namespace TvGameLauncher.Tests.SessionJobs;
 
 /// <summary>
 /// The session stack as Program joins it (coordinator, state tracker, config and settings stores,

@@ -3,7 +3,7 @@ using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Services;
 using Xunit;
 
-namespace TvGameLauncher.Tests;
+namespace TvGameLauncher.Tests.SessionJobs;
 
 /// <summary>The PC's render endpoints: a default device, mute states and default-device changes.</summary>
 sealed class TestSpeakers : IPcAudioEndpointSystem
