@@ -171,8 +171,8 @@ internal static class Program
         var configStore = new ConsoleConfigStore(Path.Combine(dataDir, "config.json"));
         ConsoleConfig cfg = configStore.Current;
 
-        // Home Assistant integration: when enabled, the Moonlight settings are mirrored
-        // into the configured HA games directory.
+        // Home Assistant integration: when enabled, the HA games directory holds the game assets
+        // and a moonlight_settings.json that is read while the local settings file is missing.
         string haGamesDir = (cfg.Integrations?.HomeAssistant?.Enabled == true && !string.IsNullOrWhiteSpace(cfg.HaGamesDir))
             ? cfg.HaGamesDir : "";
         // Empty when the integration is disabled, because haGamesDir is then "".
@@ -180,8 +180,8 @@ internal static class Program
 
         var tracker = new ConsoleStateTracker(clock);
         var pairingManager = new PairingManager(configStore, clock);
-        // The mirror path is passed only when an HA games directory is configured; otherwise
-        // settings are stored locally only.
+        // The HA copy is passed as the fallback read path only when an HA games directory is
+        // configured; settings are always written locally.
         var settingsStore = new MoonlightSettingsStore(Path.Combine(dataDir, "moonlight_settings.json"), clock, haGamesDir is { Length: > 0 } ? Path.Combine(haGamesDir, "moonlight_settings.json") : null);
         var windowSystem = new Win32WindowSystem(logger);
         var processSystem = new WindowsProcessSystem(appDir, logger);
