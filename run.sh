@@ -52,6 +52,20 @@ REG
         rm -f "$reg"
         touch "$WINEPREFIX/.fonts-registered"
     fi
+    # TV_LAUNCHER_WINE_DESKTOP=WxH (e.g. 1920x1080) runs the prefix in a Wine virtual desktop: Wine
+    # then stacks the windows in their Win32 order and shows a taskbar, as Windows does. Bare Xvfb
+    # has no window manager, so there the window mapped last stays on top whatever that order is.
+    local want="${TV_LAUNCHER_WINE_DESKTOP:-}" marker="$WINEPREFIX/.wine-desktop"
+    if [ "$want" != "$(cat "$marker" 2>/dev/null || true)" ]; then
+        if [ -n "$want" ]; then
+            wine reg add 'HKCU\Software\Wine\Explorer\Desktops' /v Default /d "$want" /f >/dev/null 2>&1
+            wine reg add 'HKCU\Software\Wine\Explorer' /v Desktop /d Default /f >/dev/null 2>&1
+        else
+            wine reg delete 'HKCU\Software\Wine\Explorer' /v Desktop /f >/dev/null 2>&1 || true
+        fi
+        wineserver -w
+        echo "$want" > "$marker"
+    fi
     if [ -z "${DISPLAY:-}" ]; then
         export DISPLAY=:99
         if [ ! -e /tmp/.X11-unix/X99 ]; then

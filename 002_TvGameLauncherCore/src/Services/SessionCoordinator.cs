@@ -1022,7 +1022,7 @@ public sealed class SessionCoordinator : IDisposable
         {
             ["event"] = "session_stopped",
             ["reason"] = reason
-        });
+        }, toStop?.LaunchId);
 
         return new CommandResult(0, "Session stopped");
     }

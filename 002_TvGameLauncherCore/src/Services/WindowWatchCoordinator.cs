@@ -357,7 +357,7 @@ public sealed class WindowWatchCoordinator
         }
 
         if (ctx.Detected != null)
-            return await FinalizeDetectedGameAsync(game, ctx, ct);
+            return await FinalizeDetectedGameAsync(game, ctx, onOverlayReady, ct);
 
         // Timed out waiting for the game main window. Do NOT hide the backdrop or tear down the session.
         // External launchers (EA app, Ubisoft, etc.) may still be open and relaunch the game
@@ -968,10 +968,12 @@ public sealed class WindowWatchCoordinator
     }
 
     private async Task<WindowWatchResult> FinalizeDetectedGameAsync(
-        GameEntry game, WatchContext ctx, CancellationToken ct)
+        GameEntry game, WatchContext ctx, Action? onOverlayReady, CancellationToken ct)
     {
         // This is only called after the loop broke with Detected set, so it is non-null here.
         var detected = ctx.Detected!;
+        // The game window itself is detected: the caller's game_ready step runs here as well.
+        onOverlayReady?.Invoke();
 
         // The starting notification is sent here only if no early candidate already triggered it.
         if (!ctx.History.StartingNotified && !ctx.NoNotify)
