@@ -86,6 +86,14 @@ public sealed class LaunchSessionTests
         Assert.EndsWith(":api_stop", await pc.NextStopAsync());
         Assert.Equal(3, pc.HaEvents.Count(e => e.StartsWith("session_stopped")));
 
+        // Holding B on the backdrop cancels a launch that is still waiting for its window.
+        pc.WindowNeverShows = true;
+        var waiting = coordinator.ExecuteAsync(CommandParser.Parse(["standin-1"]));
+        while (coordinator.CurrentSession?.Pid != GamePid) await Task.Delay(20);
+        pc.RaiseBackdropCancel();
+        Assert.EndsWith(":backdrop_cancel", await pc.NextStopAsync());
+        Assert.Equal(new CommandResult(0, "Launch cancelled"), await waiting);
+
         Assert.Equal(new CommandResult(2, "Game not found: Nope"), await coordinator.ExecuteAsync(CommandParser.Parse(["Nope"])));
     }
 
@@ -179,6 +187,7 @@ public sealed class LaunchSessionTests
         public readonly ConcurrentQueue<string> HaEvents = new();
         public readonly List<string> Calls = new();
         public StaleSessionSnapshot? Stale;
+        public bool WindowNeverShows;
         readonly SemaphoreSlim _stops = new(0);
         bool _running;
         DateTime _windowAt;
@@ -193,7 +202,7 @@ public sealed class LaunchSessionTests
             return HaEvents.Last();
         }
 
-        bool WindowShown => _running && DateTime.UtcNow >= _windowAt;
+        bool WindowShown => _running && !WindowNeverShows && DateTime.UtcNow >= _windowAt;
         VisibleWindowInfo GameWindow => new(GameHwnd, GamePid, "StandIn", "Stand-in Game", 1920, 1080, false,
             HasCaption: false, IsFixedSizeDialog: false, IsOnPrimaryMonitor: true, IsFullscreenOnAnyMonitor: true);
         ProcessSummary GameProcess => new(GamePid, "StandIn", WindowShown ? "Stand-in Game" : "", WindowShown ? GameHwnd : 0, Game.LaunchExe!.Path!);
