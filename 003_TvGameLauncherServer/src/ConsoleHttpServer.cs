@@ -388,7 +388,9 @@ public sealed partial class ConsoleHttpServer : IDisposable
             }
 
             var launchId = string.IsNullOrWhiteSpace(req.LaunchId) ? _stateTracker.GenerateLaunchId() : req.LaunchId.Trim();
-            var cmd = new LauncherCommand(CommandKind.LaunchGame, gameId, LaunchId: launchId);
+            // The desktop tile launches "__desktop__", the id TryFastResume above already resumes.
+            var kind = string.Equals(gameId, "__desktop__", StringComparison.OrdinalIgnoreCase) ? CommandKind.Desktop : CommandKind.LaunchGame;
+            var cmd = new LauncherCommand(kind, gameId, LaunchId: launchId);
             _log.Log("http", $"POST /api/launch -> '{req.GameName ?? gameId}' ({gameId}, launch_id={launchId})");
             _ = Task.Run(() => RunBackgroundLaunchAsync(cmd, launchId, gameId));
             return Results.Ok(new { ok = true, resumed = false, launch_id = launchId, pair_token = pairToken });

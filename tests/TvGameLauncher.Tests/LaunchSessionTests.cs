@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net.Http.Json;
+using System.Text.Json;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Domain;
 using TvGameLauncher.Core.Models;
@@ -59,6 +61,23 @@ public sealed class LaunchSessionTests
         Assert.Equal("idle", tracker.Snapshot.Status);
         Assert.Null(coordinator.CurrentSession);
         Assert.Equal("snapshot:none", pc.Calls.Last(c => c.StartsWith("snapshot:")));
+    }
+
+    [Fact]
+    public async Task The_desktop_tile_launched_over_http_streams_the_desktop()
+    {
+        using var host = new ServerTestHost();
+        var launch = await host.Http.PostAsJsonAsync("/api/launch", new { game = "__desktop__", launch_id = "L-desk" });
+        Assert.Contains("\"launch_id\":\"L-desk\"", await launch.Content.ReadAsStringAsync());
+
+        JsonElement status = default;
+        for (int i = 0; i < 100; i++, await Task.Delay(30))
+        {
+            status = JsonDocument.Parse(await host.Http.GetStringAsync("/api/status")).RootElement;
+            if (status.GetProperty("status").GetString() == "ready") break;
+        }
+        Assert.Equal(("ready", "__desktop__", "L-desk"),
+            (status.GetProperty("status").GetString(), status.GetProperty("target").GetString(), status.GetProperty("launch_id").GetString()));
     }
 
     [Fact]
