@@ -55,6 +55,7 @@ REG
     # TV_LAUNCHER_WINE_DESKTOP=WxH (e.g. 1920x1080) runs the prefix in a Wine virtual desktop: Wine
     # then stacks the windows in their Win32 order and shows a taskbar, as Windows does. Bare Xvfb
     # has no window manager, so there the window mapped last stays on top whatever that order is.
+    # A change applies when no Wine process of the prefix runs (it waits for them to end).
     local want="${TV_LAUNCHER_WINE_DESKTOP:-}" marker="$WINEPREFIX/.wine-desktop"
     if [ "$want" != "$(cat "$marker" 2>/dev/null || true)" ]; then
         if [ -n "$want" ]; then
