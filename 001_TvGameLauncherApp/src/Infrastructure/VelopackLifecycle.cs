@@ -100,6 +100,9 @@ internal static class VelopackLifecycle
                 if (cfg.DiscoveryPort > 0) discoveryPort = cfg.DiscoveryPort;
             }
             catch { /* Keep defaults */ }
+            // TV_LAUNCHER_PORT wins over config.json, as in the daemon and --setup-system, so the
+            // HTTP rule is looked for under the port it was created with.
+            if (int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0) signalingPort = envPort;
 
             var plan = systemSetup.PlanUninstallCleanup(paths.AppDir, dataDir, signalingPort, discoveryPort);
 
