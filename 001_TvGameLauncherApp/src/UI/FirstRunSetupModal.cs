@@ -554,7 +554,7 @@ public sealed class FirstRunSetupModal : Form
     private void OnPairingRequestResolved(PairingRequestSummary result)
     {
         if (IsDisposed || !IsHandleCreated) return;
-        // A completed pairing advances straight to step 3 without waiting for the poll timer.
+        // An approved pairing advances straight to step 3 without waiting for the poll timer.
         try
         {
             BeginInvoke(new Action(() =>
@@ -562,10 +562,10 @@ public sealed class FirstRunSetupModal : Form
                 // The form can be disposed between queuing this call and its running on the UI
                 // thread, so disposal is checked again here.
                 if (IsDisposed) return;
-                // Only a completed pairing while on step 2 jumps to step 3. Any other resolution,
-                // such as a rejection or a completion seen on another step, just redraws the step
+                // Only an approved pairing while on step 2 jumps to step 3. Any other resolution,
+                // such as a rejection or an approval seen on another step, just redraws the step
                 // 2 cards.
-                if (_step == 2 && result.Status == PairingRequestStatus.Completed)
+                if (_step == 2 && result.Status == PairingRequestStatus.Approved)
                 {
                     _step = 3;
                     ApplyStepVisuals();
