@@ -109,7 +109,7 @@ internal static class Program
         string[] cleanArgs = noSpawn ? args.Where(a => !a.Equals("--no-spawn", StringComparison.OrdinalIgnoreCase)).ToArray() : args;
         LauncherCommand parsed = CommandParser.Parse(cleanArgs);
 
-        if (parsed.Kind == CommandKind.SwitchDisplayFlags)
+        if (parsed.Kind == CommandKind.SwitchDisplay)
         {
             var displaySystem = new CcdDisplaySystem(null);
             string res = displaySystem.SwitchPrimary(parsed.DisplayToVdd, (uint)parsed.DisplayWidth, (uint)parsed.DisplayHeight, parsed.DryRun);
@@ -118,7 +118,7 @@ internal static class Program
             return res.StartsWith("ERR_", StringComparison.OrdinalIgnoreCase) || res.StartsWith("NOT_FOUND", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         }
 
-        if (parsed.Kind == CommandKind.Invalid)
+        if (parsed.Kind == CommandKind.Unknown)
         {
             return 1;
         }

@@ -3,10 +3,8 @@ namespace TvGameLauncher.Core.Models;
 public enum CommandKind
 {
     Unknown,
-    Invalid,
     Status,
     SwitchDisplay,
-    SwitchDisplayFlags,
     Stop,
     Desktop,
     Sync,
