@@ -70,22 +70,15 @@ public sealed class WindowsEnvironmentProbe : IEnvironmentProbe
 
     /// <summary>
     /// Effective DPI of the monitor under the screen's centre as a multiple of 96. A DPI-unaware
-    /// process is told 96, so this is the scale the daemon itself sees; 1.0 when shcore is missing.
+    /// process is told 96, so this is the scale the daemon itself sees; 1.0 when it cannot be read.
     /// </summary>
     private static double GetDpiScale(System.Drawing.Rectangle bounds)
     {
-        try
+        var centre = new POINT { X = bounds.Left + bounds.Width / 2, Y = bounds.Top + bounds.Height / 2 };
+        IntPtr monitor = MonitorFromPoint(centre, MONITOR_DEFAULTTONEAREST);
+        if (monitor != IntPtr.Zero && GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0 && dpiX > 0)
         {
-            var centre = new POINT { X = bounds.Left + bounds.Width / 2, Y = bounds.Top + bounds.Height / 2 };
-            IntPtr monitor = MonitorFromPoint(centre, MONITOR_DEFAULTTONEAREST);
-            if (monitor != IntPtr.Zero && GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0 && dpiX > 0)
-            {
-                return dpiX / 96.0;
-            }
-        }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
-        {
-            // shcore.dll (Windows 8.1+) is missing: the unscaled value below applies.
+            return dpiX / 96.0;
         }
         return 1.0;
     }

@@ -39,9 +39,6 @@ public sealed class PipeIpcServer : IDisposable
     /// <summary>Starts accepting connections on background tasks until the server is disposed.</summary>
     public void Start()
     {
-        ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
-        if (_acceptLoops is not null) throw new InvalidOperationException("The IPC server is already started.");
-
         _acceptLoops = Enumerable.Range(0, ListeningInstances)
             .Select(_ => Task.Run(() => AcceptLoopAsync(_cts.Token)))
             .ToArray();

@@ -52,17 +52,10 @@ public static class XInputGamepadReader
 
             int? batteryPercent = null;
             bool wired = false;
-            try
+            if (XInputGetBatteryInformation(slot, BATTERY_DEVTYPE_GAMEPAD, out XINPUT_BATTERY_INFORMATION battery) == ErrorSuccess)
             {
-                if (XInputGetBatteryInformation(slot, BATTERY_DEVTYPE_GAMEPAD, out XINPUT_BATTERY_INFORMATION battery) == ErrorSuccess)
-                {
-                    wired = battery.BatteryType == BATTERY_TYPE_WIRED;
-                    batteryPercent = BatteryLevelToPercent(battery);
-                }
-            }
-            catch (EntryPointNotFoundException)
-            {
-                // Older XInput without battery reporting: the pad is listed without a level.
+                wired = battery.BatteryType == BATTERY_TYPE_WIRED;
+                batteryPercent = BatteryLevelToPercent(battery);
             }
 
             result.Add(new GamepadControllerInfo(

@@ -130,18 +130,11 @@ internal static class Ps5Theme
     /// </summary>
     public static bool ApplyRoundedCardChrome(Form form, int radius)
     {
-        try
+        int pref = DwmwcpRound;
+        if (DwmSetWindowAttribute(form.Handle, DwmwaWindowCornerPreference, ref pref, sizeof(int)) == 0)
         {
-            int pref = DwmwcpRound;
-            if (DwmSetWindowAttribute(form.Handle, DwmwaWindowCornerPreference, ref pref, sizeof(int)) == 0)
-            {
-                form.Region = null;
-                return true;
-            }
-        }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
-        {
-            // No DWM: fall through to the region.
+            form.Region = null;
+            return true;
         }
 
         using GraphicsPath path = CreateRoundedRectPath(new RectangleF(0, 0, form.Width, form.Height), radius);
