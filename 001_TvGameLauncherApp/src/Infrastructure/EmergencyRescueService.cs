@@ -7,7 +7,8 @@ namespace TvGameLauncher.App.Infrastructure;
 /// Last-resort cleanup when the daemon hangs, crashes or fails to stop a session on exit: puts the
 /// primary display back on the physical monitor, shows the taskbar and restores PC audio. Each
 /// step runs on its own thread with a time limit, so a failing or hung step never keeps the
-/// others from running and the whole rescue stays inside the caller's 4 s kill failsafe.
+/// others from running and the whole rescue (3.5 s at most) stays inside the watchdog's 4 s kill
+/// failsafe.
 /// </summary>
 public sealed class EmergencyRescueService
 {
