@@ -8,12 +8,8 @@ using Xunit;
 namespace TvGameLauncher.Tests;
 
 /// <summary>Job 18: gamepad actions to the TV UI and stream overlay, and the bridge policy's edges and repeats.</summary>
-public sealed class GamepadNavigationTests : IDisposable
+public sealed class GamepadNavigationTests : ServerHostTests
 {
-    private readonly ServerTestHost _host = new();
-
-    public void Dispose() => _host.Dispose();
-
     private static async Task<string> NextData(StreamReader reader)
     {
         string? line;

@@ -67,8 +67,9 @@ public sealed class LaunchSessionTests
     public async Task The_desktop_tile_launched_over_http_streams_the_desktop()
     {
         using var host = new ServerTestHost();
-        var launch = await host.Http.PostAsJsonAsync("/api/launch", new { game = "__desktop__", launch_id = "L-desk" });
-        Assert.Contains("\"launch_id\":\"L-desk\"", await launch.Content.ReadAsStringAsync());
+        var launch = JsonDocument.Parse(await (await host.Http.PostAsJsonAsync("/api/launch", new { game = "__desktop__", launch_id = "L-desk" })).Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(("L-desk", false), (launch.GetProperty("launch_id").GetString(), launch.GetProperty("resumed").GetBoolean()));
+        Assert.False(string.IsNullOrEmpty(launch.GetProperty("pair_token").GetString()));
 
         JsonElement status = default;
         for (int i = 0; i < 100; i++, await Task.Delay(30))

@@ -65,8 +65,6 @@ public sealed class LibrarySyncTests
         public Task DelayAsync(TimeSpan d, CancellationToken ct) => Task.CompletedTask;
     }
 
-    sealed class NoLog : ILauncherLogger { public void Log(string c, string m) { } }
-
     sealed class Ha : IHaNotifier
     {
         public List<IDictionary<string, object?>> Events { get; } = new();
@@ -113,7 +111,7 @@ public sealed class LibrarySyncTests
         .Dir(SteamDir + "\\steamapps\\common\\Portal 2").Dir(SteamDir + "\\steamapps\\common\\TF2");
 
     static NativeLibraryProvider Native(ILibraryEnvironment env, MemCatalog catalog, IArtworkFetcher? fetcher = null, params ILibraryScanner[] scanners) =>
-        new(scanners.Length > 0 ? scanners : [new SteamLibraryScanner()], env, catalog, new Clock(), new NoLog(), fetcher);
+        new(scanners.Length > 0 ? scanners : [new SteamLibraryScanner()], env, catalog, new Clock(), new NullLog(), fetcher);
 
     [Fact]
     public async Task OverridesHideRenameAndAddManualGames()
@@ -262,7 +260,7 @@ public sealed class LibrarySyncTests
         var catalog = new MemCatalog();
         var fetcher = new Fetcher(_ => new ArtworkResult("/api/covers/x.jpg", null));
         var tracker = new ConsoleStateTracker(new Clock());
-        var service = new LibrarySyncService([Native(SteamPc(), catalog, fetcher)], () => "native", () => false, new Ha(), new NoLog(), tracker);
+        var service = new LibrarySyncService([Native(SteamPc(), catalog, fetcher)], () => "native", () => false, new Ha(), new NullLog(), tracker);
 
         var preview = await service.PreviewAsync(null, default);
 
@@ -280,8 +278,8 @@ public sealed class LibrarySyncTests
         var tracker = new ConsoleStateTracker(new Clock());
         var ha = new Ha();
         Task<CommandResult> Sync(int exitCode) => new LibrarySyncService(
-            [new PlayniteLibraryProvider(new ScriptProcesses(() => Task.FromResult(exitCode)), new NullCatalog(), new Clock(), new NoLog())],
-            () => "playnite", () => false, ha, new NoLog(), tracker).SyncAsync(true, false, default);
+            [new PlayniteLibraryProvider(new ScriptProcesses(() => Task.FromResult(exitCode)), new ServerTestHost.EmptyCatalog(), new Clock(), new NullLog())],
+            () => "playnite", () => false, ha, new NullLog(), tracker).SyncAsync(true, false, default);
 
         Assert.Equal(new CommandResult(3, "Sync failed (playnite_running)"), await Sync(2));
         Assert.Equal("sync_error_playnite_running", tracker.Snapshot.Status);
@@ -293,23 +291,12 @@ public sealed class LibrarySyncTests
         Assert.NotEmpty(ConsoleLocalization.GetStatusText(tracker.Snapshot.Status, "pl"));
     }
 
-    sealed class NullCatalog : ICatalogRepository
-    {
-        public GameEntry? ResolveGame(string q) => null;
-        public int GetCachedGameCount() => 0;
-        public Resolution GetTargetVddResolution() => Resolution.Default;
-        public string ReadCurrentLaunchId() => "";
-        public void SaveActiveSessionSnapshot(ActiveSession? s) { }
-        public bool TryLoadStaleSessionSnapshot(out StaleSessionSnapshot? s) { s = null; return false; }
-        public void RecordGameLaunched(string id, DateTime at) { }
-    }
-
     [Fact]
     public async Task ArtworkFailuresStaySoftPerGame()
     {
         var down = new Fetcher(_ => throw new HttpRequestException("Host not found"));
         var cdn = new Fetcher(g => g.Id == "steam-620" ? new ArtworkResult("/api/covers/steam-620.jpg", null) : throw new TaskCanceledException("timeout"));
-        var chain = new CompositeArtworkFetcher([down, cdn], new NoLog());
+        var chain = new CompositeArtworkFetcher([down, cdn], new NullLog());
         var catalog = new MemCatalog();
 
         var result = await Native(SteamPc(), catalog, chain).SyncAsync(new LibrarySyncOptions(), default);

@@ -13,29 +13,12 @@ using Xunit;
 namespace TvGameLauncher.Tests;
 
 /// <summary>Issue 10: network check, LAN discovery, diagnostics export and TV telemetry.</summary>
-public sealed class NetworkCheckAndDiagnosticsTests : IDisposable
+public sealed class NetworkCheckAndDiagnosticsTests : ServerHostTests
 {
-    private readonly ServerTestHost _host = new();
-    private HttpClient Http => _host.Http;
-
-    public void Dispose() => _host.Dispose();
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
-
-    private sealed class NoLog : ILauncherLogger
-    {
-        public void Log(string component, string message) { }
-    }
-
     [Fact]
     public async Task Probe_client_measures_the_probe_server_over_udp()
     {
-        using var server = new UdpNetworkProbeServer(new NoLog(), probePort: 0, loopbackOnly: true);
+        using var server = new UdpNetworkProbeServer(new NullLog(), probePort: 0, loopbackOnly: true);
         server.Start();
         var metrics = await UdpNetworkProbeClient.MeasureAsync(new IPEndPoint(IPAddress.Loopback, server.BoundPort),
             pingCount: 10, pingIntervalMs: 5, burstDurationMs: 300, maxSendRateMbps: 20);
@@ -50,7 +33,7 @@ public sealed class NetworkCheckAndDiagnosticsTests : IDisposable
         var cfg = _host.ConfigStore.Current;
         cfg.ServerName = "Living Room PC";
         _host.ConfigStore.Save(cfg);
-        using var responder = new LanDiscoveryResponder(_host.ConfigStore, new NoLog(), discoveryPort: 0, loopbackOnly: true);
+        using var responder = new LanDiscoveryResponder(_host.ConfigStore, new NullLog(), discoveryPort: 0, loopbackOnly: true);
         responder.Start();
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var target = new IPEndPoint(IPAddress.Loopback, responder.BoundPort);
@@ -77,7 +60,7 @@ public sealed class NetworkCheckAndDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task Network_check_request_is_shown_to_the_tv_until_an_evaluation_arrives()
+    public async Task Network_check_request_is_shown_to_the_tv_until_its_evaluation_is_recorded_and_exported()
     {
         // The TV has not polled yet, so no check can be requested.
         Assert.False((await Json(await Http.PostAsync("/api/network/request-check", null))).GetProperty("ok").GetBoolean());
@@ -85,8 +68,16 @@ public sealed class NetworkCheckAndDiagnosticsTests : IDisposable
         var id = (await Json(await Http.PostAsync("/api/network/request-check", null))).GetProperty("requestId").GetString();
         Assert.Equal(id, (await Json(await Http.GetAsync("/api/status"))).GetProperty("pending_network_check_id").GetString());
 
-        await Http.PostAsJsonAsync("/api/network/evaluate", new { bandwidth_mbps = 90, rtt_ms = 3, jitter_ms = 1, packet_loss_pct = 0 });
+        var record = await Json(await Http.PostAsJsonAsync("/api/network/evaluate",
+            new { bandwidth_mbps = 420.5, rtt_ms = 2.0, jitter_ms = 0.5, packet_loss_pct = 0.0, client_name = "TV" }));
+        Assert.Equal(420.5, record.GetProperty("metrics").GetProperty("bandwidth_mbps").GetDouble());
+        Assert.True(record.GetProperty("recommendation").GetProperty("bitrate_kbps").GetInt32() > 0);
         Assert.Equal(JsonValueKind.Null, (await Json(await Http.GetAsync("/api/status"))).GetProperty("pending_network_check_id").ValueKind);
+        Assert.Equal("TV", (await Json(await Http.GetAsync("/api/network/status"))).GetProperty("lastCheck").GetProperty("client_name").GetString());
+
+        var export = await Http.GetAsync("/api/diagnostics/export");
+        Assert.Equal("attachment", export.Content.Headers.ContentDisposition?.DispositionType);
+        Assert.Contains("420.5", await export.Content.ReadAsStringAsync());
     }
 
     [Fact]

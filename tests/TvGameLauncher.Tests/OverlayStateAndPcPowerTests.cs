@@ -64,11 +64,6 @@ sealed class SessionJobHost : IDisposable
         Dir.Dispose();
     }
 
-    internal sealed class NullLog : ILauncherLogger
-    {
-        public void Log(string component, string message) { }
-    }
-
     sealed class OneGameCatalog : ICatalogRepository
     {
         public GameEntry? ResolveGame(string query) => query == "game"

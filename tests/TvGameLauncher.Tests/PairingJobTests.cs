@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -13,21 +15,9 @@ using Xunit;
 
 namespace TvGameLauncher.Tests;
 
-/// <summary>Issue 7: pairing a TV by PIN and Moonlight with the streaming host (request → approve → poll is in ServerJobTests).</summary>
-public sealed class PairingJobTests : IDisposable
+/// <summary>Issue 7: pairing a TV by request or PIN, and Moonlight with the streaming host.</summary>
+public sealed class PairingJobTests : ServerHostTests
 {
-    private readonly ServerTestHost _host = new();
-    private HttpClient Http => _host.Http;
-
-    public void Dispose() => _host.Dispose();
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
-
     private Task<HttpResponseMessage> Complete(string pin) =>
         Http.PostAsJsonAsync("/api/pair/complete", new { pin, client_name = "Bedroom TV" });
 
@@ -70,19 +60,64 @@ public sealed class PairingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Pending_requests_are_capped_and_the_polled_token_is_given_once()
+    public async Task Pairing_by_request_is_approved_on_the_pc_and_its_token_polled_once()
     {
+        var id = (await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "Living Room TV" }))).GetProperty("requestId").GetString();
+        var pending = await Json(await Http.GetAsync("/api/pair/requests"));
+        Assert.Contains(pending.GetProperty("requests").EnumerateArray(), r => r.GetProperty("id").GetString() == id);
+        Assert.Equal("pending", (await Json(await Http.GetAsync($"/api/pair/request/{id}"))).GetProperty("status").GetString());
+
+        var approved = await Json(await Http.PostAsync($"/api/pair/requests/{id}/approve", null));
+        Assert.Equal("Living Room TV", approved.GetProperty("client_name").GetString());
+
+        var status = await Json(await Http.GetAsync($"/api/pair/status?id={id}"));
+        Assert.Equal("approved", status.GetProperty("status").GetString());
+        Assert.False(string.IsNullOrEmpty(status.GetProperty("pair_token").GetString()));
+        Assert.Contains(_host.ConfigStore.Current.PairedClients, c => c.ClientId == status.GetProperty("client_id").GetString());
+        Assert.Equal("", (await Json(await Http.GetAsync($"/api/pair/request/{id}"))).GetProperty("pair_token").GetString());
+        await Json(await Http.PostAsync($"/api/pair/requests/{id}/approve", null), HttpStatusCode.Conflict);
+    }
+
+    [Fact]
+    public async Task Unknown_requests_are_not_found_and_pending_ones_are_capped()
+    {
+        await Json(await Http.PostAsync("/api/pair/requests/nope/approve", null), HttpStatusCode.NotFound);
+        await Json(await Http.PostAsync("/api/pair/requests/nope/reject", null), HttpStatusCode.NotFound);
+        Assert.Equal("not_found", (await Json(await Http.GetAsync("/api/pair/status?id=nope"), HttpStatusCode.NotFound)).GetProperty("status").GetString());
+
         var ids = new List<string>();
         for (var i = 0; i < PairingManager.MaxPendingRequests; i++)
             ids.Add((await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = $"TV {i}" }))).GetProperty("requestId").GetString()!);
         var refused = await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV 5" }), (HttpStatusCode)429);
         Assert.Equal("too_many_pending_requests", Error(refused));
-
-        await Json(await Http.PostAsync($"/api/pair/requests/{ids[0]}/approve", null));
-        Assert.NotEqual("", (await Json(await Http.GetAsync($"/api/pair/status?id={ids[0]}"))).GetProperty("pair_token").GetString());
-        Assert.Equal("", (await Json(await Http.GetAsync($"/api/pair/request/{ids[0]}"))).GetProperty("pair_token").GetString());
-        await Json(await Http.PostAsync($"/api/pair/requests/{ids[0]}/approve", null), HttpStatusCode.Conflict);
+        await Json(await Http.PostAsync($"/api/pair/requests/{ids[0]}/reject", null));
         await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV 5" }));
+    }
+
+    [Fact]
+    public async Task Pair_approval_is_refused_to_non_loopback_and_cross_origin_callers()
+    {
+        var id = (await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV" }))).GetProperty("requestId").GetString();
+
+        var crossOrigin = new HttpRequestMessage(HttpMethod.Post, $"/api/pair/requests/{id}/approve");
+        crossOrigin.Headers.Add("Origin", "http://192.168.1.50:8080");
+        Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(crossOrigin)).StatusCode);
+
+        var lanIp = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .Select(a => a.Address)
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        if (lanIp != null)
+        {
+            using var lanHost = new ServerTestHost(loopbackOnly: false);
+            var lanId = (await Json(await lanHost.Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV" }))).GetProperty("requestId").GetString();
+            using var lan = new HttpClient { BaseAddress = new Uri($"http://{lanIp}:{lanHost.Server.BaseAddress!.Port}") };
+            Assert.Equal(HttpStatusCode.Forbidden, (await lan.PostAsync($"/api/pair/requests/{lanId}/approve", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await lan.GetAsync("/api/pair/requests")).StatusCode);
+        }
+
+        Assert.Equal("pending", (await Json(await Http.GetAsync($"/api/pair/status?id={id}"))).GetProperty("status").GetString());
     }
 
     [Fact]
@@ -92,7 +127,7 @@ public sealed class PairingJobTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_host.DataDir, "apollo"));
         File.WriteAllText(Path.Combine(_host.DataDir, "apollo", ApolloLocalPinApprover.CredsFileName), """{"username":"pcconsole","password":"s3cret"}""");
         typeof(ConsoleHttpServer).GetField("_pinApprover", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(_host.Server, new ApolloLocalPinApprover(_host.DataDir, _host.DataDir, new NoLog(), apollo.Url));
+            .SetValue(_host.Server, new ApolloLocalPinApprover(_host.DataDir, _host.DataDir, new NullLog(), apollo.Url));
         var clientId = _host.Pairing.CompletePairing(_host.Pairing.StartPairing().Pin, "Bedroom TV").Client!.ClientId;
 
         var issued = await Json(await Http.PostAsJsonAsync("/api/streaming/pair-token", new { client_id = clientId }));
@@ -108,11 +143,6 @@ public sealed class PairingJobTests : IDisposable
         Assert.Equal("invalid_pair_token", Error(reused));
         Assert.Equal("client_not_paired", Error(await Json(await Http.PostAsJsonAsync("/api/streaming/pair-token", new { client_id = "nobody" }), HttpStatusCode.Unauthorized)));
         Assert.Single(apollo.Clients);
-    }
-
-    private sealed class NoLog : ILauncherLogger
-    {
-        public void Log(string component, string message) { }
     }
 
     /// <summary>Apollo's web API as the approver uses it: cookie login, clients list, pin, clients/update.</summary>

@@ -75,7 +75,7 @@ public sealed class PcAudioMuteTests
     {
         var speakers = Speakers();
         using var dir = new TempDir();
-        using var audio = new PcAudioMuteService(speakers, new SessionJobHost.NullLog(), new MoonlightSettingsStore(dir.File("s.json"), new FixedClock()));
+        using var audio = new PcAudioMuteService(speakers, new NullLog(), new MoonlightSettingsStore(dir.File("s.json"), new FixedClock()));
 
         audio.OnSessionStarted();
         speakers.ChangeDefault("hs");
@@ -100,7 +100,7 @@ public sealed class PcAudioMuteTests
         using var dir = new TempDir();
         var settings = new MoonlightSettingsStore(dir.File("s.json"), new FixedClock());
         settings.Update(new Dictionary<string, JsonElement> { ["localaudio"] = J("true") });
-        using var audio = new PcAudioMuteService(speakers, new SessionJobHost.NullLog(), settings);
+        using var audio = new PcAudioMuteService(speakers, new NullLog(), settings);
 
         audio.OnSessionStarted();
         Assert.False(speakers.IsMuted("spk"));

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -12,41 +11,10 @@ using Xunit;
 
 namespace TvGameLauncher.Tests;
 
-public sealed class ServerJobTests : IDisposable
+public sealed class ServerJobTests : ServerHostTests
 {
-    private readonly ServerTestHost _host = new();
-    private HttpClient Http => _host.Http;
-
-    public void Dispose() => _host.Dispose();
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
-
     private Task<HttpResponseMessage> PostRaw(string path, string body) =>
         Http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
-
-    [Fact]
-    public async Task Pairing_by_request_is_approved_on_the_pc_and_polled_by_the_tv()
-    {
-        var created = await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "Living Room TV" }));
-        var id = created.GetProperty("requestId").GetString();
-
-        var pending = await Json(await Http.GetAsync("/api/pair/requests"));
-        Assert.Contains(pending.GetProperty("requests").EnumerateArray(), r => r.GetProperty("id").GetString() == id);
-        Assert.Equal("pending", (await Json(await Http.GetAsync($"/api/pair/request/{id}"))).GetProperty("status").GetString());
-
-        var approved = await Json(await Http.PostAsync($"/api/pair/requests/{id}/approve", null));
-        Assert.Equal("Living Room TV", approved.GetProperty("client_name").GetString());
-
-        var status = await Json(await Http.GetAsync($"/api/pair/status?id={id}"));
-        Assert.Equal("approved", status.GetProperty("status").GetString());
-        Assert.False(string.IsNullOrEmpty(status.GetProperty("pair_token").GetString()));
-        Assert.Contains(_host.ConfigStore.Current.PairedClients, c => c.ClientId == status.GetProperty("client_id").GetString());
-    }
 
     [Fact]
     public async Task Status_reports_idle_pc_and_marks_the_tv_online()
@@ -79,47 +47,6 @@ public sealed class ServerJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Network_evaluation_is_recorded_and_exported_with_the_diagnostics()
-    {
-        var record = await Json(await Http.PostAsJsonAsync("/api/network/evaluate",
-            new { bandwidth_mbps = 420.5, rtt_ms = 2.0, jitter_ms = 0.5, packet_loss_pct = 0.0, client_name = "TV" }));
-        Assert.Equal(420.5, record.GetProperty("metrics").GetProperty("bandwidth_mbps").GetDouble());
-        Assert.True(record.GetProperty("recommendation").GetProperty("bitrate_kbps").GetInt32() > 0);
-
-        var info = await Json(await Http.GetAsync("/api/network/status"));
-        Assert.Equal("TV", info.GetProperty("lastCheck").GetProperty("client_name").GetString());
-
-        var export = await Http.GetAsync("/api/diagnostics/export");
-        Assert.Equal(HttpStatusCode.OK, export.StatusCode);
-        Assert.Equal("attachment", export.Content.Headers.ContentDisposition?.DispositionType);
-        Assert.Contains("420.5", await export.Content.ReadAsStringAsync());
-    }
-
-    [Fact]
-    public async Task Launch_answers_a_launch_id_and_pair_token_and_runs_in_the_background()
-    {
-        var launch = await Json(await Http.PostAsJsonAsync("/api/launch", new { game = "steam-570", launch_id = "L-test" }));
-        Assert.Equal("L-test", launch.GetProperty("launch_id").GetString());
-        Assert.False(launch.GetProperty("resumed").GetBoolean());
-        Assert.False(string.IsNullOrEmpty(launch.GetProperty("pair_token").GetString()));
-        // The catalog knows no such game, so the background launch fails and the PC stays idle.
-        Assert.Equal("idle", (await Json(await Http.GetAsync("/api/status"))).GetProperty("status").GetString());
-    }
-
-    [Fact]
-    public async Task Gamepad_stream_delivers_hub_events_to_its_subscriber()
-    {
-        using var response = await Http.GetAsync("/api/gamepad/stream?role=tvui", HttpCompletionOption.ResponseHeadersRead);
-        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
-        Assert.Equal("retry: 2000", await reader.ReadLineAsync());
-        Assert.True(_host.GamepadHub.HasSubscribers);
-        _host.GamepadHub.Publish("confirm");
-        string? line;
-        while ((line = await reader.ReadLineAsync()) is not null && !line.StartsWith("data:")) { }
-        Assert.Contains("confirm", line);
-    }
-
-    [Fact]
     public async Task Diagnostics_upload_posts_to_the_configured_receiver_and_returns_its_code()
     {
         Environment.SetEnvironmentVariable(DiagnosticsUploadService.UploadUrlEnvVar, null);
@@ -149,40 +76,6 @@ public sealed class ServerJobTests : IDisposable
         {
             Environment.SetEnvironmentVariable(DiagnosticsUploadService.UploadUrlEnvVar, null);
         }
-    }
-
-    [Fact]
-    public async Task Pair_approval_is_refused_to_non_loopback_and_cross_origin_callers()
-    {
-        var id = (await Json(await Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV" }))).GetProperty("requestId").GetString();
-
-        var crossOrigin = new HttpRequestMessage(HttpMethod.Post, $"/api/pair/requests/{id}/approve");
-        crossOrigin.Headers.Add("Origin", "http://192.168.1.50:8080");
-        Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(crossOrigin)).StatusCode);
-
-        var lanIp = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-            .Select(a => a.Address)
-            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
-        if (lanIp != null)
-        {
-            using var lanHost = new ServerTestHost(loopbackOnly: false);
-            var lanId = (await Json(await lanHost.Http.PostAsJsonAsync("/api/pair/request", new { client_name = "TV" }))).GetProperty("requestId").GetString();
-            using var lan = new HttpClient { BaseAddress = new Uri($"http://{lanIp}:{lanHost.Server.BaseAddress!.Port}") };
-            Assert.Equal(HttpStatusCode.Forbidden, (await lan.PostAsync($"/api/pair/requests/{lanId}/approve", null)).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, (await lan.GetAsync("/api/pair/requests")).StatusCode);
-        }
-
-        Assert.Equal("pending", (await Json(await Http.GetAsync($"/api/pair/status?id={id}"))).GetProperty("status").GetString());
-    }
-
-    [Fact]
-    public async Task Unknown_pairing_requests_are_not_found()
-    {
-        await Json(await Http.PostAsync("/api/pair/requests/nope/approve", null), HttpStatusCode.NotFound);
-        await Json(await Http.PostAsync("/api/pair/requests/nope/reject", null), HttpStatusCode.NotFound);
-        Assert.Equal("not_found", (await Json(await Http.GetAsync("/api/pair/status?id=nope"), HttpStatusCode.NotFound)).GetProperty("status").GetString());
     }
 
     [Theory]

@@ -1,9 +1,11 @@
-using System.Collections.Concurrent;
+using System.Net;
+using System.Text.Json;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Library;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Services;
 using TvGameLauncher.Server;
+using Xunit;
 
 namespace TvGameLauncher.Tests;
 
@@ -24,7 +26,7 @@ public sealed class ServerTestHost : IDisposable
     public ServerTestHost(bool loopbackOnly = true)
     {
         var clock = new UtcTestClock();
-        var log = new ListLog();
+        var log = new NullLog();
         var tracker = new ConsoleStateTracker(clock);
         ConfigStore = new ConsoleConfigStore(Path.Combine(DataDir, "config.json"), Array.Empty<string>());
         Pairing = new PairingManager(ConfigStore, clock);
@@ -51,12 +53,6 @@ public sealed class ServerTestHost : IDisposable
         public Task DelayAsync(TimeSpan delay, CancellationToken ct = default) => Task.Delay(delay, ct);
     }
 
-    sealed class ListLog : ILauncherLogger
-    {
-        public ConcurrentQueue<string> Lines { get; } = new();
-        public void Log(string component, string message) => Lines.Enqueue($"[{component}] {message}");
-    }
-
     sealed class NoHa : IHaNotifier
     {
         public Task SendEventAsync(IDictionary<string, object?> payload, string? launchId = null, CancellationToken ct = default) => Task.CompletedTask;
@@ -67,7 +63,7 @@ public sealed class ServerTestHost : IDisposable
         public string SwitchPrimary(bool toVdd, uint targetWidth = 2560, uint targetHeight = 1440, bool dryRun = false) => "NOT_FOUND";
     }
 
-    sealed class EmptyCatalog : ICatalogRepository
+    internal sealed class EmptyCatalog : ICatalogRepository
     {
         public GameEntry? ResolveGame(string query) => null;
         public int GetCachedGameCount() => 0;
@@ -132,4 +128,26 @@ public sealed class ServerTestHost : IDisposable
         public void HidePrimaryTaskbar() { }
         public void ShowPrimaryTaskbar() { }
     }
+}
+
+/// <summary>A test class over its own <see cref="ServerTestHost"/>, with a reader for JSON answers.</summary>
+public abstract class ServerHostTests : IDisposable
+{
+    protected readonly ServerTestHost _host = new();
+    protected HttpClient Http => _host.Http;
+
+    public void Dispose() => _host.Dispose();
+
+    /// <summary>The answer's JSON after checking its status (the body is shown when it differs).</summary>
+    protected static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");
+        return JsonDocument.Parse(body).RootElement;
+    }
+}
+
+sealed class NullLog : ILauncherLogger
+{
+    public void Log(string component, string message) { }
 }

@@ -124,11 +124,6 @@ public sealed class SystemSetupTests
         Assert.Equal(new UninstallCleanupPlan(true, false, true), Service(m).PlanUninstallCleanup(AppDir, DataDir));
     }
 
-    sealed class NullLog : ILauncherLogger
-    {
-        public void Log(string component, string message) { }
-    }
-
     /// <summary>A Windows PC: netsh adds and deletes named rules, sc keeps services, the Apollo
     /// installer registers ApolloService and its exe, and `sunshine.exe --creds` writes its state.</summary>
     sealed class Machine : ISystemSetupEnvironment

@@ -16,12 +16,8 @@ using Xunit;
 namespace TvGameLauncher.Tests;
 
 /// <summary>Job 17: pair with the LG TV, then wake it and open PC Games, through the HTTP routes.</summary>
-public sealed class TvPowerTests : IDisposable
+public sealed class TvPowerTests : ServerHostTests
 {
-    private readonly ServerTestHost _host = new();
-
-    public void Dispose() => _host.Dispose();
-
     private async Task<JsonElement> Post(string path, object? body = null)
     {
         var response = body is null ? await _host.Http.PostAsync(path, null) : await _host.Http.PostAsJsonAsync(path, body);
@@ -125,11 +121,6 @@ public sealed class TvPowerTests : IDisposable
         policy.Update(T0, 0, GamepadSnapshot.Disconnected, idle, tvUiSubscribed, cfg);
         for (var ms = 100; ms <= 2000; ms += 100)
             Assert.Equal(ControllerTvPowerTrigger.None, policy.Update(T0.AddMilliseconds(ms), 1, Pad(GamepadButtons.Guide), idle, tvUiSubscribed, cfg));
-    }
-
-    private sealed class NullLog : ILauncherLogger
-    {
-        public void Log(string component, string message) { }
     }
 
     /// <summary>A small SSAP server: PROMPT pairing that issues a key, known keys accepted, launches recorded.</summary>
