@@ -254,6 +254,59 @@ public sealed class LibrarySyncTests
         Assert.Equal(5, probe.ManifestsSeen);
     }
 
+    sealed class GalaxyStats(Dictionary<string, PlatformGameStats> stats) : IGogGalaxyStatsReader
+    {
+        public IReadOnlyDictionary<string, PlatformGameStats> ReadStats(string dbPath) => stats;
+    }
+
+    [Fact]
+    public void GogAndRiotRegistryEdgeCases()
+    {
+        const RegistryRoot lm = RegistryRoot.LocalMachine;
+        const string gog32 = "SOFTWARE\\WOW6432Node\\GOG.com\\Games\\", gog64 = "SOFTWARE\\GOG.com\\Games\\";
+        var gogPc = new MemEnv().Dir("C:\\GOG\\W").Dir("C:\\GOG\\N").File("C:\\GOG\\W\\w.exe", "")
+            .Reg(lm, gog32 + "1207658924", "gameName", "Witcher").Reg(lm, gog32 + "1207658924", "path", "\"C:\\GOG\\W\\\"")
+            .Reg(lm, gog32 + "1207658924", "exe", "C:\\GOG\\W\\w.exe").Reg(lm, gog32 + "1207658924", "launchParam", " -x ")
+            .Reg(lm, gog64 + "1207658924", "gameName", "Same id, 64-bit view").Reg(lm, gog64 + "1207658924", "path", "C:\\GOG\\W")
+            .Reg(lm, gog64 + "1207658925", "gameName", "DLC").Reg(lm, gog64 + "1207658925", "path", "C:\\GOG\\W").Reg(lm, gog64 + "1207658925", "dependsOn", "1207658924")
+            .Reg(lm, gog64 + "abc", "gameName", "Not a product id").Reg(lm, gog64 + "abc", "path", "C:\\GOG\\W")
+            .Reg(lm, gog64 + "2", "gameName", "No exe").Reg(lm, gog64 + "2", "path", "C:\\GOG\\N")
+            .File("C:\\ProgramData\\GOG.com\\Galaxy\\storage\\galaxy-2.0.db", "");
+        var gog = new GogLibraryScanner(new GalaxyStats(new() { ["1207658924"] = new("2026-01-01T00:00:00Z", 120) }));
+
+        // Without Galaxy the game's own exe starts it; a game with no exe is left out.
+        var witcher = Assert.Single(gog.Scan(gogPc));
+        Assert.Equal(("gog-1207658924", "Witcher", "C:\\GOG\\W", 120L), (witcher.Id, witcher.Name, witcher.InstallDir, witcher.PlaytimeSec));
+        Assert.Equal(("C:\\GOG\\W\\w.exe", "-x"), (witcher.LaunchExe!.Path, witcher.LaunchExe.Arguments));
+        // With Galaxy every game starts through it.
+        gogPc.File("C:\\Program Files (x86)\\GOG Galaxy\\GalaxyClient.exe", "");
+        var viaGalaxy = gog.Scan(gogPc).ToDictionary(g => g.Id!);
+        Assert.Equal(["gog-1207658924", "gog-2"], viaGalaxy.Keys.Order());
+        Assert.Equal("/command=runGame /gameId=2 /path=\"C:\\GOG\\N\"", viaGalaxy["gog-2"].LaunchExe!.Arguments);
+
+        const string un = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Riot Game ";
+        const string client = "C:\\Riot Games\\Riot Client\\RiotClientServices.exe";
+        var riotPc = new MemEnv().Dir("C:\\Riot Games\\VALORANT\\live").Dir("C:\\Riot Games\\PBE").File(client, "")
+            .Reg(RegistryRoot.CurrentUser, un + "valorant.live", "DisplayName", "VALORANT")
+            .Reg(RegistryRoot.CurrentUser, un + "valorant.live", "InstallLocation", "C:/Riot Games/VALORANT/live/")
+            .Reg(RegistryRoot.CurrentUser, un + "valorant.live", "UninstallString", $"\"{client}\" --uninstall-product=valorant --uninstall-patchline=live")
+            .Reg(lm, un + "league_of_legends.pbe", "InstallLocation", "C:\\Riot Games\\PBE")
+            .Reg(lm, un + "bad.name.x", "InstallLocation", "C:\\Riot Games\\PBE");
+
+        // The client comes from the key's uninstall string; a key without one and no installs file is left out.
+        var valorant = Assert.Single(new RiotLibraryScanner().Scan(riotPc));
+        Assert.Equal(("riot-valorant", "VALORANT", client, "--launch-product=valorant --launch-patchline=live"),
+            (valorant.Id, valorant.Name, valorant.LaunchExe!.Path, valorant.LaunchExe.Arguments));
+        // RiotClientInstalls.json names the client for every product; a non-live patchline keeps its own id.
+        riotPc.File("C:\\Riot Games\\Other\\RiotClientServices.exe", "")
+            .File("C:\\ProgramData\\Riot Games\\RiotClientInstalls.json", """{"rc_default":"C:/Riot Games/Other/RiotClientServices.exe"}""");
+        var riot = new RiotLibraryScanner().Scan(riotPc).ToDictionary(g => g.Id!);
+        Assert.Equal(["riot-league_of_legends-pbe", "riot-valorant"], riot.Keys.Order());
+        Assert.Equal(("league_of_legends", "--launch-product=league_of_legends --launch-patchline=pbe"),
+            (riot["riot-league_of_legends-pbe"].Name, riot["riot-league_of_legends-pbe"].LaunchExe!.Arguments));
+        Assert.All(riot.Values, g => Assert.Equal("C:\\Riot Games\\Other\\RiotClientServices.exe", g.LaunchExe!.Path));
+    }
+
     [Fact]
     public async Task DryRunPreviewWritesNothing()
     {

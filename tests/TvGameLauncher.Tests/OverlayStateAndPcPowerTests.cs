@@ -183,15 +183,12 @@ public sealed class OverlayStateAndPcPowerTests
     }
 
     [Fact]
-    public async Task Overlay_open_without_a_running_game_shows_no_guard_and_a_bad_body_is_refused()
+    public async Task Overlay_open_without_a_running_game_shows_no_guard()
     {
         using var host = new SessionJobHost();
         Assert.Equal(HttpStatusCode.OK, (await PostOverlayState(host, open: true)).StatusCode);
         Assert.True(host.Tracker.IsStreamOverlayOpen);
         Assert.Empty(host.Overlay.GuardShown);
-
-        var bad = await host.Http.PostAsync("/api/streaming/overlay-state", new StringContent("{open", System.Text.Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
     }
 
     [Fact]

@@ -83,6 +83,7 @@ public sealed class ServerJobTests : ServerHostTests
     [InlineData("/api/network/evaluate")]
     [InlineData("/api/launch")]
     [InlineData("/api/pair/complete")]
+    [InlineData("/api/streaming/overlay-state")]
     public async Task Bad_json_bodies_are_refused(string path)
     {
         await Json(await PostRaw(path, "{not json"), HttpStatusCode.BadRequest);

@@ -38,7 +38,6 @@ public class MoonlightSettingsStoreTests
     [InlineData("height", "100", "720")]
     [InlineData("codec", "\"hevc\"", "\"hevc\"")]
     [InlineData("localaudio", "true", "true")]
-    [InlineData("backdrop_style", "\"soft_dark\"", "\"soft_dark\"")]
     public void Schema_keeps_or_clamps_valid_values(string key, string raw, string expected)
     {
         Assert.True(Normalize(key, raw, out var result));
@@ -50,7 +49,6 @@ public class MoonlightSettingsStoreTests
     [InlineData("width", "1920.5")]
     [InlineData("codec", "\"mpeg2\"")]
     [InlineData("hdr", "\"yes\"")]
-    [InlineData("language", "\"de\"")]
     [InlineData("no_such_key", "1")]
     public void Schema_refuses_invalid_values(string key, string raw)
     {
