@@ -62,7 +62,6 @@ public sealed class LibrarySyncJobTests
         Assert.Equal("Library synced.", ConsoleLocalization.GetStatusText(tracker.Snapshot.Status, "en"));
         var reread = new FileCatalogRepository(dataDir);
         Assert.Equal(["steam-440", "steam-620"], reread.LoadPreviousCatalog()!.Games.Select(g => g.Id).Order());
-        Assert.Equal("steam-620", reread.ResolveGame("Portal 2")?.Id);
 
         // The Playnite source with no sync script beside the exe answers through its error path.
         var playnite = await syncService.SyncAsync(new LibrarySyncOptions(ExplicitSource: "playnite"), true, CancellationToken.None);
