@@ -64,6 +64,22 @@ public sealed class LaunchSessionTests
     }
 
     [Fact]
+    public async Task Another_window_in_front_turns_the_banner_into_the_return_toast_and_holding_start_brings_the_game_back()
+    {
+        var pc = new Pc();
+        var pad = new GamepadSnapshot(true, GamepadButtons.None);
+        using var coordinator = new SessionCoordinator(pc, pc, pc, pc, pc, pc, pc, pc, readGamepad: () => pad);
+        await coordinator.ExecuteAsync(CommandParser.Parse(["standin-1"]));
+        lock (pc.Calls) pc.Calls.Clear();
+
+        pc.OtherWindowInFront = true;
+        await pc.WaitForCallAsync("banner:" + GameFocusMonitor.FocusLossToastMessage);
+        pad = new GamepadSnapshot(true, GamepadButtons.Start);
+        await pc.WaitForCallAsync($"focus:{GameHwnd}");
+        await pc.WaitForCallAsync("banner:Stand-in Game");
+    }
+
+    [Fact]
     public async Task The_desktop_tile_launched_over_http_streams_the_desktop()
     {
         using var host = new ServerTestHost();
@@ -157,6 +173,25 @@ public sealed class LaunchSessionTests
     }
 
     [Fact]
+    public void A_browser_login_page_is_an_oauth_candidate_and_never_the_game_window()
+    {
+        var none = new HashSet<long>();
+        Assert.True(OAuthBrowserPolicy.IsOAuthCandidate("Chrome.EXE", "Sign in to Steam", 1, none, null));
+        Assert.False(OAuthBrowserPolicy.IsOAuthCandidate("StandIn", "Sign in to Steam", 1, none, null));
+        Assert.False(OAuthBrowserPolicy.IsOAuthCandidate("firefox", "Blogging tips", 1, none, null));
+        Assert.False(OAuthBrowserPolicy.IsOAuthCandidate("firefox", "Log in", 1, new HashSet<long> { 1 }, null));
+        // A window already open at launch counts only once its title changes to a login page.
+        var baseline = new Dictionary<long, string> { [1] = "Log in" };
+        Assert.False(OAuthBrowserPolicy.IsOAuthCandidate("firefox", "Log in", 1, none, baseline));
+        Assert.True(OAuthBrowserPolicy.IsOAuthCandidate("firefox", "Zaloguj się", 1, none, baseline));
+
+        Assert.True(ProcessFilterPolicy.IsIgnoredGameWindowProcess("msedge.exe"));
+        Assert.False(ProcessFilterPolicy.IsSkipCloseOrTrackProcess("msedge"));
+        Assert.True(ProcessFilterPolicy.IsSkipCloseOrTrackProcess("easyanticheat_eos"));
+        Assert.False(ProcessFilterPolicy.IsIgnoredGameWindowProcess(" "));
+    }
+
+    [Fact]
     public void The_presentation_policy_picks_the_splash_the_launcher_the_game_and_a_wrong_monitor()
     {
         var t0 = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -208,6 +243,7 @@ public sealed class LaunchSessionTests
         public readonly List<string> Calls = new();
         public StaleSessionSnapshot? Stale;
         public bool WindowNeverShows;
+        public volatile bool OtherWindowInFront;
         readonly SemaphoreSlim _stops = new(0);
         bool _running;
         DateTime _windowAt;
@@ -216,6 +252,12 @@ public sealed class LaunchSessionTests
         public void ExitGame() => _running = false;
         public void RaiseStopHotkey() => StopHotkeyPressed?.Invoke(this, EventArgs.Empty);
         public void RaiseBackdropCancel() => BackdropCancelRequested?.Invoke(this, EventArgs.Empty);
+        public async Task WaitForCallAsync(string call)
+        {
+            for (int i = 0; i < 100; i++, await Task.Delay(50))
+                lock (Calls) if (Calls.Contains(call)) return;
+            Assert.Fail("no " + call);
+        }
         public async Task<string> NextStopAsync()
         {
             Assert.True(await _stops.WaitAsync(TimeSpan.FromSeconds(10)), "no session_stopped");
@@ -304,7 +346,8 @@ public sealed class LaunchSessionTests
         public IReadOnlyList<VisibleWindowInfo> GetLargeVisibleWindows(int minWidth, int minHeight) => WindowShown ? [GameWindow] : [];
         public IReadOnlyList<VisibleWindowInfo> GetLauncherWindows(IReadOnlyCollection<string> targetProcessNames) =>
             WindowShown && targetProcessNames.Contains("StandIn", StringComparer.OrdinalIgnoreCase) ? [GameWindow] : [];
-        public VisibleWindowInfo? GetForegroundWindowInfo() => WindowShown ? GameWindow : null;
+        public VisibleWindowInfo? GetForegroundWindowInfo() =>
+            OtherWindowInFront ? GameWindow with { Handle = 0x700, Pid = 77, ProcessName = "chrome", Title = "News" } : WindowShown ? GameWindow : null;
         public bool IsWindowAtLeast(long handle, int minWidth, int minHeight) => handle == GameHwnd && WindowShown;
         public bool HasWindowCaption(long handle) => false;
         public bool IsCaptureProtected(long handle) => false;
@@ -317,7 +360,7 @@ public sealed class LaunchSessionTests
         public bool CenterWindowOnPrimaryMonitor(long handle, double widthFraction, double heightFraction) => true;
         public bool CenterWindowOnPhysicalMonitor(long handle) => true;
         public bool MoveWindowOffPrimaryMonitor(long handle) => true;
-        public bool BringToForeground(long handle) { Call($"focus:{handle}"); return true; }
+        public bool BringToForeground(long handle) { Call($"focus:{handle}"); OtherWindowInFront = false; return true; }
         public IReadOnlyList<string> MinimizeOtherWindowsOnPrimaryMonitor(long excludeHandle, int excludePid, IReadOnlySet<long>? onlyHandles = null, bool demoteToolWindows = false) => [];
         public bool PlaceBackdropBehind(long backdropHandle, long targetHandle) => true;
         public void HidePrimaryTaskbar() => Call("taskbar:hidden");
