@@ -350,7 +350,7 @@ public sealed class PcGamepadBridgeService : IDisposable
         return false;
     }
 
-    private static GamepadSnapshot MergeSnapshots(GamepadSnapshot a, GamepadSnapshot b)
+    internal static GamepadSnapshot MergeSnapshots(GamepadSnapshot a, GamepadSnapshot b)
     {
         // A disconnected side contributes nothing. When both are connected, buttons are OR-ed,
         // each stick comes from the side with the larger deflection (compared as squared length),

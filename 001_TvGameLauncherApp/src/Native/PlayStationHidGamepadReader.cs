@@ -343,7 +343,7 @@ public sealed class PlayStationHidGamepadReader : IDisposable
         GamepadSnapshot merged = GamepadSnapshot.Disconnected;
         foreach (Pad pad in _pads.Values)
         {
-            if (!pad.Closed) merged = XInputGamepadReader.Merge(merged, pad.State);
+            if (!pad.Closed) merged = PcGamepadBridgeService.MergeSnapshots(merged, pad.State);
         }
         return merged;
     }

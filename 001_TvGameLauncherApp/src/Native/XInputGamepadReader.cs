@@ -36,7 +36,7 @@ public static class XInputGamepadReader
         {
             if (TryReadSlot(slot, out XINPUT_GAMEPAD pad))
             {
-                merged = Merge(merged, ToSnapshot(pad));
+                merged = PcGamepadBridgeService.MergeSnapshots(merged, ToSnapshot(pad));
             }
         }
         return merged;
@@ -161,25 +161,6 @@ public static class XInputGamepadReader
             BATTERY_LEVEL_FULL => 100,
             _ => null,
         };
-    }
-
-    internal static GamepadSnapshot Merge(GamepadSnapshot a, GamepadSnapshot b)
-    {
-        if (!a.Connected) return b;
-        if (!b.Connected) return a;
-        bool bLeft = b.LeftStickX * b.LeftStickX + b.LeftStickY * b.LeftStickY
-                     > a.LeftStickX * a.LeftStickX + a.LeftStickY * a.LeftStickY;
-        bool bRight = b.RightStickX * b.RightStickX + b.RightStickY * b.RightStickY
-                      > a.RightStickX * a.RightStickX + a.RightStickY * a.RightStickY;
-        return new GamepadSnapshot(
-            Connected: true,
-            Buttons: a.Buttons | b.Buttons,
-            LeftStickX: bLeft ? b.LeftStickX : a.LeftStickX,
-            LeftStickY: bLeft ? b.LeftStickY : a.LeftStickY,
-            RightStickX: bRight ? b.RightStickX : a.RightStickX,
-            RightStickY: bRight ? b.RightStickY : a.RightStickY,
-            LeftTrigger: Math.Max(a.LeftTrigger, b.LeftTrigger),
-            RightTrigger: Math.Max(a.RightTrigger, b.RightTrigger));
     }
 
     private const byte BATTERY_DEVTYPE_GAMEPAD = 0;
