@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using Microsoft.Win32;
 using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Policies;
@@ -12,15 +11,12 @@ namespace TvGameLauncher.App.Infrastructure;
 
 /// <summary>
 /// Describes this PC for the diagnostics export: OS and runtime, elevation, every monitor with its
-/// DPI scale, network adapters (name, type, state, gateway, IPv4 subnet), known overlay processes
-/// and the display adapter picked by <see cref="GpuCapabilitiesPolicy"/>. Each part that cannot be
-/// read is left empty rather than failing the export.
+/// DPI scale, network adapters (name, type, state, gateway, IPv4 subnet) and known overlay processes.
+/// The GPU is left to the export, which takes the server's adapter detection. Each part that cannot
+/// be read is left empty rather than failing the export.
 /// </summary>
 public sealed class WindowsEnvironmentProbe : IEnvironmentProbe
 {
-    private const string DisplayAdapterClassKey =
-        @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
-
     public DiagnosticsEnvironment Capture(ScreenBounds primaryScreen, IReadOnlyList<ProcessSummary>? processes = null)
     {
         return new DiagnosticsEnvironment(
@@ -31,7 +27,7 @@ public sealed class WindowsEnvironmentProbe : IEnvironmentProbe
             Monitors: CaptureMonitors(),
             NetworkInterfaces: CaptureNetworkInterfaces(),
             DetectedOverlays: DiagnosticsSanitizer.DetectKnownOverlays(processes),
-            Gpu: DetectGpu());
+            Gpu: null);
     }
 
     private static bool IsElevated()
@@ -137,35 +133,6 @@ public sealed class WindowsEnvironmentProbe : IEnvironmentProbe
             bytes[i] &= (byte)(0xFF << (8 - bitsInByte));
         }
         return $"{new IPAddress(bytes)}/{prefixLength}";
-    }
-
-    /// <summary>
-    /// Display adapter names from the registry device class (the same source as the server's GPU
-    /// detection; no WMI). Null when no real adapter is listed, so the server's value is kept.
-    /// </summary>
-    private static PcGpuCapabilities? DetectGpu()
-    {
-        try
-        {
-            using RegistryKey? classKey = Registry.LocalMachine.OpenSubKey(DisplayAdapterClassKey);
-            if (classKey is null) return null;
-
-            var names = new List<string>();
-            foreach (string sub in classKey.GetSubKeyNames())
-            {
-                // Adapter instances are the four-digit subkeys ("0000"); "Properties" is skipped.
-                if (sub.Length != 4 || !int.TryParse(sub, out _)) continue;
-                using RegistryKey? adapter = classKey.OpenSubKey(sub);
-                if (adapter?.GetValue("DriverDesc") is string desc) names.Add(desc);
-            }
-
-            PcGpuCapabilities gpu = GpuCapabilitiesPolicy.Evaluate(names);
-            return string.IsNullOrEmpty(gpu.Name) ? null : gpu;
-        }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
-        {
-            return null;
-        }
     }
 
     private const uint MONITOR_DEFAULTTONEAREST = 2;
