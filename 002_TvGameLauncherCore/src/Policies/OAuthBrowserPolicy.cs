@@ -18,18 +18,8 @@ public static partial class OAuthBrowserPolicy
     /// </summary>
     public static TimeSpan OAuthWaitExtension { get; } = TimeSpan.FromMinutes(5);
 
-    private static readonly HashSet<string> BrowserSet =
-        new(ProcessFilterPolicy.BrowserProcesses, StringComparer.OrdinalIgnoreCase);
-
     /// <summary>Case-insensitive; a trailing ".exe" is ignored and blank names match nothing.</summary>
-    public static bool IsBrowserProcess(string processName)
-    {
-        if (string.IsNullOrWhiteSpace(processName)) return false;
-        var name = processName.Trim();
-        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            name = name[..^4];
-        return BrowserSet.Contains(name);
-    }
+    public static bool IsBrowserProcess(string processName) => ProcessFilterPolicy.IsBrowserProcess(processName);
 
     /// <summary>True when a browser title reads like a sign-in, login or authorisation page.</summary>
     public static bool IsOAuthTitle(string? title) =>

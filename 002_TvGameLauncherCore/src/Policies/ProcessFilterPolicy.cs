@@ -79,7 +79,9 @@ public static class ProcessFilterPolicy
     /// plus the web browsers, whose windows go through the OAuth path instead.
     /// </summary>
     public static bool IsIgnoredGameWindowProcess(string? processName) =>
-        Contains(NonGameProcesses, processName) || Contains(BrowserSet, processName);
+        Contains(NonGameProcesses, processName) || IsBrowserProcess(processName);
+
+    internal static bool IsBrowserProcess(string? processName) => Contains(BrowserSet, processName);
 
     private static HashSet<string> BuildNonGameProcesses()
     {
