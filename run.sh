@@ -71,6 +71,7 @@ REG
         export DISPLAY=:99
         if [ ! -e /tmp/.X11-unix/X99 ]; then
             Xvfb :99 -screen 0 1920x1080x24 >/dev/null 2>&1 &
+            XVFB_PID=$!
             for _ in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
         fi
     fi

@@ -8,13 +8,16 @@ cd "$ROOT"
 source ./run.sh
 
 ensure_packages
+# stubs/apollo_host.py, the GameStream host of the Moonlight pairing test, runs on Debian's python3.
+if ! dpkg -s python3-cryptography >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-cryptography >/dev/null
+fi
 dotnet build TvGameLauncher.sln -c Release -nologo -clp:ErrorsOnly
 dotnet test tests/TvGameLauncher.Tests -c Release --no-build -nologo
 
 dotnet publish tests/TvGameLauncher.App.Tests -c Release -r "$(rid)" --self-contained -o out/app-tests -nologo -clp:ErrorsOnly
 WINEPREFIX="$ROOT/.wine-tests"
-started_xvfb=0
-[ -z "${DISPLAY:-}" ] && [ ! -e /tmp/.X11-unix/X99 ] && started_xvfb=1
 prepare_wine
-trap 'wineserver -k 2>/dev/null || true; [ $started_xvfb = 1 ] && pkill -f "Xvfb :99" || true' EXIT
+trap 'wineserver -k 2>/dev/null || true; [ -n "${XVFB_PID:-}" ] && kill "$XVFB_PID" || true' EXIT
 wine out/app-tests/TvGameLauncher.App.Tests.exe
