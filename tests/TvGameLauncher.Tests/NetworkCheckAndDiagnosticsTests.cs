@@ -37,25 +37,28 @@ public sealed class NetworkCheckAndDiagnosticsTests : ServerHostTests
         responder.Start();
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var target = new IPEndPoint(IPAddress.Loopback, responder.BoundPort);
-        await udp.SendAsync(Encoding.UTF8.GetBytes("not a probe"), target);
-        await udp.SendAsync(Encoding.UTF8.GetBytes(LanDiscoveryResponder.DiscoverMagic + " tv"), target);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        var reply = JsonDocument.Parse((await udp.ReceiveAsync(timeout.Token)).Buffer).RootElement;
-        Assert.Equal(LanDiscoveryResponder.AnnounceType, reply.GetProperty("type").GetString());
-        Assert.Equal("Living Room PC", reply.GetProperty("server_name").GetString());
-        Assert.Equal(cfg.Port, reply.GetProperty("port").GetInt32());
-
-        // The daemon serves HTTP on TV_LAUNCHER_PORT when it is set, so that port is announced.
-        Environment.SetEnvironmentVariable("TV_LAUNCHER_PORT", "41234");
+        // The shell may set TV_LAUNCHER_PORT (the README's runs do): without it the config's port is announced.
+        var shellPort = Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT");
+        Environment.SetEnvironmentVariable("TV_LAUNCHER_PORT", null);
         try
         {
+            await udp.SendAsync(Encoding.UTF8.GetBytes("not a probe"), target);
+            await udp.SendAsync(Encoding.UTF8.GetBytes(LanDiscoveryResponder.DiscoverMagic + " tv"), target);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var reply = JsonDocument.Parse((await udp.ReceiveAsync(timeout.Token)).Buffer).RootElement;
+            Assert.Equal(LanDiscoveryResponder.AnnounceType, reply.GetProperty("type").GetString());
+            Assert.Equal("Living Room PC", reply.GetProperty("server_name").GetString());
+            Assert.Equal(cfg.Port, reply.GetProperty("port").GetInt32());
+
+            // The daemon serves HTTP on TV_LAUNCHER_PORT when it is set, so that port is announced.
+            Environment.SetEnvironmentVariable("TV_LAUNCHER_PORT", "41234");
             await udp.SendAsync(Encoding.UTF8.GetBytes(LanDiscoveryResponder.DiscoverMagic), target);
             reply = JsonDocument.Parse((await udp.ReceiveAsync(timeout.Token)).Buffer).RootElement;
             Assert.Equal(41234, reply.GetProperty("port").GetInt32());
         }
         finally
         {
-            Environment.SetEnvironmentVariable("TV_LAUNCHER_PORT", null);
+            Environment.SetEnvironmentVariable("TV_LAUNCHER_PORT", shellPort);
         }
     }
 
