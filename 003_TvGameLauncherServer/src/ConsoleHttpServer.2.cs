@@ -206,7 +206,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         if (!ConsoleAssetResolver.IsSafeFileName(fileName))
             return Results.BadRequest();
 
-        var path = _assets.ResolveAssetPath("ui", fileName);
+        var path = _assets.ResolveUiBundleFile(fileName);
         if (path == null)
             return Results.NotFound();
 

@@ -61,7 +61,11 @@ public sealed class ConsoleAssetResolver
         return null;
     }
 
-    public UiBundleResult? LoadUiBundle()
+    /// <summary>A file of the UI bundle, taken from the folder <see cref="LoadUiBundle"/> reads.</summary>
+    public string? ResolveUiBundleFile(string fileName)
+        => IsSafeFileName(fileName) && FindUiBundleDir() is { } bundleDir ? TryResolveInsideRoot(bundleDir, fileName) : null;
+
+    private string? FindUiBundleDir()
     {
         var appUi = Path.Combine(_appDir, "ui");
         var dataUi = Path.Combine(_dataDir, "ui");
@@ -77,6 +81,12 @@ public sealed class ConsoleAssetResolver
                 : fallbackApp != null && Directory.Exists(fallbackApp)
                     ? fallbackApp
                     : null;
+        return bundleDir;
+    }
+
+    public UiBundleResult? LoadUiBundle()
+    {
+        var bundleDir = FindUiBundleDir();
         if (bundleDir == null) return null;
 
         // This fixed order keeps the hash deterministic. Missing files are skipped, and both names
