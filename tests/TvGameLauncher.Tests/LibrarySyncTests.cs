@@ -331,7 +331,7 @@ public sealed class LibrarySyncTests
         var tracker = new ConsoleStateTracker(new Clock());
         var ha = new Ha();
         Task<CommandResult> Sync(int exitCode) => new LibrarySyncService(
-            [new PlayniteLibraryProvider(new ScriptProcesses(() => Task.FromResult(exitCode)), new ServerTestHost.EmptyCatalog(), new Clock(), new NullLog())],
+            [new PlayniteLibraryProvider(new ScriptProcesses(() => Task.FromResult(exitCode)), new ServerTestHost.TestCatalog(), new Clock(), new NullLog())],
             () => "playnite", () => false, ha, new NullLog(), tracker).SyncAsync(true, false, default);
 
         Assert.Equal(new CommandResult(3, "Sync failed (playnite_running)"), await Sync(2));

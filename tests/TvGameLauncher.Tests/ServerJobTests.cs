@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using TvGameLauncher.Core.Models;
 using TvGameLauncher.Server;
 using Xunit;
 
@@ -78,6 +79,55 @@ public sealed class ServerJobTests : ServerHostTests
         }
     }
 
+    [Fact]
+    public async Task Web_ui_pages_come_from_the_ui_folders_or_the_built_in_page()
+    {
+        Assert.Contains("is not built yet", await Http.GetStringAsync("/ui"));
+        Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/api/ui/version")).StatusCode);
+        Directory.CreateDirectory(Path.Combine(_host.DataDir, "server-ui"));
+        File.WriteAllText(Path.Combine(_host.DataDir, "server-ui", "index.html"), "<h1>PC diagnostics</h1>");
+        Assert.Equal("<h1>PC diagnostics</h1>", await Http.GetStringAsync("/ui"));
+
+        // The TV bundle in the games dir's app folder: its version and its files come from there.
+        var app = Directory.CreateDirectory(Path.Combine(_host.DataDir, "app")).FullName;
+        File.WriteAllText(Path.Combine(app, "index.html"), "<h1>TV</h1>");
+        File.WriteAllText(Path.Combine(app, "app.js"), "start();");
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("app.jsstart();index.html<h1>TV</h1>"))).ToLowerInvariant();
+        Assert.Equal(hash[..12], (await Json(await Http.GetAsync("/api/ui/version"))).GetProperty("version").GetString());
+        Assert.Equal("<h1>TV</h1>", await Http.GetStringAsync("/app/index.html"));
+        var js = await Http.GetAsync("/app/app.js");
+        Assert.Equal(("application/javascript", "start();"), (js.Content.Headers.ContentType?.MediaType, await js.Content.ReadAsStringAsync()));
+        Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/app/styles.css")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Covers_are_served_by_file_name_or_by_the_game_id()
+    {
+        Directory.CreateDirectory(Path.Combine(_host.DataDir, "covers"));
+        File.WriteAllBytes(Path.Combine(_host.DataDir, "covers", "hades_cover.png"), [0x89, 0x50, 0x4E, 0x47]);
+        _host.Catalog.Games.Add(new GameEntry { Id = "steam-1145360", Name = "Hades", CoverUrl = "/api/covers/hades_cover.png?v=2" });
+
+        Assert.Equal([0x89, 0x50, 0x4E, 0x47], await Http.GetByteArrayAsync("/api/covers/hades_cover.png"));
+        Assert.Equal([0x89, 0x50, 0x4E, 0x47], await Http.GetByteArrayAsync("/api/covers/steam-1145360.jpg"));
+        Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/api/covers/steam-70.jpg")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Alt_tab_brings_the_other_window_forward_and_names_it()
+    {
+        var game = new VisibleWindowInfo(1, 100, "Hades", "Hades", 1920, 1080, false);
+        _host.Windows.Open.Add(game);
+        _host.Windows.Foreground = game.Handle;
+        var alone = await Json(await Http.PostAsync("/api/pc/switch-window", null));
+        Assert.False(alone.GetProperty("switched").GetBoolean());
+
+        _host.Windows.Open.Add(new VisibleWindowInfo(2, 200, "firefox", "Guide - Firefox", 1280, 800, false));
+        var switched = await Json(await Http.PostAsync("/api/pc/switch-window", null));
+        Assert.True(switched.GetProperty("switched").GetBoolean());
+        Assert.Equal("Guide - Firefox", switched.GetProperty("windowTitle").GetString());
+        Assert.Equal(2, _host.Windows.Foreground);
+    }
+
     [Theory]
     [InlineData("/api/pair/request")]
     [InlineData("/api/network/evaluate")]
@@ -101,12 +151,5 @@ public sealed class ServerJobTests : ServerHostTests
             .ToList();
         Assert.True(keys.Count > 60, $"only {keys.Count} endpoints");
         Assert.Empty(keys.GroupBy(k => k, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).Select(g => g.Key));
-    }
-
-    private static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 }

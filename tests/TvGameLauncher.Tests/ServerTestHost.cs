@@ -11,8 +11,9 @@ namespace TvGameLauncher.Tests;
 
 /// <summary>
 /// A real ConsoleHttpServer on 127.0.0.1 with a free port, built from the real Core classes over a
-/// temporary data folder. Only the Windows-facing ports are stand-ins: a PC with no windows, no
-/// running processes, no virtual display, no overlay and an empty catalog.
+/// temporary data folder. Only the Windows-facing ports are stand-ins: a PC with the windows a test
+/// puts in <see cref="Windows"/>, no running processes, no virtual display, no overlay, and the games
+/// a test puts in <see cref="Catalog"/>.
 /// </summary>
 public sealed class ServerTestHost : IDisposable
 {
@@ -22,20 +23,21 @@ public sealed class ServerTestHost : IDisposable
     public GamepadNavigationHub GamepadHub { get; } = new();
     public ConsoleHttpServer Server { get; }
     public HttpClient Http { get; }
+    public DesktopWindows Windows { get; } = new();
+    public TestCatalog Catalog { get; } = new();
 
-    public ServerTestHost(bool loopbackOnly = true)
+    public ServerTestHost(bool loopbackOnly = true, IStreamingPinApprover? pinApprover = null)
     {
         var clock = new UtcTestClock();
         var log = new NullLog();
         var tracker = new ConsoleStateTracker(clock);
         ConfigStore = new ConsoleConfigStore(Path.Combine(DataDir, "config.json"), Array.Empty<string>());
         Pairing = new PairingManager(ConfigStore, clock);
-        var catalog = new EmptyCatalog();
-        var coordinator = new SessionCoordinator(new NoWindows(), new NoProcesses(), new NoDisplay(), new NoOverlay(),
-            new NoHa(), catalog, clock, log, stateTracker: tracker);
+        var coordinator = new SessionCoordinator(Windows, new NoProcesses(), new NoDisplay(), new NoOverlay(),
+            new NoHa(), Catalog, clock, log, stateTracker: tracker);
         Server = new ConsoleHttpServer(coordinator, tracker, new MoonlightSettingsStore(Path.Combine(DataDir, "moonlight_settings.json"), clock),
-            catalog, log, DataDir, haGamesDir: DataDir, port: 0, loopbackOnly: loopbackOnly, configStore: ConfigStore,
-            pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses());
+            Catalog, log, DataDir, haGamesDir: DataDir, port: 0, loopbackOnly: loopbackOnly, configStore: ConfigStore,
+            pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses(), pinApprover: pinApprover);
         Server.Start();
         Http = new HttpClient { BaseAddress = Server.BaseAddress ?? throw new InvalidOperationException("server did not start") };
     }
@@ -63,10 +65,11 @@ public sealed class ServerTestHost : IDisposable
         public string SwitchPrimary(bool toVdd, uint targetWidth = 2560, uint targetHeight = 1440, bool dryRun = false) => "NOT_FOUND";
     }
 
-    internal sealed class EmptyCatalog : ICatalogRepository
+    public sealed class TestCatalog : ICatalogRepository
     {
-        public GameEntry? ResolveGame(string query) => null;
-        public int GetCachedGameCount() => 0;
+        public List<GameEntry> Games { get; } = [];
+        public GameEntry? ResolveGame(string query) => Games.FirstOrDefault(g => g.Id == query);
+        public int GetCachedGameCount() => Games.Count;
         public Resolution GetTargetVddResolution() => Resolution.Default;
         public string ReadCurrentLaunchId() => "";
         public void SaveActiveSessionSnapshot(ActiveSession? session) { }
@@ -103,13 +106,16 @@ public sealed class ServerTestHost : IDisposable
         public void SetOAuthBrowserPrompt(string? browserName) { }
     }
 
-    sealed class NoWindows : IWindowSystem
+    /// <summary>The windows a test opens; the foreground is the one last brought forward.</summary>
+    public sealed class DesktopWindows : IWindowSystem
     {
+        public List<VisibleWindowInfo> Open { get; } = [];
+        public long Foreground { get; set; }
         public void EnableDpiAwareness() { }
         public ScreenBounds GetPrimaryScreenBounds() => new(0, 0, 1920, 1080);
-        public IReadOnlyList<VisibleWindowInfo> GetLargeVisibleWindows(int minWidth, int minHeight) => [];
+        public IReadOnlyList<VisibleWindowInfo> GetLargeVisibleWindows(int minWidth, int minHeight) => Open.ToList();
         public IReadOnlyList<VisibleWindowInfo> GetLauncherWindows(IReadOnlyCollection<string> targetProcessNames) => [];
-        public VisibleWindowInfo? GetForegroundWindowInfo() => null;
+        public VisibleWindowInfo? GetForegroundWindowInfo() => Open.FirstOrDefault(w => w.Handle == Foreground);
         public bool IsWindowAtLeast(long handle, int minWidth, int minHeight) => false;
         public bool HasWindowCaption(long handle) => false;
         public bool IsCaptureProtected(long handle) => false;
@@ -122,7 +128,11 @@ public sealed class ServerTestHost : IDisposable
         public bool CenterWindowOnPrimaryMonitor(long handle, double widthFraction, double heightFraction) => false;
         public bool CenterWindowOnPhysicalMonitor(long handle) => false;
         public bool MoveWindowOffPrimaryMonitor(long handle) => false;
-        public bool BringToForeground(long handle) => false;
+        public bool BringToForeground(long handle)
+        {
+            Foreground = handle;
+            return true;
+        }
         public IReadOnlyList<string> MinimizeOtherWindowsOnPrimaryMonitor(long excludeHandle, int excludePid, IReadOnlySet<long>? onlyHandles = null, bool demoteToolWindows = false) => [];
         public bool PlaceBackdropBehind(long backdropHandle, long targetHandle) => false;
         public void HidePrimaryTaskbar() { }
@@ -137,6 +147,13 @@ public abstract class ServerHostTests : IDisposable
     protected HttpClient Http => _host.Http;
 
     public void Dispose() => _host.Dispose();
+
+    protected static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
 
     /// <summary>The answer's JSON after checking its status (the body is shown when it differs).</summary>
     protected static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
