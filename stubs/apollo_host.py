@@ -15,7 +15,7 @@ getservercert waits (up to 60 s) until a PIN is entered on the host through POST
 handshake then runs with that PIN, so the client's answers only check out when both sides hold the
 same PIN, and clientpairingsecret is refused otherwise. A PIN posted while no GameStream client
 waits stands for a TV's Moonlight waiting on the host: it is added to the client list at once.
-Needs the pip package `cryptography` (AES, RSA, X.509 are not in Python's stdlib).
+Needs Python's `cryptography` (AES, RSA, X.509 are not in the stdlib): Debian's python3-cryptography.
 
   python3 stubs/apollo_host.py --creds "$TV_LAUNCHER_OUT/apollo/sidecar_creds.json" [--state DIR]
 """

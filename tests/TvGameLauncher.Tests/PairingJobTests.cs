@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
@@ -143,6 +144,54 @@ public sealed class PairingJobTests : ServerHostTests
         Assert.Equal("invalid_pair_token", Error(reused));
         Assert.Equal("client_not_paired", Error(await Json(await Http.PostAsJsonAsync("/api/streaming/pair-token", new { client_id = "nobody" }), HttpStatusCode.Unauthorized)));
         Assert.Single(apollo.Clients);
+    }
+
+    [Fact]
+    public async Task Pc_pairs_as_a_moonlight_client_with_the_local_host_and_a_wrong_pin_is_refused()
+    {
+        // stubs/apollo_host.py is the GameStream host; the approver enters the PIN through its web API.
+        var dir = Directory.CreateTempSubdirectory("tvgl-apollo-").FullName;
+        const string creds = """{"username":"pcconsole","password":"s3cret"}""";
+        var hostCreds = Path.Combine(dir, "host_creds.json");
+        var approverCreds = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "apollo")).FullName, ApolloLocalPinApprover.CredsFileName);
+        File.WriteAllText(hostCreds, creds);
+        File.WriteAllText(approverCreds, creds);
+        var (web, http, https) = (FreePort(), FreePort(), FreePort());
+        var stub = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/apollo_host.py");
+        using var apollo = Process.Start(new ProcessStartInfo("/usr/bin/python3", [stub, "--creds", hostCreds, "--state", Path.Combine(dir, "host"),
+            "--web-port", $"{web}", "--http-port", $"{http}", "--https-port", $"{https}"]) { RedirectStandardOutput = true })!;
+        async Task Printed(string text)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            while (await apollo.StandardOutput.ReadLineAsync(timeout.Token) is { } line && !line.Contains(text)) { }
+        }
+        try
+        {
+            await Printed("paired client(s)");
+            using var host = new ServerTestHost(pinApprover: new ApolloLocalPinApprover(dir, dir, new NullLog(), $"https://127.0.0.1:{web}"));
+            Task<HttpResponseMessage> Pair(string name) => host.Http.PostAsJsonAsync("/api/streaming/pair-moonlight",
+                new { hostAddress = "127.0.0.1", hostPort = http, pin = "1234", friendlyName = name, timeoutSeconds = 30 });
+            var paired = await Json(await Pair("Living Room PC"));
+            Assert.Equal("Succeeded", paired.GetProperty("result").GetProperty("state").GetString());
+
+            // A new client certificate, and on the host a PIN that is not the client's, typed by hand.
+            File.Delete(approverCreds);
+            foreach (var pem in Directory.GetFiles(host.DataDir, "moonlight_client_*.pem"))
+                File.Delete(pem);
+            var pairing = Pair("Second PC");
+            await Printed("getservercert from 'Second PC'");
+            using var user = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+                { BaseAddress = new Uri($"https://127.0.0.1:{web}") };
+            (await user.PostAsync("/api/login", new StringContent(creds))).EnsureSuccessStatusCode();
+            (await user.PostAsync("/api/pin", new StringContent("""{"pin":"9999"}"""))).EnsureSuccessStatusCode();
+            var refused = await Json(await pairing, HttpStatusCode.BadGateway);
+            Assert.Equal("WrongPin", refused.GetProperty("result").GetProperty("state").GetString());
+        }
+        finally
+        {
+            apollo.Kill();
+            Directory.Delete(dir, recursive: true);
+        }
     }
 
     /// <summary>Apollo's web API as the approver uses it: cookie login, clients list, pin, clients/update.</summary>
