@@ -11,8 +11,10 @@ set -euo pipefail
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 cd "$ROOT"
 
+# Installs Wine and Xvfb when missing, and any Debian package named in the arguments that is missing.
 ensure_packages() {
-    local missing=()
+    local missing=() pkg
+    for pkg in "$@"; do dpkg -s "$pkg" >/dev/null 2>&1 || missing+=("$pkg"); done
     command -v wine >/dev/null || missing+=(wine wine64)
     command -v Xvfb >/dev/null || missing+=(xvfb xauth)
     if [ ${#missing[@]} -gt 0 ]; then

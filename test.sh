@@ -7,12 +7,8 @@ ROOT="$(cd "$(dirname "$0")" && pwd)"
 cd "$ROOT"
 source ./run.sh
 
-ensure_packages
 # stubs/apollo_host.py, the GameStream host of the Moonlight pairing test, runs on Debian's python3.
-if ! dpkg -s python3-cryptography >/dev/null 2>&1; then
-    apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-cryptography >/dev/null
-fi
+ensure_packages python3-cryptography
 dotnet build TvGameLauncher.sln -c Release -nologo -clp:ErrorsOnly
 dotnet test tests/TvGameLauncher.Tests -c Release --no-build -nologo
 
