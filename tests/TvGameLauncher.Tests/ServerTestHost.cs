@@ -5,6 +5,7 @@ using TvGameLauncher.Core.Library;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Services;
 using TvGameLauncher.Server;
+using TvGameLauncher.Tests.SessionJobs;
 using Xunit;
 
 namespace TvGameLauncher.Tests;
@@ -33,8 +34,8 @@ public sealed class ServerTestHost : IDisposable
         var tracker = new ConsoleStateTracker(clock);
         ConfigStore = new ConsoleConfigStore(Path.Combine(DataDir, "config.json"), Array.Empty<string>());
         Pairing = new PairingManager(ConfigStore, clock);
-        var coordinator = new SessionCoordinator(Windows, new NoProcesses(), new NoDisplay(), new NoOverlay(),
-            new NoHa(), Catalog, clock, log, stateTracker: tracker);
+        var coordinator = new SessionCoordinator(Windows, new NoProcesses(), Inert<IDisplaySystem>.Create(), Inert<IOverlaySystem>.Create(),
+            Inert<IHaNotifier>.Create(), Catalog, clock, log, stateTracker: tracker);
         Server = new ConsoleHttpServer(coordinator, tracker, new MoonlightSettingsStore(Path.Combine(DataDir, "moonlight_settings.json"), clock),
             Catalog, log, DataDir, haGamesDir: DataDir, port: 0, loopbackOnly: loopbackOnly, configStore: ConfigStore,
             pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses(), pinApprover: pinApprover);
@@ -53,16 +54,6 @@ public sealed class ServerTestHost : IDisposable
     {
         public DateTime UtcNow => DateTime.UtcNow;
         public Task DelayAsync(TimeSpan delay, CancellationToken ct = default) => Task.Delay(delay, ct);
-    }
-
-    sealed class NoHa : IHaNotifier
-    {
-        public Task SendEventAsync(IDictionary<string, object?> payload, string? launchId = null, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
-    sealed class NoDisplay : IDisplaySystem
-    {
-        public string SwitchPrimary(bool toVdd, uint targetWidth = 2560, uint targetHeight = 1440, bool dryRun = false) => "NOT_FOUND";
     }
 
     public sealed class TestCatalog : ICatalogRepository
@@ -89,21 +80,6 @@ public sealed class ServerTestHost : IDisposable
         public Task<bool> CloseGracefullyOrKillAsync(int pid, string processName, int gracefulWaitMs = 1500, CancellationToken ct = default) => Task.FromResult(false);
         public Task<int> RunSyncScriptAsync(CancellationToken ct = default) => Task.FromResult(1);
         public bool IsXboxGameBarGuideEnabled() => false;
-    }
-
-    sealed class NoOverlay : IOverlaySystem
-    {
-        public event EventHandler? StopHotkeyPressed { add { } remove { } }
-        public event EventHandler? BackdropCancelRequested { add { } remove { } }
-        public event EventHandler? RevealOAuthBrowserRequested { add { } remove { } }
-        public long ShowLauncherBackdrop(string gameId, string gameName, string? backdropUrl, string label, BackdropMode mode) => 0;
-        public void HideLauncherBackdrop() { }
-        public void TransitionBackdropToPassive() { }
-        public void ShowTvBanner(string text) { }
-        public void HideTvBanner() { }
-        public void ShowStreamOverlayGuard(bool bigPicturePending, Action? onOpenSteamSettings, Action? onSwitchShortcut, Action? onDismissHint) { }
-        public void HideStreamOverlayGuard() { }
-        public void SetOAuthBrowserPrompt(string? browserName) { }
     }
 
     /// <summary>The windows a test opens; the foreground is the one last brought forward.</summary>

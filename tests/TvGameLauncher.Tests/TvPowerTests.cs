@@ -136,7 +136,7 @@ public sealed class TvPowerTests : ServerHostTests
         public static async Task<InTestTv> StartAsync(bool denyPrompt = false)
         {
             var tv = new InTestTv { DenyPrompt = denyPrompt };
-            using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); tv.Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
+            tv.Port = FreePort();
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls($"http://127.0.0.1:{tv.Port}");
             tv._app = builder.Build();
