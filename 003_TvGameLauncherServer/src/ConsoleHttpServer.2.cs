@@ -617,7 +617,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
             return false;
         var loopbackHost = string.Equals(u.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase)
                            || string.Equals(u.Host, "localhost", StringComparison.OrdinalIgnoreCase)
-                           || string.Equals(u.Host, "::1", StringComparison.OrdinalIgnoreCase);
+                           || string.Equals(u.Host, "[::1]", StringComparison.OrdinalIgnoreCase);
         // The port is compared with the connection's local port, not the configured _port. This
         // keeps the check correct whichever listener took the request.
         return loopbackHost && u.Port == ctx.Connection.LocalPort;

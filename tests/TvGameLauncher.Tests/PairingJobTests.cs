@@ -103,6 +103,10 @@ public sealed class PairingJobTests : ServerHostTests
         var crossOrigin = new HttpRequestMessage(HttpMethod.Post, $"/api/pair/requests/{id}/approve");
         crossOrigin.Headers.Add("Origin", "http://192.168.1.50:8080");
         Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(crossOrigin)).StatusCode);
+        // A browser on the PC that opened the UI through the IPv6 loopback address is same-origin.
+        var ipv6Loopback = new HttpRequestMessage(HttpMethod.Get, "/api/pair/requests");
+        ipv6Loopback.Headers.Add("Origin", $"http://[::1]:{Http.BaseAddress!.Port}");
+        Assert.Equal(HttpStatusCode.OK, (await Http.SendAsync(ipv6Loopback)).StatusCode);
 
         var lanIp = NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
