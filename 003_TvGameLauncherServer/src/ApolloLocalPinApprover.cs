@@ -383,7 +383,8 @@ public sealed class ApolloLocalPinApprover : IStreamingPinApprover, IStreamingSe
                 await Task.Delay(150, ct);
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        // A request that outlives the HttpClient timeout is a failure here, not a caller cancel.
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _log.Log("pair", $"WARN: Failed to update Apollo client permissions for '{clientName}': {ex.Message}");
         }
