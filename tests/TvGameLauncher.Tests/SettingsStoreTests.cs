@@ -129,5 +129,12 @@ public class ConsoleConfigStoreTests
 
         Assert.True(new ConsoleConfigStore(path, []).RemovePairedClient(client.ClientId));
         Assert.Empty(new ConsoleConfigStore(path, []).Current.PairedClients);
+
+        // A file that fails to load (here one field of the wrong type) is not overwritten with defaults.
+        store.AddPairedClient("LG C3", DateTime.UtcNow);
+        var unreadable = File.ReadAllText(path).Replace("\"tv_perf_diagnostics\": false", "\"tv_perf_diagnostics\": \"yes\"");
+        File.WriteAllText(path, unreadable);
+        Assert.Empty(new ConsoleConfigStore(path, []).Current.PairedClients);
+        Assert.Equal(unreadable, File.ReadAllText(path));
     }
 }

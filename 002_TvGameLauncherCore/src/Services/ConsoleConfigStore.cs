@@ -209,6 +209,7 @@ public sealed class ConsoleConfigStore
     private ConsoleConfig LoadOrCreateUnlocked()
     {
         ConsoleConfig? loaded = null;
+        var unreadable = false;
         if (File.Exists(_configPath))
         {
             try
@@ -219,11 +220,13 @@ public sealed class ConsoleConfigStore
             catch
             {
                 // Fallback below.
+                unreadable = true;
             }
         }
 
-        // A missing or unparseable file counts as "loaded is null", so fresh defaults are written
-        // back over a corrupt file.
+        // A missing or unparseable file counts as "loaded is null" and gets fresh defaults; they
+        // are written only where no file exists, so a file that is locked or fails to parse keeps
+        // its paired clients and settings on disk.
         var needsSave = loaded is null;
         var config = loaded ?? new ConsoleConfig();
         if (string.IsNullOrWhiteSpace(config.ServerName))
@@ -257,7 +260,7 @@ public sealed class ConsoleConfigStore
             }
         }
 
-        if (needsSave)
+        if (needsSave && !unreadable)
         {
             try
             {
