@@ -144,6 +144,7 @@ public sealed class LibrarySyncTests
             {
                 Games =
                 [
+                    new() { Id = null!, Name = "No id" },
                     new() { Id = "steam-620", Name = "Portal 2", Installed = true, CoverUrl = "https://c/p2.jpg", PlaytimeSec = 600, Launcher = "steam" },
                     new() { Id = "steam-1", Name = "USB", Installed = true, InstallDir = "E:\\Lib\\X", Launcher = "steam" },
                     new() { Id = "steam-2", Name = "Gone", Installed = true, InstallDir = "C:\\Gone", Launcher = "steam" },

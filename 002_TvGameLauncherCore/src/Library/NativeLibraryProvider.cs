@@ -330,7 +330,7 @@ public sealed class NativeLibraryProvider : ILibraryProvider
 
     private static GameEntry? FindPreviousMatch(GameEntry current, GameCatalog previous)
     {
-        var byId = previous.Games.FirstOrDefault(g => g.Id.Equals(current.Id, StringComparison.OrdinalIgnoreCase));
+        var byId = previous.Games.FirstOrDefault(g => string.Equals(g.Id, current.Id, StringComparison.OrdinalIgnoreCase));
         if (byId != null) return byId;
         var normDir = NormalizeDir(current.InstallDir);
         if (!string.IsNullOrEmpty(normDir))
