@@ -134,6 +134,42 @@ public sealed class LaunchSessionTests
     }
 
     [Fact]
+    public async Task The_apollo_close_breaker_opens_on_failures_and_a_cancelled_probe_leaves_the_probe_to_the_next_stop()
+    {
+        var clock = new StepClock();
+        var apollo = new FlakyApollo { Fail = true };
+        var closer = new ResilientStreamingSessionCloser(apollo, new ResilienceRegistry(clock, new NullLog()));
+        for (var i = 0; i < 2; i++)
+            await Assert.ThrowsAsync<HttpRequestException>(() => closer.CloseActiveSessionAsync());
+        apollo.Fail = false;
+        Assert.False(await closer.CloseActiveSessionAsync());
+        Assert.Equal(2, apollo.Calls);
+
+        clock.UtcNow += ResiliencePolicyOptions.DefaultApollo.OpenDuration;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => closer.CloseActiveSessionAsync(new CancellationToken(true)));
+        Assert.True(await closer.CloseActiveSessionAsync());
+        Assert.Equal(3, apollo.Calls);
+    }
+
+    sealed class StepClock : IClock
+    {
+        public DateTime UtcNow { get; set; } = new(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        public Task DelayAsync(TimeSpan delay, CancellationToken ct = default) => Task.Delay(delay, ct);
+    }
+
+    sealed class FlakyApollo : IStreamingSessionCloser
+    {
+        public bool Fail;
+        public int Calls;
+        public Task<bool> CloseActiveSessionAsync(CancellationToken ct = default)
+        {
+            Calls++;
+            return Fail ? throw new HttpRequestException("apollo down") : Task.FromResult(true);
+        }
+        public Task WarmUpAsync(CancellationToken ct = default) => Task.CompletedTask;
+    }
+
+    [Fact]
     public async Task The_same_game_is_resumed_not_started_again()
     {
         var pc = new Pc();

@@ -175,7 +175,15 @@ public sealed class ResilienceRegistry
         }
 
         // Use 0ms; if no permit, surface as a transient failure rather than queuing unbounded.
-        if (!await bucket.Gate.WaitAsync(0, ct))
+        bool entered;
+        try { entered = await bucket.Gate.WaitAsync(0, ct); }
+        catch (OperationCanceledException) when (isHalfOpenProbe)
+        {
+            // A probe whose caller already cancelled frees the probe flag, as a later cancel does.
+            ReleaseHalfOpenProbe(bucket);
+            throw;
+        }
+        if (!entered)
         {
             RecordFailure(key, bucket, opts, "concurrency gate saturated", isHalfOpenProbe);
             return onCircuitOpen;
@@ -198,6 +206,9 @@ public sealed class ResilienceRegistry
                     // If the caller's own token fired, this throws to the caller-cancel handler
                     // below and the dependency is not charged.
                     ct.ThrowIfCancellationRequested();
+                    // The delay may win just before CancelAfter fires; the orphaned call's token is
+                    // cancelled here, since disposing the source below would never signal it.
+                    timeoutCts.Cancel();
 
                     // Hung I/O — release the bulkhead asynchronously so the caller is not blocked
                     // behind orphaned requests holding the gate slot. When the call eventually
