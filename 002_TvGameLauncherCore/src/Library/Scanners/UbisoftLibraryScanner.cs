@@ -29,7 +29,7 @@ public sealed class UbisoftLibraryScanner : ILibraryScanner
                 // launch URI and the uninstall key name.
                 if (string.IsNullOrWhiteSpace(installId) || !installId.All(char.IsDigit))
                     continue;
-                if (!seenIds.Add(installId))
+                if (seenIds.Contains(installId))
                     continue;
 
                 var installDir = env.ReadRegistryString(RegistryRoot.LocalMachine, $"{installsRoot}\\{installId}", "InstallDir");
@@ -46,6 +46,9 @@ public sealed class UbisoftLibraryScanner : ILibraryScanner
                 if (string.IsNullOrWhiteSpace(name))
                     continue;
 
+                // Only a valid entry claims the id, so a stale first-view entry leaves it to the
+                // second view.
+                seenIds.Add(installId);
                 games.Add(new GameEntry
                 {
                     Id         = PlatformId + "-" + installId,
