@@ -76,10 +76,10 @@ namespace TvGameLauncher.Core.Services
                     }
                     else if (!string.IsNullOrEmpty(exeProcessName))
                     {
-                        // This match goes by executable name alone, so the first process with that
-                        // name wins even if its window handle is 0.
+                        // This match goes by executable name alone; as above, a windowless process
+                        // (e.g. one still shutting down) is skipped so the game is started instead.
                         var running = _processes.GetProcessesByName(exeProcessName)
-                            .FirstOrDefault(p => !SteamBigPicturePolicy.IsSteamBigPictureTitle(p.MainWindowTitle));
+                            .FirstOrDefault(p => p.MainWindowHandle != 0 && !SteamBigPicturePolicy.IsSteamBigPictureTitle(p.MainWindowTitle));
                         if (running is not null)
                         {
                             _log.Log("launch", $"Game '{game.Name}' ({exeProcessName}, PID {running.Pid}) is already running — focusing existing window");
