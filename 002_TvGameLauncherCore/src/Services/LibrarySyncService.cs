@@ -223,7 +223,9 @@ public sealed class LibrarySyncService
         catch (OperationCanceledException)
         {
             // Cancellation is rethrown so callers see it as cancellation, not as a sync_failed
-            // result.
+            // result; a real run leaves the syncing status for the error status.
+            if (!options.DryRun)
+                _stateTracker?.SetSyncStatus("sync_error");
             throw;
         }
         catch (Exception ex)
