@@ -776,8 +776,8 @@ public sealed class SessionCoordinator : IDisposable
                 lock (_stateLock)
                 {
                     if (ct.IsCancellationRequested || _currentSession?.SessionId != session.SessionId) return;
+                    _stateTracker.Transition("game_ready", game.Id, game.Name, launchId, session.Pid);
                 }
-                _stateTracker.Transition("game_ready", game.Id, game.Name, launchId, session.Pid);
             },
             isNewSessionStarted: () => Volatile.Read(ref _launchSequence) != launchSeq || IsNewSessionStarted(session.SessionId));
 
