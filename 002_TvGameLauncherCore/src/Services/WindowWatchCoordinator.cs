@@ -1019,6 +1019,7 @@ public sealed class WindowWatchCoordinator
             try { await _clock.DelayAsync(TimeSpan.FromMilliseconds(150), ct); }
             catch (OperationCanceledException)
             {
+                _overlays.HideLauncherBackdrop();
                 _log.Log("window", $"Launch cancelled during pre-focus settle — closing {detected.ProcessName} (PID {detected.Pid})");
                 await _processes.CloseGracefullyOrKillAsync(detected.Pid, detected.ProcessName, 1200);
                 return new WindowWatchResult(true, null, ctx.UacNotified, ctx.History.LauncherModeActive);
