@@ -83,11 +83,12 @@ internal static class PromptFontLoader
             Marshal.Copy(bytes, 0, fontPtr, bytes.Length);
             collection.AddMemoryFont(fontPtr, bytes.Length);
         }
-        finally
+        catch
         {
-            // The buffer is freed right after AddMemoryFont, which already has the font data by
-            // then.
+            // GDI+ reads the font from this buffer for as long as the collection is used, so it
+            // is freed only when AddMemoryFont failed and is otherwise kept for the process.
             Marshal.FreeCoTaskMem(fontPtr);
+            throw;
         }
 
         _collection = collection;
