@@ -866,10 +866,9 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
         bool hasDlgFrame = (exStyle & WS_EX_DLGMODALFRAME) != 0;
         bool isFixedSizeDialog = hasCaption && !hasSizingBorder && !isMaximizable
                                  && (hasDlgFrame || !isMinimizable);
-        // The #32770 class lookup runs only for windows that the style test did not already flag
-        // and that cannot be resized. That saves a GetClassName call for ordinary resizable
-        // windows, which are never flagged this way.
-        if (!isFixedSizeDialog && !hasSizingBorder)
+        // The #32770 class lookup runs for every window that the style test did not already flag:
+        // as in IsFixedSizeDialog, a window of that class counts whatever its styles are.
+        if (!isFixedSizeDialog)
         {
             const int dialogClassBufCapacity = 64;
             StringBuilder fallbackClass = new(dialogClassBufCapacity);
