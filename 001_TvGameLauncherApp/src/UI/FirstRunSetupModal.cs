@@ -591,12 +591,14 @@ public sealed class FirstRunSetupModal : Form
             // Reject act on the request the user is looking at, even if the list changes before
             // the click.
             var req = pendings[0];
+            var isNewRequest = req.RequestId != _activePairRequestId;
             _activePairRequestId = req.RequestId;
             _lblPairReqName.Text = string.IsNullOrWhiteSpace(req.RemoteIp) ? req.ClientName : $"{req.ClientName} ({req.RemoteIp})";
             _pairWaitingCard.Visible = false;
             _pairReqCard.Visible = true;
-            // Raise the modal so the approval buttons are front-and-center.
-            Activate();
+            // Raise the modal once per request so the approval buttons are front-and-center
+            // without taking focus back on every poll tick.
+            if (isNewRequest) Activate();
         }
         else
         {
