@@ -245,55 +245,49 @@ public sealed class PcGamepadBridgeService : IDisposable
 
     private void RefreshSummary()
     {
-        try
+        // Failures reach the caller, which logs them and backs off.
+        _psReader.RescanDevices();
+        var list = new List<GamepadControllerInfo>();
+        list.AddRange(_psReader.GetConnectedControllers());
+        list.AddRange(XInputGamepadReader.GetConnectedControllers());
+        IReadOnlyList<GamepadControllerInfo> assignedList = _identityAssigner.Assign(list);
+        _hub.UpdateSummary(new GamepadSummarySnapshot(assignedList.Count, assignedList));
+        if (_hub.HasStreamSubscribers)
         {
-            _psReader.RescanDevices();
-            var list = new List<GamepadControllerInfo>();
-            list.AddRange(_psReader.GetConnectedControllers());
-            list.AddRange(XInputGamepadReader.GetConnectedControllers());
-            IReadOnlyList<GamepadControllerInfo> assignedList = _identityAssigner.Assign(list);
-            _hub.UpdateSummary(new GamepadSummarySnapshot(assignedList.Count, assignedList));
-            if (_hub.HasStreamSubscribers)
+            IReadOnlyList<GamepadControllerInfo> alerts = _lowBatteryPolicy.Evaluate(assignedList);
+            for (int i = 0; i < alerts.Count; i++)
             {
-                IReadOnlyList<GamepadControllerInfo> alerts = _lowBatteryPolicy.Evaluate(assignedList);
-                for (int i = 0; i < alerts.Count; i++)
-                {
-                    GamepadControllerInfo alert = alerts[i];
-                    // Falls back to the 1-based position in the alert list when no player slot is
-                    // assigned. A missing battery level is reported as 0.
-                    int playerIndex = alert.PlayerIndex > 0 ? alert.PlayerIndex : i + 1;
-                    int percent = alert.BatteryPercent ?? 0;
-                    _hub.Publish($"low_battery:{playerIndex}:{percent}", source: "pc-battery", targetRole: GamepadStreamRole.Stream);
-                }
+                GamepadControllerInfo alert = alerts[i];
+                // Falls back to the 1-based position in the alert list when no player slot is
+                // assigned. A missing battery level is reported as 0.
+                int playerIndex = alert.PlayerIndex > 0 ? alert.PlayerIndex : i + 1;
+                int percent = alert.BatteryPercent ?? 0;
+                _hub.Publish($"low_battery:{playerIndex}:{percent}", source: "pc-battery", targetRole: GamepadStreamRole.Stream);
             }
-            else
+        }
+        else
+        {
+            // With no overlay listening, alert state is reset so alerts fire again when a
+            // listener returns.
+            _lowBatteryPolicy.Reset();
+        }
+
+        bool idle = _stateTracker.IsSessionIdle;
+        if (idle)
+        {
+            if (!_wasSessionIdle)
             {
-                // With no overlay listening, alert state is reset so alerts fire again when a
-                // listener returns.
-                _lowBatteryPolicy.Reset();
+                // Returning from a streaming session — nudge every pad so it
+                // re-acquires its player light/color.
+                _psReader.RequestIdentityBurst();
             }
 
-            bool idle = _stateTracker.IsSessionIdle;
-            if (idle)
+            if (_hub.IdentityEnabled)
             {
-                if (!_wasSessionIdle)
-                {
-                    // Returning from a streaming session — nudge every pad so it
-                    // re-acquires its player light/color.
-                    _psReader.RequestIdentityBurst();
-                }
-
-                if (_hub.IdentityEnabled)
-                {
-                    ApplyAssignedIdentities(assignedList);
-                }
+                ApplyAssignedIdentities(assignedList);
             }
-            _wasSessionIdle = idle;
         }
-        catch
-        {
-            // non-fatal
-        }
+        _wasSessionIdle = idle;
     }
 
     /// <summary>
