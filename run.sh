@@ -28,7 +28,7 @@ rid() { [ "$(uname -m)" = "aarch64" ] && echo win-arm64 || echo win-x64; }
 # Publishes PROJECT into OUT when OUT has no EXE or a source file is newer than it.
 publish_if_stale() {
     local project="$1" out="$2" exe="$3"
-    if [ ! -f "$out/$exe" ] || [ -n "$(find src 00* tests -newer "$out/$exe" \( -name '*.cs' -o -name '*.csproj' -o -name '*.json' \) -not -path '*/bin/*' -not -path '*/obj/*' -print -quit)" ]; then
+    if [ ! -f "$out/$exe" ] || [ -n "$(find src tests -newer "$out/$exe" \( -name '*.cs' -o -name '*.csproj' -o -name '*.json' \) -not -path '*/bin/*' -not -path '*/obj/*' -print -quit)" ]; then
         dotnet publish "$project" -c Release -r "$(rid)" --self-contained -o "$out" -v quiet -nologo -clp:ErrorsOnly >&2
     fi
 }
@@ -82,7 +82,7 @@ REG
 if [ "${BASH_SOURCE[0]}" = "$0" ]; then
     ensure_packages
     OUT="${TV_LAUNCHER_OUT:-${XDG_CACHE_HOME:-$HOME/.cache}/tvgamelauncher/$(rid)}"
-    publish_if_stale 001_TvGameLauncherApp "$OUT" TvGameLauncher.exe
+    publish_if_stale src/TvGameLauncher.App "$OUT" TvGameLauncher.exe
     if [ "${TV_LAUNCHER_PORTABLE:-1}" = "0" ]; then rm -f "$OUT/portable.flag"; else touch "$OUT/portable.flag"; fi
     prepare_wine
     exec wine "$OUT/TvGameLauncher.exe" "$@"
