@@ -203,15 +203,13 @@ public sealed class SessionCoordinator : IDisposable
 
             // Register session + guard in one lock scope so no legacy/parallel caller
             // can self-nullify mid-launch now that Desktop also has a cooperative gate.
-            var registerResult = false;
+            var superseded = false;
             // The sequence check and the session registration share one lock scope, so a stop that
             // bumps the sequence cannot slip in between them and have its nulling of the session
             // overwritten.
             lock (_stateLock)
             {
-                // The flag name reads as a success value, but true here means the launch was
-                // superseded and must back out.
-                if (Volatile.Read(ref _launchSequence) != mySeq) registerResult = true;
+                if (Volatile.Read(ref _launchSequence) != mySeq) superseded = true;
                 else
                 {
                     _launchCts = launchCts;
@@ -222,7 +220,7 @@ public sealed class SessionCoordinator : IDisposable
                     _currentSession = session;
                 }
             }
-            if (registerResult)
+            if (superseded)
             {
                 launchCts.Dispose();
                 _log.Log("session", "Desktop launch aborted before session registration (superseded or stopped)");
@@ -543,19 +541,19 @@ public sealed class SessionCoordinator : IDisposable
         }
 
         // Synchronous commit of launch state.
-        var registerResult = false;
+        var superseded = false;
         lock (_stateLock)
         {
             // As in the desktop path, true means superseded, and the sequence check and the
             // registration share the lock.
-            if (Volatile.Read(ref _launchSequence) != launchSeq) registerResult = true;
+            if (Volatile.Read(ref _launchSequence) != launchSeq) superseded = true;
             else
             {
                 _launchCts = launchCts;
                 _currentSession = session;
             }
         }
-        if (registerResult)
+        if (superseded)
         {
             launchCts.Dispose();
             _log.Log("session", "Launch of '" + game.Name + "' aborted before session registration (superseded or stopped)");
