@@ -113,8 +113,7 @@ public sealed class ResilienceRegistry
             {
                 // Leave the underlying work to a fire-and-forget observer so the caller is unblocked
                 // exactly at the deadline.
-                var t = workTask;
-                _ = t.ContinueWith(task => _log.Log("resilience", $"WARN: Late fault in timed-out '{key}' call: {task.Exception?.GetBaseException().Message}"),
+                _ = workTask.ContinueWith(task => _log.Log("resilience", $"WARN: Late fault in timed-out '{key}' call: {task.Exception?.GetBaseException().Message}"),
                     CancellationToken.None,
                     TaskContinuationOptions.OnlyOnFaulted,
                     TaskScheduler.Default);
