@@ -177,14 +177,14 @@ public sealed partial record Window(
         // axis still gets partial credit. Example: 1280x720 against a centered 1000x700 differs by
         // 280 on width, so it adds 500.
         bool hasCenteredSize = centeredSizes.TryGetValue(Handle, out var centered);
-        bool isPredominantlyCentered = hasCenteredSize
+        bool resizedSinceCentered = hasCenteredSize
             && (Math.Abs(Width - centered.Width) > 20 || Math.Abs(Height - centered.Height) > 20);
 
         // Windows with no centered size recorded rank highest: 1000 plus 200 when new, a total of
         // 1200.
         if (!hasCenteredSize)
             score += 1000;
-        else if (isPredominantlyCentered)
+        else if (resizedSinceCentered)
             score += 500;
 
         // New windows outrank baseline ones by 100 within the same size tier, so scores are only
