@@ -124,14 +124,14 @@ public sealed class SessionMonitor
                     }
                     else
                     {
-                        var aliveSec = _clock.UtcNow - boundAt;
+                        var aliveDuration = _clock.UtcNow - boundAt;
                         // A process that lived at least SkipReplacementScanAfter (10 s by default)
                         // counts as the real game, so cleanup runs at once. A shorter life may be
                         // a launcher hand-off, so the code waits and looks for a replacement.
-                        if (aliveSec >= SkipReplacementScanAfter)
+                        if (aliveDuration >= SkipReplacementScanAfter)
                         {
                             _log.Log("watcher",
-                                $"Tracked game process exited after {aliveSec.TotalSeconds:F1}s (session={session.SessionId}); triggering immediate cleanup.");
+                                $"Tracked game process exited after {aliveDuration.TotalSeconds:F1}s (session={session.SessionId}); triggering immediate cleanup.");
                             await onNaturalGameExitAsync(session.SessionId, "game_exited");
                             return;
                         }
