@@ -344,17 +344,17 @@ namespace TvGameLauncher.Core.Services
             DeleteFirewallRule(discoveryRule);
 
             // Rule 1: HTTP API/UI
-            string cmd1 = $"advfirewall firewall add rule name=\"{serverRule}\" dir=in action=allow program=\"{exePath}\" protocol=TCP localport={options.HttpPort} profile=private";
+            string httpRuleArgs = $"advfirewall firewall add rule name=\"{serverRule}\" dir=in action=allow program=\"{exePath}\" protocol=TCP localport={options.HttpPort} profile=private";
             // A process that fails to start and a non-zero netsh exit are both treated as failure.
-            if (!_env.TryRunProcess("netsh", cmd1, null, 15000, out int exitCode, out string err) || exitCode != 0)
+            if (!_env.TryRunProcess("netsh", httpRuleArgs, null, 15000, out int exitCode, out string err) || exitCode != 0)
             {
                 error = $"firewall_http_failed: {err}";
                 return false;
             }
 
             // Rule 2: Discovery UDP
-            string cmd2 = $"advfirewall firewall add rule name=\"{discoveryRule}\" dir=in action=allow program=\"{exePath}\" protocol=UDP localport={options.DiscoveryPort},{options.NetworkProbePort} profile=private";
-            if (!_env.TryRunProcess("netsh", cmd2, null, 15000, out exitCode, out err) || exitCode != 0)
+            string discoveryRuleArgs = $"advfirewall firewall add rule name=\"{discoveryRule}\" dir=in action=allow program=\"{exePath}\" protocol=UDP localport={options.DiscoveryPort},{options.NetworkProbePort} profile=private";
+            if (!_env.TryRunProcess("netsh", discoveryRuleArgs, null, 15000, out exitCode, out err) || exitCode != 0)
             {
                 error = $"firewall_udp_failed: {err}";
                 return false;
