@@ -265,11 +265,11 @@ public sealed class MoonlightSettingsStore
             {
                 // The indexer throws if the schema lacks width or height. The catch then returns
                 // Resolution.Default.
-                var schema = Schema["width"];
+                var wSchema = Schema["width"];
                 var hSchema = Schema["height"];
                 // Literal bounds apply only when the schema omits min or max.
-                var low = schema.Min ?? 1280;
-                var high = schema.Max ?? 7680;
+                var low = wSchema.Min ?? 1280;
+                var high = wSchema.Max ?? 7680;
                 var hLow = hSchema.Min ?? 720;
                 var hHigh = hSchema.Max ?? 4320;
                 // Out-of-range pairs are rejected, not clamped, unlike TryNormalizeValue.
