@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace TvGameLauncher.Core.Models;
 
-/// <summary>Phase B2 - connected gamepad snapshot for host diagnostics.</summary>
+/// <summary>Connected gamepad snapshot for host diagnostics.</summary>
 public sealed record GamepadControllerDiagnostics(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("kind")] string Kind,
@@ -18,7 +18,7 @@ public sealed record GamepadBridgeEventDiagnostics(
     [property: JsonPropertyName("source")] string Source,
     [property: JsonPropertyName("timestamp_ms")] long TimestampMs);
 
-/// <summary>Phase 2 - backend status block for host diagnostic overlay.</summary>
+/// <summary>Backend status block for host diagnostic overlay.</summary>
 public sealed record StreamingBackendDiagnostics(
     [property: JsonPropertyName("active_backend")] string ActiveBackend,
     [property: JsonPropertyName("apollo_installed")] bool ApolloInstalled,
