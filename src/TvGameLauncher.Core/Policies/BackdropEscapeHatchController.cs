@@ -106,15 +106,15 @@ public sealed class BackdropEscapeHatchController
         var mouseDy = 0;
         var left = false;
         var right = false;
-        var a = false;
+        var oauthModalConfirm = false;
         var oauthModalBack = false;
         var prepareLocalLogin = false;
-        var oauthOpenJoyConToggle = false;
+        var revealOAuth = false;
 
         // While the OAuth modal is open it owns left/right navigation, A and B.
         if (oauthPromptVisible && State <= BackdropEscapeState.HintVisible && pressed.HasFlag(GamepadButtons.X))
         {
-            oauthOpenJoyConToggle = true;
+            revealOAuth = true;
         }
 
         if (oauthModalVisible && !_waitingForInitialIdle && State <= BackdropEscapeState.HintVisible)
@@ -131,7 +131,7 @@ public sealed class BackdropEscapeHatchController
 
             if (pressed.HasFlag(GamepadButtons.A))
             {
-                a = true;
+                oauthModalConfirm = true;
             }
 
             if (pressed.HasFlag(GamepadButtons.B))
@@ -336,10 +336,10 @@ public sealed class BackdropEscapeHatchController
             leftUp,
             rightDown,
             rightUp,
-            oauthOpenJoyConToggle,
+            revealOAuth,
             left,
             right,
-            a,
+            oauthModalConfirm,
             oauthModalBack);
     }
 

@@ -1,7 +1,7 @@
 namespace TvGameLauncher.Core.Policies;
 
 /// <summary>
-/// Per-call observation produced by <see cref="BackdropEscapeMonitor.Update"/>.
+/// Per-call observation produced by <see cref="BackdropEscapeHatchController.Update"/>.
 ///
 /// <para>
 /// The mouse deltas (<see cref="MouseDeltaX"/> and
