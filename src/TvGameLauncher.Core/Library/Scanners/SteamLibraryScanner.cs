@@ -445,7 +445,7 @@ public sealed partial class SteamLibraryScanner : ILibraryScanner
     {
         i++;
         var start = i;
-        StringBuilder? rent = null;
+        StringBuilder? buffer = null;
         while (i < s.Length)
         {
             var ch = s[i];
@@ -453,22 +453,22 @@ public sealed partial class SteamLibraryScanner : ILibraryScanner
             {
                 // The buffer is created only at the first escape, so a token without escapes is
                 // returned as a plain substring.
-                rent ??= new StringBuilder(s.AsSpan(start, i - start).ToString());
+                buffer ??= new StringBuilder(s.AsSpan(start, i - start).ToString());
                 var e = s[i + 1];
                 // Unknown escapes keep just the escaped character, so "\\x" yields "x".
-                rent.Append(e switch { 'n' => '\n', 't' => '\t', '\\' => '\\', '"' => '"', _ => e });
+                buffer.Append(e switch { 'n' => '\n', 't' => '\t', '\\' => '\\', '"' => '"', _ => e });
                 i += 2;
                 continue;
             }
 
             if (ch == '"')
             {
-                var token = rent?.ToString() ?? s[start..i];
+                var token = buffer?.ToString() ?? s[start..i];
                 i++;
                 return token;
             }
 
-            rent?.Append(ch);
+            buffer?.Append(ch);
             i++;
         }
 
