@@ -89,8 +89,8 @@ public sealed class BackdropEscapeHatchController
         // Edge detection: a bit set now but not last tick is a press, set last tick but not now is
         // a release. On the first tick _prevButtons was just set to the current buttons, so
         // nothing counts as pressed.
-        var pressed = (GamepadButtons)((ushort)buttons & ~(ushort)_prevButtons);
-        var released = (GamepadButtons)((ushort)_prevButtons & ~(ushort)buttons);
+        var pressed = buttons & ~_prevButtons;
+        var released = _prevButtons & ~buttons;
         _prevButtons = buttons;
 
         var previous = State;
