@@ -251,12 +251,12 @@ public sealed partial class ConsoleHttpServer : IDisposable
             catch { /* empty body — use autonomous defaults */ }
 
             var hostAddress = string.IsNullOrWhiteSpace(dto?.HostAddress) ? "127.0.0.1" : dto.HostAddress.Trim();
-            var hostPort = dto?.HostPort is > 0 ? (int)dto.HostPort.Value : _configStore?.Current.StreamingSidecar.Port ?? 47989;
+            var hostPort = dto?.HostPort is > 0 ? dto.HostPort.Value : _configStore?.Current.StreamingSidecar.Port ?? 47989;
             var pin = string.IsNullOrWhiteSpace(dto?.Pin)
                 ? PairingPinGenerator.Generate()
                 : PairingPinGenerator.Normalize(dto!.Pin);
             var friendlyName = string.IsNullOrWhiteSpace(dto?.FriendlyName) ? Environment.MachineName : dto!.FriendlyName!.Trim();
-            var ttl = dto?.TimeoutSeconds is > 0 ? (int)dto.TimeoutSeconds.Value : 120;
+            var ttl = dto?.TimeoutSeconds is > 0 ? dto.TimeoutSeconds.Value : 120;
 
             // The local Apollo takes the PIN through its API; a remote host needs it typed in.
             var isLocalHost = hostAddress == "localhost" || (IPAddress.TryParse(hostAddress, out var hostIp) && IPAddress.IsLoopback(hostIp));
