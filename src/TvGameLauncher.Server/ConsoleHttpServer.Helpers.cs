@@ -49,8 +49,8 @@ public sealed partial class ConsoleHttpServer : IDisposable
                 UtcClock.Instance,
                 _stateTracker,
                 null,
-                3,
-                1500);
+                DiagnosticsTraceRecorder.DefaultMaxSessions,
+                DiagnosticsTraceRecorder.DefaultMaxEventsPerSession);
             return _fallbackTraceRecorder;
         }
     }

@@ -269,7 +269,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         var (pcInterfaceType, pcLinkSpeedMbps) = DetectPrimaryPcLinkInfo();
         return Results.Ok(new
         {
-            probePort = cfg?.NetworkProbePort ?? 48097,
+            probePort = cfg?.NetworkProbePort ?? UdpNetworkProbeServer.DefaultProbePort,
             pcInterfaceType,
             pcLinkSpeedMbps,
             pcGpu = _pcGpu.Value,

@@ -83,7 +83,7 @@ public static class UdpNetworkProbeClient
                 {
                     var packet = await udp.ReceiveAsync(recvCts.Token);
                     var data = packet.Buffer;
-                    if (data.Length < 24) continue;
+                    if (data.Length < HeaderSize) continue;
 
                     // Verify magic
                     var magic = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(0, 4));
@@ -117,7 +117,7 @@ public static class UdpNetworkProbeClient
             }
         }, recvCts.Token);
 
-        var pkt = new byte[24];
+        var pkt = new byte[HeaderSize];
         BinaryPrimitives.WriteUInt32BigEndian(pkt.AsSpan(0, 4), ProbeMagic);
         pkt[TypeOffset] = PingType;
         BinaryPrimitives.WriteUInt32BigEndian(pkt.AsSpan(20, 4), probeId);
@@ -226,7 +226,7 @@ public static class UdpNetworkProbeClient
         // Give the receiver a moment, then ask for its summary
         await Task.Delay(120, ct);
 
-        var req = new byte[24];
+        var req = new byte[HeaderSize];
         BinaryPrimitives.WriteUInt32BigEndian(req.AsSpan(0, 4), ProbeMagic);
         req[TypeOffset] = BurstRequestType;
         BinaryPrimitives.WriteUInt32BigEndian(req.AsSpan(20, 4), probeId);
