@@ -507,8 +507,8 @@ public sealed partial class ConsoleHttpServer : IDisposable
                 // subkeys like "Properties" are skipped.
                 if (sub.Length != 4 || !int.TryParse(sub, out _))
                     continue;
-                using var nk = classKey.OpenSubKey(sub);
-                if (nk?.GetValue("DriverDesc") is string desc && !string.IsNullOrWhiteSpace(desc))
+                using var adapterKey = classKey.OpenSubKey(sub);
+                if (adapterKey?.GetValue("DriverDesc") is string desc && !string.IsNullOrWhiteSpace(desc))
                     names.Add(desc);
             }
 

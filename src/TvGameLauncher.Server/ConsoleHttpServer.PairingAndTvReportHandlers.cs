@@ -15,12 +15,12 @@ public sealed partial class ConsoleHttpServer : IDisposable
         catch { return Results.BadRequest(new { ok = false, error = "Invalid JSON payload" }); }
         // A missing body or ClientId is passed on as null and left to the pairing service; any
         // failure is answered as client_not_paired with 401.
-        if (!_pairing.TryIssueStreamingPairTokenForPairedClient(body?.ClientId, out string tk))
+        if (!_pairing.TryIssueStreamingPairTokenForPairedClient(body?.ClientId, out string pairToken))
             return Results.Json(new { ok = false, error = "client_not_paired" }, statusCode: 401);
         var cfg = _configStore?.Current;
         // Falls back to the fixed app id when no config is loaded or it sets none, matching the
         // pair-complete response.
-        return Results.Ok(new { canonical = true, token = tk, host_uuid = ResolveStreamingHostUuid(), app_id = cfg?.SunshineAppId ?? 881448767 });
+        return Results.Ok(new { canonical = true, token = pairToken, host_uuid = ResolveStreamingHostUuid(), app_id = cfg?.SunshineAppId ?? 881448767 });
     }
 
     private async Task<IResult> HandleTvEventsAsync(HttpContext ctx)
