@@ -86,12 +86,12 @@ public sealed class LocalArtworkDownloader : IDisposable
         if (category is not ("covers" or "backgrounds"))
             return null;
 
-        // #P1-2 Scheme guard: only download from HTTPS/HTTP absolute URLs; never follow file:// or UNC paths.
+        // Scheme guard: only download from HTTPS/HTTP absolute URLs; never follow file:// or UNC paths.
         if (!Uri.TryCreate(remoteUrl, UriKind.Absolute, out var uri) ||
             (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
             return null;
 
-        // #P1-2 Buffer a bounded payload first, check the media type,
+        // Buffer a bounded payload first, check the media type,
         // then write to a GUID-named temp file and finally replace the canonical cache file.
         using var resp = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!resp.IsSuccessStatusCode)
@@ -156,7 +156,7 @@ public sealed class LocalArtworkDownloader : IDisposable
         return $"/api/{category}/{fileName}";
     }
 
-    // #P1-2 Remove superseded safe-ID variants after a new artwork replaces the canonical file.
+    // Remove superseded safe-ID variants after a new artwork replaces the canonical file.
     private static void CleanupSupersededVariants(string targetDir, string safeId, string activeFileName)
     {
         try
@@ -339,7 +339,7 @@ public sealed class SteamStoreArtworkFetcher : IArtworkFetcher
 
     private async Task<string?> ResolveAppIdAsync(GameEntry game, CancellationToken ct)
     {
-        // #P1-1 App-ID Gate: only use store IDs for Steam launchers, not Lutris numeric IDs.
+        // App-ID Gate: only use store IDs for Steam launchers, not Lutris numeric IDs.
         if (game.Id.StartsWith("steam-", StringComparison.OrdinalIgnoreCase))
         {
             var appId = game.Id["steam-".Length..].Trim();
