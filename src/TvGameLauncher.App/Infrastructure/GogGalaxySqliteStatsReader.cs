@@ -74,21 +74,21 @@ public sealed class GogGalaxySqliteStatsReader : IGogGalaxyStatsReader
         using var conn = new SqliteConnection(builder.ToString());
         conn.Open();
 
-        var minutesByGame = ReadPlaytimes(conn);
+        var secondsByGame = ReadPlaytimes(conn);
         var lastPlayedByGame = ReadLastPlayedDates(conn);
 
-        var gameIds = new HashSet<string>(minutesByGame.Keys, StringComparer.OrdinalIgnoreCase);
+        var gameIds = new HashSet<string>(secondsByGame.Keys, StringComparer.OrdinalIgnoreCase);
         gameIds.UnionWith(lastPlayedByGame.Keys);
 
         foreach (var gameId in gameIds)
         {
-            minutesByGame.TryGetValue(gameId, out var minutes);
+            secondsByGame.TryGetValue(gameId, out var playtimeSec);
             lastPlayedByGame.TryGetValue(gameId, out var lastPlayed);
             // Games with neither playtime nor a date are dropped, so every entry carries at least
             // one value.
-            if (minutes > 0 || !string.IsNullOrWhiteSpace(lastPlayed))
+            if (playtimeSec > 0 || !string.IsNullOrWhiteSpace(lastPlayed))
             {
-                result[gameId] = new PlatformGameStats(lastPlayed, minutes);
+                result[gameId] = new PlatformGameStats(lastPlayed, playtimeSec);
             }
         }
     }
@@ -156,7 +156,7 @@ public sealed class GogGalaxySqliteStatsReader : IGogGalaxyStatsReader
 
     private static Dictionary<string, long> ReadPlaytimes(SqliteConnection conn)
     {
-        var totals = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        var secondsByGame = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         try
         {
             using var cmd = conn.CreateCommand();
@@ -182,10 +182,10 @@ public sealed class GogGalaxySqliteStatsReader : IGogGalaxyStatsReader
                 }
 
                 // Multiplying by 60 stores the value as seconds, e.g. 90 minutes becomes 5400.
-                var safeMinutes = Math.Min(minutes, MaxMinutes) * 60L;
-                if (!totals.TryGetValue(gameId, out var current) || safeMinutes > current)
+                var seconds = Math.Min(minutes, MaxMinutes) * 60L;
+                if (!secondsByGame.TryGetValue(gameId, out var current) || seconds > current)
                 {
-                    totals[gameId] = safeMinutes;
+                    secondsByGame[gameId] = seconds;
                 }
             }
         }
@@ -194,7 +194,7 @@ public sealed class GogGalaxySqliteStatsReader : IGogGalaxyStatsReader
             // Table absent on some builds — leave playtime empty rather than failing the adapter.
         }
 
-        return totals;
+        return secondsByGame;
     }
 
     private static Dictionary<string, string> ReadLastPlayedDates(SqliteConnection conn)
