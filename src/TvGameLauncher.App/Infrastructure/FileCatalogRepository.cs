@@ -53,15 +53,15 @@ public sealed partial class FileCatalogRepository : ICatalogRepository, ICatalog
             // Matching goes from most to least specific: id, exact name preferring installed
             // games, then substring preferring installed. For "doom" with an installed "Doom
             // Eternal" and an uninstalled "Doom", the exact name "Doom" still wins.
-            var exactId = catalog.Games.FirstOrDefault(g => g.Id.Equals(q, StringComparison.OrdinalIgnoreCase))
+            var match = catalog.Games.FirstOrDefault(g => g.Id.Equals(q, StringComparison.OrdinalIgnoreCase))
                           ?? catalog.Games.FirstOrDefault(g => g.Installed && g.Name.Equals(q, StringComparison.OrdinalIgnoreCase))
                           ?? catalog.Games.FirstOrDefault(g => g.Name.Equals(q, StringComparison.OrdinalIgnoreCase))
                           ?? catalog.Games.FirstOrDefault(g => g.Installed && g.Name.Contains(q, StringComparison.OrdinalIgnoreCase))
                           ?? catalog.Games.FirstOrDefault(g => g.Name.Contains(q, StringComparison.OrdinalIgnoreCase));
 
-            if (exactId != null)
+            if (match != null)
             {
-                return exactId;
+                return match;
             }
         }
 
