@@ -5,6 +5,7 @@ using TvGameLauncher.Core.Abstractions;
 using TvGameLauncher.Core.Models;
 using TvGameLauncher.Core.Policies;
 using TvGameLauncher.Core.Services;
+using TvGameLauncher.Server;
 
 namespace TvGameLauncher.App.Infrastructure;
 
@@ -89,22 +90,22 @@ internal static class VelopackLifecycle
             var systemSetup = new SystemSetupService(env, log);
 
             // Use configured ports (which may be ≠ defaults after allocation)
-            var signalingPort = 47999;
-            var discoveryPort = 48098;
+            var httpPort = ConsoleHttpServer.DefaultPort;
+            var discoveryPort = LanDiscoveryResponder.DefaultDiscoveryPort;
             // A missing or unreadable config leaves the default ports, so cleanup still targets
             // the default rules.
             try
             {
                 var cfg = new ConsoleConfigStore(Path.Combine(dataDir, "config.json")).Current;
-                if (cfg.Port > 0) signalingPort = cfg.Port;
+                if (cfg.Port > 0) httpPort = cfg.Port;
                 if (cfg.DiscoveryPort > 0) discoveryPort = cfg.DiscoveryPort;
             }
             catch { /* Keep defaults */ }
             // TV_LAUNCHER_PORT wins over config.json, as in the daemon and --setup-system, so the
             // HTTP rule is looked for under the port it was created with.
-            if (int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0) signalingPort = envPort;
+            if (int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0) httpPort = envPort;
 
-            var plan = systemSetup.PlanUninstallCleanup(paths.AppDir, dataDir, signalingPort, discoveryPort);
+            var plan = systemSetup.PlanUninstallCleanup(paths.AppDir, dataDir, httpPort, discoveryPort);
 
             log.Log("uninstall", $"Cleanup plan: needsElevation={plan.NeedsElevation}, " +
                 $"firewall={plan.HasPcConsoleFirewallRules}, apollo={plan.ShouldUninstallApollo}, " +
@@ -115,7 +116,7 @@ internal static class VelopackLifecycle
 
             if (env.IsElevated)
             {
-                var result = systemSetup.RunCleanup(dataDir, plan.ShouldUninstallApollo, signalingPort, discoveryPort);
+                var result = systemSetup.RunCleanup(dataDir, plan.ShouldUninstallApollo, httpPort, discoveryPort);
                 log.Log("uninstall", $"In-process uninstall cleanup completed " +
                     $"(ok={result.Ok}, steps={string.Join(",", result.Steps)}, err={result.Error})");
                 return;
