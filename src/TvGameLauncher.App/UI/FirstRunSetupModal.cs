@@ -147,7 +147,7 @@ public sealed class FirstRunSetupModal : Form
             BackColor = Color.Transparent
         };
 
-        _publicWarnPanel = new RoundedSurfacePanel(Color.FromArgb(34, 26, 12), Color.FromArgb(105, 251, 191, 36), 12, false)
+        _publicWarnPanel = new RoundedSurfacePanel(Color.FromArgb(34, 26, 12), Color.FromArgb(105, 251, 191, 36), Ps5Theme.RadiusStrip, false)
         {
             Location = new Point(0, 0),
             Size = new Size(584, 58),
@@ -173,7 +173,7 @@ public sealed class FirstRunSetupModal : Form
         _publicWarnPanel.Controls.Add(_chkSwitchPrivate);
         _step1Panel.Controls.Add(_publicWarnPanel);
 
-        _netOkBadge = new RoundedSurfacePanel(Color.FromArgb(13, 21, 23), Color.FromArgb(46, 52, 211, 153), 12, false, Ps5Theme.StatusOnline)
+        _netOkBadge = new RoundedSurfacePanel(Color.FromArgb(13, 21, 23), Color.FromArgb(46, 52, 211, 153), Ps5Theme.RadiusStrip, false, Ps5Theme.StatusOnline)
         {
             Location = new Point(0, 2),
             Size = new Size(584, 36),
@@ -280,7 +280,7 @@ public sealed class FirstRunSetupModal : Form
             Size = new Size(580, 40)
         };
 
-        _pairWaitingCard = new RoundedSurfacePanel(Color.FromArgb(14, 18, 28), Color.FromArgb(26, 255, 255, 255), 16, false, leadingDotColor: Ps5Theme.StatusSession)
+        _pairWaitingCard = new RoundedSurfacePanel(Color.FromArgb(14, 18, 28), Color.FromArgb(26, 255, 255, 255), Ps5Theme.RadiusCard, false, leadingDotColor: Ps5Theme.StatusSession)
         {
             Location = new Point(0, 94),
             Size = new Size(584, 62)
@@ -306,7 +306,7 @@ public sealed class FirstRunSetupModal : Form
         _pairWaitingCard.Controls.Add(_lblPairWaiting);
         _pairWaitingCard.Controls.Add(_lblPairLanAddr);
 
-        _pairReqCard = new RoundedSurfacePanel(Color.FromArgb(18, 23, 34), Color.FromArgb(110, 255, 255, 255), 16, true)
+        _pairReqCard = new RoundedSurfacePanel(Color.FromArgb(18, 23, 34), Color.FromArgb(110, 255, 255, 255), Ps5Theme.RadiusCard, true)
         {
             Location = new Point(0, 92),
             Size = new Size(584, 88),
@@ -372,7 +372,7 @@ public sealed class FirstRunSetupModal : Form
             BackColor = Color.Transparent,
             Visible = false
         };
-        var doneCard = new RoundedSurfacePanel(Color.FromArgb(13, 21, 23), Color.FromArgb(62, 52, 211, 153), 16, true)
+        var doneCard = new RoundedSurfacePanel(Color.FromArgb(13, 21, 23), Color.FromArgb(62, 52, 211, 153), Ps5Theme.RadiusCard, true)
         {
             Location = new Point(0, 20),
             Size = new Size(584, 114)

@@ -242,21 +242,21 @@ public sealed class OAuthPrivacyModalForm : Form
         // re-applied here because the size may have changed.
         if (IsHandleCreated)
         {
-            _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
+            _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(Ps5Theme.RadiusCard * _dpiScale));
         }
     }
 
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(16f * _dpiScale));
+        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, (int)System.Math.Round(Ps5Theme.RadiusCard * _dpiScale));
     }
 
     private void OnModalPaint(object? sender, PaintEventArgs e)
     {
         var g = e.Graphics;
 
-        int cornerRadius = (int)System.Math.Round(16f * _dpiScale);
+        int cornerRadius = (int)System.Math.Round(Ps5Theme.RadiusCard * _dpiScale);
         // _hasDwmChrome tells the theme whether the window corners are already rounded, which
         // changes how the card fill is drawn.
         Ps5Theme.DrawCardBackground(g, ClientRectangle, _hasDwmChrome, cornerRadius);

@@ -133,13 +133,13 @@ public sealed class PairingConfirmForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, 16);
+        _hasDwmChrome = Ps5Theme.ApplyRoundedCardChrome(this, Ps5Theme.RadiusCard);
     }
 
     private void OnPopupPaint(object? sender, PaintEventArgs e)
     {
         var graphics = e.Graphics;
-        Ps5Theme.DrawCardBackground(graphics, ClientRectangle, _hasDwmChrome, 16);
+        Ps5Theme.DrawCardBackground(graphics, ClientRectangle, _hasDwmChrome, Ps5Theme.RadiusCard);
         graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
         Ps5Theme.DrawStatusDot(graphics, 24f, 22f, 7.5f, Ps5Theme.StatusSession);
