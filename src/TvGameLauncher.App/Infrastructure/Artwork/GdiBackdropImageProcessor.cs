@@ -383,7 +383,7 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                     for (int y = 0; y < h; y++)
                     {
                         int row = y * stride;
-                        int sumR = 0, sumG = 0, sumB = 0;
+                        int sumB = 0, sumG = 0, sumR = 0;
                         // The window is seeded with edge-clamped samples, so the first pixel is
                         // counted radius+1 times; this replicates the edge pixel.
                         for (int k = -radius; k <= radius; k++)
@@ -392,16 +392,16 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                             // byte is not read.
                             int cx = Math.Clamp(k, 0, w - 1);
                             int idx = row + cx * 4;
-                            sumR += raw[idx];
+                            sumB += raw[idx];
                             sumG += raw[idx + 1];
-                            sumB += raw[idx + 2];
+                            sumR += raw[idx + 2];
                         }
                         for (int x = 0; x < w; x++)
                         {
                             int o = row + x * 4;
-                            tmp[o] = (byte)(sumR / diam);
+                            tmp[o] = (byte)(sumB / diam);
                             tmp[o + 1] = (byte)(sumG / diam);
-                            tmp[o + 2] = (byte)(sumB / diam);
+                            tmp[o + 2] = (byte)(sumR / diam);
                             tmp[o + 3] = 255;
 
                             // The pixel leaving the window and the pixel entering it are both
@@ -411,9 +411,9 @@ namespace TvGameLauncher.App.Infrastructure.Artwork
                             int inX = Math.Clamp(x + radius + 1, 0, w - 1);
                             int oi = row + outX * 4;
                             int ii = row + inX * 4;
-                            sumR += raw[ii] - raw[oi];
+                            sumB += raw[ii] - raw[oi];
                             sumG += raw[ii + 1] - raw[oi + 1];
-                            sumB += raw[ii + 2] - raw[oi + 2];
+                            sumR += raw[ii + 2] - raw[oi + 2];
                         }
                     }
 
