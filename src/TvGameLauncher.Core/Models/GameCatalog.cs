@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// gamelist_v2.json 的顶层结构：
+/// Top-level structure of gamelist_v2.json:
 ///   { "updated_at": "...", "count": N, "installed_count": M, "games": [ {...}, ... ] }
 /// </summary>
 public sealed class GameCatalog
@@ -33,10 +33,10 @@ public sealed class GameCatalog
     public List<GameEntry> Games { get; set; } = new();
 }
 
-/// <summary>单条游戏记录（平铺式）。</summary>
+/// <summary>One game record (flat).</summary>
 public sealed class GameEntry
 {
-    /// <summary>稳定 ID（steam_xxx / epic_aid_xxx / ubisoft_xxx）；老数据没有时为空字符串。</summary>
+    /// <summary>Stable ID (steam_xxx / epic_aid_xxx / ubisoft_xxx); an empty string when older data has none.</summary>
     [JsonPropertyName("id")]
     public string? Id { get; set; } = "";
 
@@ -52,48 +52,48 @@ public sealed class GameEntry
     [JsonPropertyName("installed")]
     public bool Installed { get; set; } = true;
 
-    /// <summary>封面（可选）。</summary>
+    /// <summary>Cover (optional).</summary>
     [JsonPropertyName("cover_url")]
     public string? CoverUrl { get; set; }
 
-    /// <summary>背景图（可选）。没有时回退 CoverUrl。</summary>
+    /// <summary>Background image (optional). Falls back to CoverUrl when missing.</summary>
     [JsonPropertyName("bg_url")]
     public string? BgUrl { get; set; }
 
     /// <summary>
-    /// 最近一次通过启动器启动这款游戏的 UTC 时间（ISO 8601）。
-    /// 仅本机维度，存 gamelist_v2.json。
+    /// UTC time (ISO 8601) this game was last started through the launcher.
+    /// Local to this PC only, stored in gamelist_v2.json.
     /// </summary>
     [JsonPropertyName("last_played")]
     public string? LastPlayed { get; set; }
 
     /// <summary>
-    /// 累计游玩时长（秒）。
-    /// 仅本机维度，存 gamelist_v2.json；老数据没有该字段（按 0 处理）。
+    /// Total playtime (seconds).
+    /// Local to this PC only, stored in gamelist_v2.json; older data lacks the field (read as 0).
     /// </summary>
     [JsonPropertyName("playtime_sec")]
     public long PlaytimeSec { get; set; }
 
     /// <summary>
-    /// 启动信息（可执行文件）。
+    /// Launch information (executable).
     /// </summary>
     [JsonPropertyName("launch_exe")]
     public LaunchExecutable? LaunchExe { get; set; }
 
     /// <summary>
-    /// 无需 exe 启动的游戏所用的 URI（例如 Epic 协议调用）。
+    /// URI used for games that start without an exe (e.g. an Epic protocol call).
     /// </summary>
     [JsonPropertyName("launch_uri")]
     public string? LaunchUri { get; set; }
 
     /// <summary>
-    /// 游戏的安装根目录。
+    /// The game's install root directory.
     /// </summary>
     [JsonPropertyName("install_dir")]
     public string? InstallDir { get; set; }
 
     /// <summary>
-    /// 平台标记：steam / epic / ea / ubisoft 等。
+    /// Platform tag: steam / epic / ea / ubisoft, etc.
     /// </summary>
     [JsonPropertyName("launcher")]
     public string? Launcher { get; set; }
@@ -105,7 +105,7 @@ public sealed class GameEntry
     public string? ResolveBackdropUrl() => string.IsNullOrWhiteSpace(BgUrl) ? CoverUrl : BgUrl;
 }
 
-/// <summary>启动信息。</summary>
+/// <summary>Launch information.</summary>
 public sealed class LaunchExecutable
 {
     [JsonPropertyName("name")]

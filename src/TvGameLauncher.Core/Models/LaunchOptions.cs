@@ -1,7 +1,7 @@
 namespace TvGameLauncher.Core.Models;
 
 /// <summary>
-/// 游戏启动流程的通用选项。
+/// General options of the game launch flow.
 /// </summary>
 public sealed record LaunchOptions(
     bool SkipVddSwitch = false,

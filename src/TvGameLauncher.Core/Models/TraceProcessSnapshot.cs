@@ -3,10 +3,10 @@ namespace TvGameLauncher.Core.Models;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// 进程快照（JSON 输出 DTO）。
+/// Process snapshot (JSON output DTO).
 ///
-/// MainWindowHandle 用 long 类型，句柄超过 int.MaxValue (2147483647) 时也能完整保存，
-/// 以免影响 MoveWindow 把游戏搬到虚拟屏的能力。
+/// MainWindowHandle is a long, so a handle above int.MaxValue (2147483647) is kept whole and
+/// MoveWindow can still move the game to the virtual display.
 /// </summary>
 public sealed record TraceProcessSnapshot(
     [property: JsonPropertyName("pid")] int Pid,

@@ -8,13 +8,13 @@ using TvGameLauncher.Core.Policies;
 namespace TvGameLauncher.Core.Services;
 
 /// <summary>
-/// Grava uma linha do tempo CRONOLÓGICA de cada sessão de launch (state transitions, display switching,
-/// snapshots de janelas/processos) para a exportação de diagnóstico poder reconstruir "o que vi na TV"
-/// e "em que ordem as coisas aconteceram".
+/// Records a CHRONOLOGICAL timeline of each launch session (state transitions, display switching,
+/// window/process snapshots) so the diagnostics export can rebuild "what I saw on the TV"
+/// and "in what order things happened".
 ///
-/// Ouve <see cref="ConsoleStateTracker.StateChanged"/> para abrir/fechar <see cref="TraceSessionRecord"/>s
-/// automaticamente (sem instrumentar cada <c>PublishStatus</c>). Últimas N sessões retidas; sessões que
-/// chegaram a estado de erro são descartadas por último (evidência).
+/// Listens to <see cref="ConsoleStateTracker.StateChanged"/> to open/close <see cref="TraceSessionRecord"/>s
+/// automatically (without instrumenting each <c>PublishStatus</c>). The last N sessions are kept; sessions
+/// that reached an error state are dropped last (evidence).
 /// </summary>
 public sealed class DiagnosticsTraceRecorder : IDisposable
 {
@@ -61,7 +61,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
     public bool HasActiveSession { get { lock (_lock) { return _active is not null; } } }
 
     /// <summary>
-    /// Nome do jogo da sessão atualmente em andamento.
+    /// Game name of the session currently in progress.
     /// </summary>
     internal string? ActiveGameName
     {
@@ -86,8 +86,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
     }
 
     /// <summary>
-    /// Verdadeiro se vale a pena refazer a descoberta de janelas agora: existe sessão ativa, dentro do
-    /// orçamento de eventos, e a assinatura bruta difere da última registrada para este filtro.
+    /// True if window discovery is worth redoing now: a session is active, within the
+    /// event budget, and the raw signature differs from the last one recorded for this filter.
     /// </summary>
     public bool ShouldCaptureWindowsSnapshot(int minWidth, int minHeight, string rawSignature)
     {
@@ -118,7 +118,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
             var key = (minWidth, minHeight);
             if (_active.LastWindowSignatures.TryGetValue(key, out var last)
                 && string.Equals(last, normalized, StringComparison.Ordinal))
-            { return; } // sem mudança material: não grava nada.
+            { return; } // no material change: records nothing.
             _active.LastWindowSignatures[key] = normalized;
             _active.Events.Add(new TraceEvent(
                 TMs: ElapsedMs(_active), Kind: "windows_snapshot", Windows: windows));
@@ -126,8 +126,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
     }
 
     /// <summary>
-    /// Hook público para o chamador que tem os dados de processos frescos registrar o último
-    /// snapshot conhecido, sem gravar evento na sessão.
+    /// Public hook for a caller with fresh process data to record the last known
+    /// snapshot, without recording an event in the session.
     /// </summary>
     public void UpdateLastKnownProcesses(IReadOnlyList<ProcessSummary> rawProcesses)
     {
@@ -154,10 +154,10 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
     }
 
     /// <summary>
-    /// Grava uma troca de modo de exibição. <paramref name="toVdd"/> = true quando o chamador pediu
-    /// VDD (mesmo que no fim tenha caído em fallback físico); false = pediu físico de volta.
-    /// <paramref name="result"/> é algo como "OK" ou "FALLBACK_PHYSICAL:&lt;código&gt;" ou "NOT_FOUND" ou
-    /// "ERR_&lt;HRESULT&gt;"; resultados "ERR_" e "NOT_FOUND" marcam a sessão como erro.
+    /// Records a display mode switch. <paramref name="toVdd"/> = true when the caller asked for the
+    /// VDD (even if it ended in a physical fallback); false = asked for the physical display back.
+    /// <paramref name="result"/> is something like "OK" or "FALLBACK_PHYSICAL:&lt;code&gt;" or "NOT_FOUND" or
+    /// "ERR_&lt;HRESULT&gt;"; "ERR_" and "NOT_FOUND" results mark the session as an error.
     /// </summary>
     public void RecordDisplaySwitch(bool toVdd, uint width, uint height, string result)
     {
@@ -197,7 +197,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
     }
 
     /// <summary>
-    /// Armazena o comando de inicialização, sanitizado, na sessão ativa (apenas o primeiro recebido).
+    /// Stores the launch command, sanitized, in the active session (only the first one received).
     /// </summary>
     public void RecordLaunchCommand(string command)
     {
@@ -387,8 +387,8 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
         {
             var status = (snap.Status ?? "").Trim().ToLowerInvariant();
 
-            // Uma nova sessão começa em 'preparing_game' ou quando chega um LaunchId diferente do da
-            // sessão ativa; 'idle' e os status de sincronização ('sync*') nunca abrem sessão.
+            // A new session starts at 'preparing_game' or when a LaunchId other than the active
+            // session's arrives; 'idle' and the sync statuses ('sync*') never open a session.
             var isLaunchStart = status == "preparing_game" ||
                 (!string.IsNullOrWhiteSpace(snap.LaunchId)
                  && (_active is null || !string.Equals(_active.LaunchId, snap.LaunchId, StringComparison.Ordinal)));
@@ -472,7 +472,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
         _sessions.Add(created);
         while (_sessions.Count > _maxSessions)
         {
-            // Prefere descartar a sessão mais antiga que NÃO seja uma sessão com erro evidenciado.
+            // Prefers to drop the oldest session that is NOT a session with a recorded error.
             var dropIndex = _sessions.FindIndex(0, _sessions.Count - 1, s => !s.FrozenOnError);
             // When every older session is frozen on error, the oldest one goes, so the count still
             // always shrinks back to _maxSessions.
@@ -531,7 +531,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
               .Append(w.Title).Append('|')
               .Append(w.Width).Append('x').Append(w.Height).Append('|')
               .Append(w.IsMinimized ? '1' : '0')
-              .Append(w.HasCaption is true ? '1' : (w.HasCaption is false ? '0' : '-')) // sinal estável para 'null' = indeterminado
+              .Append(w.HasCaption is true ? '1' : (w.HasCaption is false ? '0' : '-')) // stable sign for 'null' = undetermined
               .Append(w.IsCaptureProtected is true ? '1' : (w.IsCaptureProtected is false ? '0' : '-'))
               .Append(w.IsOnPrimary is true ? '1' : (w.IsOnPrimary is false ? '0' : '-'))
               .Append(w.IsFullscreenOnAny is true ? '1' : (w.IsFullscreenOnAny is false ? '0' : '-'))
@@ -604,7 +604,7 @@ public sealed class DiagnosticsTraceRecorder : IDisposable
             LaunchCommand: LaunchCommand);
     }
 
-    // Probe mínimo usado quando nenhum IEnvironmentProbe é fornecido.
+    // Minimal probe used when no IEnvironmentProbe is given.
     private sealed class BasicEnvironmentProbe : IEnvironmentProbe
     {
         public DiagnosticsEnvironment Capture(ScreenBounds primaryScreen, IReadOnlyList<ProcessSummary>? processes = null)
