@@ -232,7 +232,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
             return Results.BadRequest();
 
         // Steam (and other providers) can populate Cover/BgUrl with /api/covers/<appid>.jpg
-        // even if the bundled UI métadata still references a different sanitized filename.
+        // even if the bundled UI metadata still references a different sanitized filename.
         var isCoverFallback = false;
         var path = _assets.ResolveAssetPath(subDir, fileName);
         if (path == null)
@@ -241,7 +241,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         if (path == null)
             return Results.NotFound();
 
-        // 배경화면이 화면보다 충분히 크면 요청한 뷰포트에 맞춰 리사이즈한 캐시 파일을 서빙
+        // When the background is comfortably larger than the screen, serve a cached file resized to the requested viewport
         if (string.Equals(subDir, "backgrounds", StringComparison.OrdinalIgnoreCase)
             && BackdropImagePolicy.TryParseTargetSize(
                 ctx.Request.Query["w"].FirstOrDefault(),
@@ -623,7 +623,7 @@ public sealed partial class ConsoleHttpServer : IDisposable
         return loopbackHost && u.Port == ctx.Connection.LocalPort;
     }
 
-    /// <summary>Loopback 또는 RFC1918 출처 허용.</summary>
+    /// <summary>Allows loopback or RFC1918 origins.</summary>
     private static bool IsLocalOrLanOrigin(string origin)
     {
         if (!Uri.TryCreate(origin.Trim(), UriKind.Absolute, out var u))

@@ -21,16 +21,16 @@ namespace TvGameLauncher.Server;
 
 public sealed partial class ConsoleHttpServer : IDisposable
 {
-    /// <param name="BandwidthMbps">Оценка полосы.</param>
-    /// <param name="RttMs">RTT до ТВ (мс).</param>
-    /// <param name="JitterMs">Jitter (мс).</param>
-    /// <param name="PacketLossPct">Потери пакетов (%).</param>
-    /// <param name="PcInterfaceType">Интерфейс ПК.</param>
-    /// <param name="Display">Разрешение/режим экрана по отчёту клиента.</param>
-    /// <param name="ClientName">Имя клиента (опционально).</param>
-    /// <param name="ProbeTransport">Способ измерения RTT на ТВ.</param>
-    /// <param name="PcLinkSpeedMbps">Скорость линка на ПК в Мбит/с, если известна.</param>
-    /// <param name="TvInterfaceType">Интерфейс ТВ.</param>
+    /// <param name="BandwidthMbps">Bandwidth estimate.</param>
+    /// <param name="RttMs">RTT to the TV (ms).</param>
+    /// <param name="JitterMs">Jitter (ms).</param>
+    /// <param name="PacketLossPct">Packet loss (%).</param>
+    /// <param name="PcInterfaceType">PC interface.</param>
+    /// <param name="Display">Screen resolution/mode as the client reports it.</param>
+    /// <param name="ClientName">Client name (optional).</param>
+    /// <param name="ProbeTransport">How the TV measured the RTT.</param>
+    /// <param name="PcLinkSpeedMbps">PC link speed in Mbit/s, if known.</param>
+    /// <param name="TvInterfaceType">TV interface.</param>
     private sealed record NetworkEvaluateRequest(
         [property: JsonPropertyName("bandwidth_mbps")]
         double BandwidthMbps,
@@ -53,9 +53,9 @@ public sealed partial class ConsoleHttpServer : IDisposable
         [property: JsonPropertyName("tv_interface_type")]
         string? TvInterfaceType = null);
 
-    /// <param name="UserAgent">Профиль клиента.</param>
-    /// <param name="AppVersion">Версия клиентского приложения.</param>
-    /// <param name="Events">Список событий.</param>
+    /// <param name="UserAgent">Client profile.</param>
+    /// <param name="AppVersion">Client app version.</param>
+    /// <param name="Events">Event list.</param>
     private sealed record TvEventsIngestRequest(
         [property: JsonPropertyName("user_agent")]
         string? UserAgent = null,
@@ -64,9 +64,9 @@ public sealed partial class ConsoleHttpServer : IDisposable
         [property: JsonPropertyName("events")]
         IReadOnlyList<TvClientEvent>? Events = null);
 
-    /// <param name="SkipApollo">Не выполнять настройку Apollo.</param>
-    /// <param name="ForceApollo">Принудительно перенастроить Apollo.</param>
-    /// <param name="SwitchNetworkToPrivate">Перевести профили сети в Private.</param>
+    /// <param name="SkipApollo">Skip the Apollo setup.</param>
+    /// <param name="ForceApollo">Force the Apollo setup again.</param>
+    /// <param name="SwitchNetworkToPrivate">Switch the network profiles to Private.</param>
     private sealed record SystemSetupRunPayload(
         [property: JsonPropertyName("skip_apollo")]
         bool SkipApollo = false,
