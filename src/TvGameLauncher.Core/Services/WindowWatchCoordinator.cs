@@ -693,7 +693,7 @@ public sealed class WindowWatchCoordinator
                     catch { }
                 }
                 break;
-            // PresentNothing / WakeTrayLauncher-without-scheme: nothing to do this tick.
+            // None / WakeTrayLauncher-without-scheme: nothing to do this tick.
         }
     }
 
