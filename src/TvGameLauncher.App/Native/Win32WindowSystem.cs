@@ -1137,24 +1137,24 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
 
         try
         {
-            uint stylePtr = (uint)GetWindowLong(hWnd, GWL_STYLE);
-            ReadVisibilityFlags(hWnd, out long exStylePtr, out bool iconicPtr, out bool cloakedPtr, out byte? alphaPtr);
+            uint style = (uint)GetWindowLong(hWnd, GWL_STYLE);
+            ReadVisibilityFlags(hWnd, out long exStyle, out bool isIconic, out bool cloaked, out byte? layeredAlpha);
 
-            const int classBufSizePtr = WS_EX_TOOLWINDOW;
-            StringBuilder sbPtr = new StringBuilder(classBufSizePtr);
-            GetClassName(hWnd, sbPtr, sbPtr.Capacity);
+            const int classBufCapacity = 128;
+            StringBuilder className = new StringBuilder(classBufCapacity);
+            GetClassName(hWnd, className, className.Capacity);
 
             // GW_OWNER reports the owner window, not the parent. Owned popups such as dialogs have
             // one.
             nint owner = GetWindow(hWnd, GW_OWNER);
             return new WindowWin32Metadata(
-                (long)stylePtr,
-                exStylePtr,
-                sbPtr.ToString(),
+                style,
+                exStyle,
+                className.ToString(),
                 HasOwner: owner != IntPtr.Zero,
-                IsIconic: iconicPtr,
-                Cloaked: cloakedPtr,
-                LayeredAlpha: alphaPtr);
+                IsIconic: isIconic,
+                Cloaked: cloaked,
+                LayeredAlpha: layeredAlpha);
         }
         catch
         {
