@@ -507,7 +507,7 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
         {
             int cw = check.Right - check.Left;
             int ch = check.Bottom - check.Top;
-            bool horizOutOfBounds =
+            bool outOfBounds =
                 check.Left < mon.Left || check.Top < mon.Top
                 || check.Right > mon.Left + mon.Width
                 || check.Bottom > mon.Top + mon.Height;
@@ -515,7 +515,7 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
             // either dimension, gets one more SetWindowPos. Its result becomes the return value.
             bool sizeDrifted = Math.Abs(cw - targetWidth) > 24
                 || Math.Abs(ch - targetHeight) > 24;
-            if (horizOutOfBounds || sizeDrifted)
+            if (outOfBounds || sizeDrifted)
             {
                 ok = SetWindowPos(hWnd, HWND_TOP, left, top, targetWidth, targetHeight,
                     SWP_SHOWWINDOW);
@@ -788,17 +788,17 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
                 // of the window-wait poll. Announce once per handle + state
                 // combination, then stay silent until the state changes (which
                 // would indicate a real transition worth logging).
-                long hwndInfo = hWnd.ToInt64();
+                long handle = hWnd.ToInt64();
                 // The dedup set is updated only when a logger exists. With no logger, the set
                 // never grows.
                 if (_log is not null)
                 {
                     bool alphaZero = layeredAlpha == 0;
-                    if (RecordSkippedWindowLog(hwndInfo, isIconic, cloaked, alphaZero))
+                    if (RecordSkippedWindowLog(handle, isIconic, cloaked, alphaZero))
                     {
                         string alphaStr = layeredAlpha.HasValue ? layeredAlpha.Value.ToString() : "n/a";
                         _log.Log("window", $"Skipped invisible window ({processName} " +
-                            $"HWND={hwndInfo} {width}x{height} title='{GetTitle(hWnd)}' " +
+                            $"HWND={handle} {width}x{height} title='{GetTitle(hWnd)}' " +
                             $"iconic={isIconic} cloaked={cloaked} alpha={alphaStr})");
                     }
                 }
