@@ -669,7 +669,7 @@ public sealed class Win32WindowSystem : IWindowSystem, IWindowMetadataProvider
                 return true;
             }
 
-            const int classBufCapacity = WS_EX_TOOLWINDOW;
+            const int classBufCapacity = 128;
             StringBuilder cls = new(classBufCapacity);
             GetClassName(hWnd, cls, cls.Capacity);
             if (SkipMinimizeClasses.Contains(cls.ToString()))
