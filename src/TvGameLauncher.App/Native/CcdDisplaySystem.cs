@@ -157,8 +157,8 @@ public sealed class CcdDisplaySystem : IDisplaySystem
         // These are the target's current desktop coordinates. Subtracting them from every source
         // moves the target to (0,0), which Windows treats as primary. For example, a target at
         // (2560,0) and a monitor at (0,0) become (0,0) and (-2560,0).
-        int offX = (int)modes[targetIdx].sourceMode.position.x;
-        int offY = (int)modes[targetIdx].sourceMode.position.y;
+        int offX = modes[targetIdx].sourceMode.position.x;
+        int offY = modes[targetIdx].sourceMode.position.y;
         if (dryRun) return "DRYRUN_TARGET=" + targetName + " offset=(" + offX + "," + offY + ") | " + string.Join("; ", diag);
         DISPLAYCONFIG_SOURCE_MODE targetMode = modes[targetIdx].sourceMode;
         // Switching back to physical never checks size. A zero requested dimension also counts as
