@@ -230,9 +230,9 @@ public sealed class PcGamepadBridgeService : IDisposable
         {
             // Uses the larger of the summary count and this pad's live state, so a pad seen before
             // the next summary rescan still counts.
-            int alertConnectedCount = Math.Max(_hub.CurrentSummary.ConnectedCount, pad.Connected ? 1 : 0);
+            int connectedCount = Math.Max(_hub.CurrentSummary.ConnectedCount, pad.Connected ? 1 : 0);
             ControllerTvPowerTrigger trigger =
-                _tvPowerPolicy.Update(now, alertConnectedCount, pad, isIdle, hasSubscribers, tvCfg);
+                _tvPowerPolicy.Update(now, connectedCount, pad, isIdle, hasSubscribers, tvCfg);
             if (trigger != ControllerTvPowerTrigger.None)
             {
                 // The wake runs fire-and-forget so network calls never stall the input loop.
