@@ -662,7 +662,7 @@ internal static class Program
         ConsoleConfig cfg = configStore.Current;
         // Port defaults: HTTP 47999, discovery 48098, probe 48097, used when neither the
         // environment variable nor a positive config value supplies one.
-        int httpPort = int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0 ? envPort : (cfg.Port > 0 ? cfg.Port : 47999);
+        int httpPort = int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0 ? envPort : (cfg.Port > 0 ? cfg.Port : ConsoleHttpServer.DefaultPort);
 
         var options = new SystemSetupOptions(
             SkipApollo: args.Any(a => a.Equals("--skip-apollo", StringComparison.OrdinalIgnoreCase)),
@@ -670,8 +670,8 @@ internal static class Program
             SkipFirewall: args.Any(a => a.Equals("--skip-firewall", StringComparison.OrdinalIgnoreCase)),
             SwitchNetworkToPrivate: args.Any(a => a.Equals("--switch-network-private", StringComparison.OrdinalIgnoreCase)),
             HttpPort: httpPort,
-            DiscoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : 48098,
-            NetworkProbePort: cfg.NetworkProbePort > 0 ? cfg.NetworkProbePort : 48097);
+            DiscoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : LanDiscoveryResponder.DefaultDiscoveryPort,
+            NetworkProbePort: cfg.NetworkProbePort > 0 ? cfg.NetworkProbePort : UdpNetworkProbeServer.DefaultProbePort);
 
         const string exeFileName = "TvGameLauncher.exe";
         string exePath = Environment.ProcessPath ?? Path.Combine(paths.AppDir, exeFileName);
@@ -701,7 +701,7 @@ internal static class Program
         var configStore = new ConsoleConfigStore(Path.Combine(dataDir, "config.json"));
         ConsoleConfig cfg = configStore.Current;
 
-        int httpPort = int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0 ? envPort : (cfg.Port > 0 ? cfg.Port : 47999);
+        int httpPort = int.TryParse(Environment.GetEnvironmentVariable("TV_LAUNCHER_PORT"), out int envPort) && envPort > 0 ? envPort : (cfg.Port > 0 ? cfg.Port : ConsoleHttpServer.DefaultPort);
 
         bool uninstallApollo = args.Any(a => a.Equals("--uninstall-apollo", StringComparison.OrdinalIgnoreCase));
 
@@ -709,7 +709,7 @@ internal static class Program
             dataDir: dataDir,
             uninstallApollo: uninstallApollo,
             httpPort: httpPort,
-            discoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : 48098);
+            discoveryPort: cfg.DiscoveryPort > 0 ? cfg.DiscoveryPort : LanDiscoveryResponder.DefaultDiscoveryPort);
 
         string json = System.Text.Json.JsonSerializer.Serialize(result);
         logger.Log("setup", $"--cleanup-system completed (ok={result.Ok}, dataDir='{dataDir}'): {json}");
@@ -759,9 +759,9 @@ internal static class Program
             var configStore = new ConsoleConfigStore(Path.Combine(paths.DataDir, "config.json"));
             // Any failure reading the config falls back to 47999 so a second instance can still
             // try to open the UI.
-            return configStore.Current.Port > 0 ? configStore.Current.Port : 47999;
+            return configStore.Current.Port > 0 ? configStore.Current.Port : ConsoleHttpServer.DefaultPort;
         }
-        catch { return 47999; }
+        catch { return ConsoleHttpServer.DefaultPort; }
     }
 
     private static void TryOpenWebUi(int httpPort)
