@@ -106,7 +106,7 @@ public static class UdpNetworkProbeClient
                         if (sentTicks.Remove(seq, out var sentAt))
                         {
                             var ticks = now - sentAt;
-                            var ms = (double)ticks * 1000.0 / Stopwatch.Frequency;
+                            var ms = ticks * 1000.0 / Stopwatch.Frequency;
                             rtts.Add(Math.Max(0.0, ms));
                         }
                     }

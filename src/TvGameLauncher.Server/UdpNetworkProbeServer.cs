@@ -278,7 +278,7 @@ public sealed class UdpNetworkProbeServer : IDisposable
                 // Example: Frequency 10,000,000 and elapsed 25,000,000 ticks gives 2500 ms. A
                 // single packet gives elapsed 0, which is raised to 1 ms so a client dividing
                 // bytes by duration never divides by zero.
-                var durationMs = (uint)Math.Max(1.0, Math.Round((double)elapsed * 1000.0 / Stopwatch.Frequency));
+                var durationMs = (uint)Math.Max(1.0, Math.Round(elapsed * 1000.0 / Stopwatch.Frequency));
                 return (_packetCount, _totalBytes, durationMs);
             }
         }
