@@ -438,20 +438,25 @@ public sealed partial class ConsoleHttpServer : IDisposable
                         _log.Log("setup", "WARN: Post-setup Apollo sidecar start failed: " + ex.Message);
                     }
                 }
-                // The firewall callback is deferred 350 ms and run detached so this response is
-                // sent first; any exception it throws is swallowed.
+                // The firewall callback waits until this response has been sent, then 350 ms more,
+                // and runs detached, so the LAN switch cannot cut the reply off; any exception it
+                // throws is swallowed.
                 if (_loopbackOnly && _onFirewallConfigured != null)
                 {
-                    _ = Task.Run(async () =>
+                    ctx.Response.OnCompleted(() =>
                     {
-                        await Task.Delay(350);
-                        try
+                        _ = Task.Run(async () =>
                         {
-                            _onFirewallConfigured();
-                        }
-                        catch
-                        {
-                        }
+                            await Task.Delay(350);
+                            try
+                            {
+                                _onFirewallConfigured();
+                            }
+                            catch
+                            {
+                            }
+                        });
+                        return Task.CompletedTask;
                     });
                 }
             }

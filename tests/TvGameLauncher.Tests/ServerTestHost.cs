@@ -27,7 +27,8 @@ public sealed class ServerTestHost : IDisposable
     public DesktopWindows Windows { get; } = new();
     public TestCatalog Catalog { get; } = new();
 
-    public ServerTestHost(bool loopbackOnly = true, IStreamingPinApprover? pinApprover = null)
+    public ServerTestHost(bool loopbackOnly = true, IStreamingPinApprover? pinApprover = null, Func<SystemSetupStatus>? probeSystemSetup = null,
+        Func<bool, bool, bool, Task<(bool Launched, bool Cancelled, string Message)>>? runElevatedSystemSetup = null, Action? onFirewallConfigured = null)
     {
         var clock = new UtcTestClock();
         var log = new NullLog();
@@ -38,7 +39,8 @@ public sealed class ServerTestHost : IDisposable
             Inert<IHaNotifier>.Create(), Catalog, clock, log, stateTracker: tracker);
         Server = new ConsoleHttpServer(coordinator, tracker, new MoonlightSettingsStore(Path.Combine(DataDir, "moonlight_settings.json"), clock),
             Catalog, log, DataDir, haGamesDir: DataDir, port: 0, loopbackOnly: loopbackOnly, configStore: ConfigStore,
-            pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses(), pinApprover: pinApprover);
+            pairing: Pairing, gamepadHub: GamepadHub, processes: new NoProcesses(), pinApprover: pinApprover,
+            probeSystemSetup: probeSystemSetup, runElevatedSystemSetup: runElevatedSystemSetup, onFirewallConfigured: onFirewallConfigured);
         Server.Start();
         Http = new HttpClient { BaseAddress = Server.BaseAddress ?? throw new InvalidOperationException("server did not start") };
     }

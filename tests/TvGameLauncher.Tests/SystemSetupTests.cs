@@ -36,6 +36,35 @@ public sealed class SystemSetupTests
     }
 
     [Fact]
+    public async Task Setup_run_over_http_answers_before_the_firewall_callback_switches_a_loopback_server_to_lan()
+    {
+        var m = new Machine();
+        var switched = new TaskCompletionSource();
+        ServerTestHost? host = null;
+        host = new ServerTestHost(
+            // The probe runs netsh and PowerShell: it takes longer than the callback's deferral.
+            probeSystemSetup: () => { Thread.Sleep(1500); return Service(m).ProbeStatus(AppDir, DataDir); },
+            runElevatedSystemSetup: (skipApollo, _, _) =>
+            {
+                var result = Service(m).RunSetup(AppDir, DataDir, Exe, new SystemSetupOptions(SkipApollo: skipApollo));
+                return Task.FromResult((result.Ok, false, result.Error ?? ""));
+            },
+            onFirewallConfigured: () => { host!.Server.SwitchToLanMode(); switched.SetResult(); });
+        using (host)
+        {
+            using var response = await host.Http.PostAsync("/api/system-setup/run", new StringContent("{\"skip_apollo\":true}", System.Text.Encoding.UTF8, "application/json"));
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            var json = System.Text.Json.JsonDocument.Parse(body).RootElement;
+            Assert.True(json.GetProperty("ok").GetBoolean());
+            Assert.True(json.GetProperty("status").GetProperty("firewall_configured").GetBoolean());
+
+            await switched.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True((await host.Http.GetAsync("/api/health")).IsSuccessStatusCode);
+        }
+    }
+
+    [Fact]
     public void Cleanup_uninstalls_apollo_that_setup_installed_but_leaves_an_external_sunshine()
     {
         var ours = new Machine();
