@@ -134,7 +134,7 @@ public abstract class ServerHostTests : IDisposable
     }
 
     /// <summary>The answer's JSON after checking its status (the body is shown when it differs).</summary>
-    protected static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    internal static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
     {
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {body}");

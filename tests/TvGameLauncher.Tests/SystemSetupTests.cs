@@ -53,9 +53,7 @@ public sealed class SystemSetupTests
         using (host)
         {
             using var response = await host.Http.PostAsync("/api/system-setup/run", new StringContent("{\"skip_apollo\":true}", System.Text.Encoding.UTF8, "application/json"));
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body);
-            var json = System.Text.Json.JsonDocument.Parse(body).RootElement;
+            var json = await ServerHostTests.Json(response);
             Assert.True(json.GetProperty("ok").GetBoolean());
             Assert.True(json.GetProperty("status").GetProperty("firewall_configured").GetBoolean());
 
