@@ -71,7 +71,9 @@ REG
     fi
     if [ -z "${DISPLAY:-}" ]; then
         export DISPLAY=:99
-        if [ ! -e /tmp/.X11-unix/X99 ]; then
+        # A socket left by an Xvfb that was killed (its lock names a process that is gone) is stale.
+        if [ ! -e /tmp/.X11-unix/X99 ] || ! kill -0 "$(tr -d ' ' < /tmp/.X99-lock 2>/dev/null)" 2>/dev/null; then
+            rm -f /tmp/.X11-unix/X99 /tmp/.X99-lock
             Xvfb :99 -screen 0 1920x1080x24 >/dev/null 2>&1 &
             XVFB_PID=$!
             for _ in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
