@@ -16,6 +16,9 @@
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 export WINEPREFIX="${WINEPREFIX:-$ROOT/.wine}" WINEDEBUG="${WINEDEBUG:--all}"
+# Wine runs on the display run.sh gives the daemon (Xvfb :99 when none is set), so the wineserver
+# that stays up a few seconds after this serves a daemon started next.
+export DISPLAY="$(cd "$ROOT" && bash -c 'source ./run.sh && prepare_wine && echo "$DISPLAY"')"
 [ -f "$WINEPREFIX/system.reg" ] || { wineboot -i >/dev/null 2>&1; wineserver -w; }
 C="$WINEPREFIX/drive_c"
 

@@ -14,7 +14,8 @@ import subprocess
 import sys
 import time
 
-PREFIX = os.environ.get("WINEPREFIX") or os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), ".wine")
+ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
+PREFIX = os.environ.get("WINEPREFIX") or os.path.join(ROOT, ".wine")
 STATE = os.path.join(PREFIX, "steam-stand-in")
 
 
@@ -24,6 +25,10 @@ def win_path(path):
 
 def register():
     env = dict(os.environ, WINEPREFIX=PREFIX, WINEDEBUG="-all")
+    # Wine runs on the display run.sh gives the daemon (Xvfb :99 when none is set), so the wineserver
+    # that stays up a few seconds after this serves a daemon started next.
+    env["DISPLAY"] = subprocess.run(["bash", "-c", 'source ./run.sh && prepare_wine && echo "$DISPLAY"'], cwd=ROOT, env=env,
+                                    check=True, stdout=subprocess.PIPE, text=True).stdout.strip()
     command = f'"{win_path(os.path.realpath(sys.executable))}" "{os.path.abspath(__file__)}" "%1"'
     for args in (["HKCR\\steam", "/ve", "/d", "URL:steam protocol"],
                  ["HKCR\\steam", "/v", "URL Protocol", "/d", ""],
